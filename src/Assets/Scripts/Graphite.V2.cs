@@ -1,0 +1,72 @@
+using System.Buffers;
+using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.UI;
+using UnityEngine.Rendering;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using UI = UnityEngine.UI;
+using Graphite.Game;
+using Graphite.Online;
+using Graphite.Core;
+using M = Graphite.Core.Motion;
+using ST = Graphite.Core.SurfaceTools;
+using Graphite.AI;
+
+namespace Graphite.AI
+{
+    public static partial class MannequinCosmetics
+    {
+        struct HeadDef
+        {
+            public Vector3 c, r;
+            public float n, egg, bean, lump, point, inflate;
+            public string key;
+        }
+        struct Fit { public float W, L; public bool brute; public string key; }
+        enum Seg { Hips, Chest, Head, UpperArmL, UpperArmR, ForeArmL, ForeArmR, ThighL, ThighR, ShinL, ShinR, FootL, FootR }
+        struct Piece { public string key; public PieceData data; public Graphite.Game.CharacterLook.Tint tint; }
+        struct ko { public Kit k; public HeadDef h; public Quaternion I; }
+        sealed partial class ki
+        {
+            internal Vector3 bxu(float u, float yy)
+            {
+                float d = u * Mathf.PI * 2f, a = Mathf.Cos(d), b = Mathf.Sin(d);
+                float e = Mathf.Sign(a) * Mathf.Pow(Mathf.Abs(a), 0.75f);
+                float c = Mathf.Sign(b) * Mathf.Pow(Mathf.Abs(b), 0.75f);
+                return new Vector3(e * halfW * (0.84f + 0.16f * (c * 0.5f + 0.5f)), yy, cz + c * hz);
+            }
+            internal Vector3 bxv(float u, float v) { return bxu(u, Mathf.Lerp(y0, y1, v)); }
+            internal Vector3 bxw(float u, float v) { return new Vector3(0f, y, cz); }
+            internal Vector3 bxx(float u) { return bxu(u, y0); }
+            internal Vector3 bxy(float u) { return bxu(u, y1); }
+        }
+        sealed class kq { public Vector3[] ring; public Vector3 centre; public float topScale, height;
+            internal Vector3 byp(float u, float v) { Vector3 p = MannequinCosmetics.RingAt(ring, u), d = p - centre; d.y = 0f; return new Vector3(centre.x, p.y, centre.z) + d * Mathf.Lerp(1f, topScale, v) + Vector3.up * (height * v + (centre.y - p.y) * v); }
+            internal Vector3 byq(float u, float v) { return centre + Vector3.up * height * v; }
+            internal Vector3 byr(float u) { return byp(u, 1f); }
+        }
+        sealed class kt { public Vector3[] ring; public Vector3 c, top; public float rx;
+            internal Vector3 byw(float u, float v) { Vector3 d = MannequinCosmetics.RingAt(ring, u) - c; d.y = 0f; Vector3 p = top + d * 0.86f * v; p.y -= 0.03f * Mathf.Exp(-MannequinCosmetics.Sq(p.x / (0.38f * rx))) * (1f - v * v * v * v) + 0.006f * (1f - v * v); return p; }
+            internal Vector3 byx(float u, float v) { return top - Vector3.up * 0.05f; }
+        }
+        sealed class ku { public Vector3 disc; public Quaternion f; public Vector3 up; public Vector3[] ring; public Vector3 c;
+            internal Vector3 byy(float u) { Vector3 a = MannequinCosmetics.Dir(-180f + 360f * u, 0f); return disc + f * new Vector3(a.x * 0.134f, -0.024f, a.z * 0.134f * 0.95f); }
+            internal Vector3 byz(float u, float v) { Vector3 a = MannequinCosmetics.Dir(-180f + 360f * u, 0f); return disc + f * new Vector3(a.x * 0.134f * v, (0.006f * (1f - v * v) - 0.024f * v * v * v * v), a.z * 0.134f * 0.95f * v); }
+            internal Vector3 bza(float u, float v) { return disc - up * 0.08f; }
+            internal Vector3 bzb(float u, float v) { Vector3 a = byy(u), b = MannequinCosmetics.RingAt(ring, u); return Vector3.Lerp(a, b, v) + (a - disc) * 0.06f * Mathf.Sin(v * Mathf.PI) - up * 0.01f * Mathf.Sin(v * Mathf.PI); }
+            internal Vector3 bzc(float u, float v) { return c; }
+        }
+        sealed class kw { public Vector3[] ring; public Vector3 c;
+            internal Vector3 bzd(float u, float v) { Vector3 d = MannequinCosmetics.RingAt(ring, u) - c; float dy = d.y; d.y = 0f; float n = Mathf.Clamp01(v / 0.25f), a = Mathf.Clamp01((v - 0.25f) / 0.75f) * Mathf.PI * 0.5f; return c + d * Mathf.Cos(a) + Vector3.up * (Mathf.Lerp(dy, 0.02f, n) + 0.066f * Mathf.Sin(a)); }
+            internal Vector3 bze(float u, float v) { return c + Vector3.up * 0.02f; }
+        }
+        sealed class ky { public Vector3 a, b, c;
+            internal Vector3 bzf(float u, float v) { return Vector3.Lerp(Vector3.Lerp(a, b, u), c, v * (1f - Mathf.Abs(u - 0.5f) * 0.3f)) + Vector3.forward * 0.006f * Mathf.Sin(u * Mathf.PI); }
+        }
+    }
+}

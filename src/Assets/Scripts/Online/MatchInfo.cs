@@ -1,0 +1,11 @@
+namespace Graphite.Online
+{
+    public class MatchInfo
+    {
+        public int id;
+        public OnlineMode mode;
+        public int map;
+        public int killLimit;
+        public float timeLimit;
+    }
+}
