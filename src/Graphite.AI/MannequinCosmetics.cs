@@ -175,7 +175,7 @@ namespace Graphite.AI
             => Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(pitch, 0f, roll);
 
         private static void Dome(Kit k, HeadDef h, float lift, float rimEl,
-            Quaternion frame, float rimR, int nu = 30, int nv = 9)
+            Quaternion frame, float rimR = 0f, int nu = 30, int nv = 9)
         {
             Shell(k, h, lift, -180f, 180f, rimEl, 89.5f, nu, nv, frame);
             if (rimR > 0f)

@@ -478,7 +478,7 @@ namespace Graphite.Testing
                 _log.AppendLine($"{def.id}: after reload ammo {w.Ammo} reserve {w.Reserve}");
 
                 // Tactical reload from a third of a magazine.
-                if (def.reload == Weapons.ReloadStyle.Conventional || def.reload == Weapons.ReloadStyle.Pistol)
+                if (def.reload == Weapons.ReloadStyle.Rifle || def.reload == Weapons.ReloadStyle.Pistol)
                 {
                     w.Ammo = Mathf.Max(1, w.stats.magSize / 3);
                     GInput.Virtual.reloadPressed = true;
@@ -1811,7 +1811,7 @@ namespace Graphite.Testing
                 victim.transform.rotation = Quaternion.Euler(0f, d.PCam.Yaw + 180f + tk.whip, 0f);
                 yield return null;
                 // Wound the target before the shot.
-                victim.TakeDamage(victim.maxHealth * 0.6f, victim.AimPoint, Vector3.zero, null);
+                victim.TakeDamage(victim.maxHealth * 0.6f, victim.AimPoint, Vector3.zero, null, 0f);
                 Vector3 headAt = victim.Body.head.position + Vector3.up * 0.04f;
                 Aim(headAt);
                 float yaw = d.PCam.Yaw, pitch = d.PCam.Pitch;
@@ -1960,7 +1960,7 @@ namespace Graphite.Testing
                 yield return Equip(Weapons.WeaponCatalog.Get(take == 0 ? "mk4" : "vektor"));
                 var rushers = new[] { SpawnAhead(13f, -2.5f, true, EnemyType.Rusher),
                                       SpawnAhead(15f, 2f, true, EnemyType.Rusher),
-                                      SpawnAhead(17f, -0.5f, true, take == 0 ? EnemyType.Heavy : EnemyType.Grunt) };
+                                      SpawnAhead(17f, -0.5f, true, take == 0 ? EnemyType.Grunt : EnemyType.Grunt) };
                 StartClip("fight" + take, false);
                 yield return GameWait(1.9f);
                 float t0 = Time.time;

@@ -1,6 +1,5 @@
 using System.Buffers;
 using Unity.Collections;
-using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.EventSystems;
@@ -12,9 +11,6 @@ using UnityEngine.UI;
 using UI = UnityEngine.UI;
 using Graphite.Game;
 using Graphite.Online;
-using Graphite.Core;
-using M = Graphite.Core.Motion;
-using ST = Graphite.Core.SurfaceTools;
 using Graphite.AI;
 
 namespace Graphite.AI
@@ -27,11 +23,9 @@ namespace Graphite.AI
             public float n, egg, bean, lump, point, inflate;
             public string key;
         }
-        struct Fit { public float W, L; public bool brute; public string key; }
         enum Seg { Hips, Chest, Head, UpperArmL, UpperArmR, ForeArmL, ForeArmR, ThighL, ThighR, ShinL, ShinR, FootL, FootR }
         struct Piece { public string key; public PieceData data; public Graphite.Game.CharacterLook.Tint tint; }
-        struct ko { public Kit k; public HeadDef h; public Quaternion I; }
-        sealed partial class ki
+        sealed partial class SoleShape
         {
             internal Vector3 bxu(float u, float yy)
             {
@@ -40,10 +34,10 @@ namespace Graphite.AI
                 float c = Mathf.Sign(b) * Mathf.Pow(Mathf.Abs(b), 0.75f);
                 return new Vector3(e * halfW * (0.84f + 0.16f * (c * 0.5f + 0.5f)), yy, cz + c * hz);
             }
-            internal Vector3 bxv(float u, float v) { return bxu(u, Mathf.Lerp(y0, y1, v)); }
-            internal Vector3 bxw(float u, float v) { return new Vector3(0f, y, cz); }
-            internal Vector3 bxx(float u) { return bxu(u, y0); }
-            internal Vector3 bxy(float u) { return bxu(u, y1); }
+            internal Vector3 SidePoint(float u, float v) { return bxu(u, Mathf.Lerp(y0, y1, v)); }
+            internal Vector3 SideCenter(float u, float v) { return new Vector3(0f, y, cz); }
+            internal Vector3 BottomRim(float u) { return bxu(u, y0); }
+            internal Vector3 TopRim(float u) { return bxu(u, y1); }
         }
         sealed class kq { public Vector3[] ring; public Vector3 centre; public float topScale, height;
             internal Vector3 byp(float u, float v) { Vector3 p = MannequinCosmetics.RingAt(ring, u), d = p - centre; d.y = 0f; return new Vector3(centre.x, p.y, centre.z) + d * Mathf.Lerp(1f, topScale, v) + Vector3.up * (height * v + (centre.y - p.y) * v); }
@@ -65,8 +59,6 @@ namespace Graphite.AI
             internal Vector3 bzd(float u, float v) { Vector3 d = MannequinCosmetics.RingAt(ring, u) - c; float dy = d.y; d.y = 0f; float n = Mathf.Clamp01(v / 0.25f), a = Mathf.Clamp01((v - 0.25f) / 0.75f) * Mathf.PI * 0.5f; return c + d * Mathf.Cos(a) + Vector3.up * (Mathf.Lerp(dy, 0.02f, n) + 0.066f * Mathf.Sin(a)); }
             internal Vector3 bze(float u, float v) { return c + Vector3.up * 0.02f; }
         }
-        sealed class ky { public Vector3 a, b, c;
-            internal Vector3 bzf(float u, float v) { return Vector3.Lerp(Vector3.Lerp(a, b, u), c, v * (1f - Mathf.Abs(u - 0.5f) * 0.3f)) + Vector3.forward * 0.006f * Mathf.Sin(u * Mathf.PI); }
-        }
+        static Vector3 BandanaFlap(Vector3 a, Vector3 b, Vector3 c, float u, float v) { return Vector3.Lerp(Vector3.Lerp(a, b, u), c, v * (1f - Mathf.Abs(u - 0.5f) * 0.3f)) + Vector3.forward * 0.006f * Mathf.Sin(u * Mathf.PI); }
     }
 }

@@ -107,16 +107,18 @@ namespace Graphite.Game
         // Map builds -------------------------------------------------------------------------------
 
         // A stack of containers, each slightly askew above the first, in one of the yard's tones.
-        private static void StackContainers(Vector3 p, float yaw, int high, bool openTop, ref YardScope yard)
+        private static void ContainerStack(MapKit k, Transform boxes, Material[] tones, Vector3 p, float yaw, int high, bool openTop)
         {
+            var yard = new YardScope { k = k, boxes = boxes, tones = tones };
             for (int h = 0; h < high; h++)
             {
                 Container(yard.k, yard.boxes, p + Vector3.up * (2.6f * h), yaw + (h > 0 ? yard.k.R(-1.5f, 1.5f) : 0), yard.tones[yard.k.R(0, 4) < 1 ? 0 : Mathf.FloorToInt(yard.k.R(0, 3.99f))], openTop && h == 0 && yard.k.Chance(.5f), true);
             }
         }
         // A forklift: fork-carriage mast at the front, cage over the driver, big rear counterweight.
-        private static void PlaceForklift(Vector3 p, float yaw, ref YardScope yard)
+        private static void Prop(MapKit k, Transform props, Vector3 p, float yaw)
         {
+            var yard = new YardScope { k = k, props = props };
             Transform f = yard.k.Group("Forklift", yard.props); f.localPosition = p; f.localRotation = Quaternion.Euler(0, yaw, 0);
             yard.k.Block("Body", f, new Vector3(0, .75f, 0), new Vector3(1.3f, 1.1f, 2.2f), yard.k.light, default, true);
             yard.k.Block("Counterweight", f, new Vector3(0, .7f, -1.15f), new Vector3(1.3f, 1, .4f), yard.k.dark, default, true);

@@ -45,9 +45,9 @@ namespace Graphite.Game
                 Crater(k, junk, p, k.R(2.6f, 3.6f));
             }
             Tank(k, junk, new Vector3(-5f, 0f, -9f), 32f);
-            Car(k, junk, new Vector3(14f, 0, -5f), 75f, k.dark, burnt: true);
-            Car(k, junk, new Vector3(-22f, 0, -4f), -100f, k.mid, burnt: true);
-            Car(k, junk, new Vector3(4f, 0, 14f), 160f, k.dark, burnt: true);
+            Car(k, junk, new Vector3(14f, 0, -5f), 75f, k.dark, wreck: true);
+            Car(k, junk, new Vector3(-22f, 0, -4f), -100f, k.mid, wreck: true);
+            Car(k, junk, new Vector3(4f, 0, 14f), 160f, k.dark, wreck: true);
 
             for (int i = 0; i < 5; i++)
             {

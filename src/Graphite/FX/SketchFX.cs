@@ -887,7 +887,7 @@ namespace Graphite.FX
         /// <summary>Drop a spent cartridge from the gun's ejection port.</summary>
         public static void EjectCasing(Vector3 position, Quaternion rotation, Vector3 direction, Vector3 inherit, bool shell)
         {
-            EjectCasing(position, rotation, direction, inherit, shell ? CasingKind.Shell : CasingKind.Bullet);
+            EjectCasing(position, rotation, direction, inherit, shell ? CasingKind.Shell : CasingKind.Rifle);
         }
 
         public static void EjectCasing(Vector3 position, Quaternion rotation, Vector3 direction, Vector3 inherit, CasingKind kind)
@@ -989,6 +989,16 @@ namespace Graphite.FX
             t.localScale = new Vector3(size / Mathf.Max(ls.x, 1e-4f), size / Mathf.Max(ls.y, 1e-4f), 1f / Mathf.Max(ls.z, 1e-4f));
             t.gameObject.SetActive(true);
             return t;
+        }
+    }
+
+    // Vector helpers for the gore placement.
+    static class GoreVec
+    {
+        public static Vector3 WithY(Vector3 v, float y)
+        {
+            v.y = y;
+            return v;
         }
     }
 }

@@ -81,7 +81,7 @@ namespace Graphite.UI
             ArrowButton(move, "<", new Vector2(-150, 24), () =>
             {
                 cur = (cur + opts.Count - 1) % opts.Count;
-                TakedownMoves.Select(opts[cur].id);
+                TakedownMoves.SelectedId = opts[cur].id;
                 moveName.text = opts[cur].displayName.ToLowerInvariant();
                 moveBlurb.text = opts[cur].blurb;
                 moveCount.text = (cur + 1) + "/" + opts.Count;
@@ -89,7 +89,7 @@ namespace Graphite.UI
             ArrowButton(move, ">", new Vector2(290, 24), () =>
             {
                 cur = (cur + 1) % opts.Count;
-                TakedownMoves.Select(opts[cur].id);
+                TakedownMoves.SelectedId = opts[cur].id;
                 moveName.text = opts[cur].displayName.ToLowerInvariant();
                 moveBlurb.text = opts[cur].blurb;
                 moveCount.text = (cur + 1) + "/" + opts.Count;
@@ -129,6 +129,15 @@ namespace Graphite.UI
             {
                 ArrowButton(row, "<", new Vector2(-150, 12), () => { index = (index + ids.Length - 1) % ids.Length; Refresh(); });
                 ArrowButton(row, ">", new Vector2(290, 12), () => { index = (index + 1) % ids.Length; Refresh(); });
+            }
+
+            void Refresh()
+            {
+                Loadout.SetAttachment(def, slot, ids[index]);
+                var picked = WeaponCatalog.Attachment(ids[index]);
+                name.text = picked != null ? picked.name : ids[index];
+                blurb.text = picked != null ? picked.blurb : "";
+                count.text = (index + 1) + "/" + ids.Length;
             }
         }
 
@@ -224,7 +233,7 @@ namespace Graphite.UI
                 var spot = Rect($"Swatch {CharacterLook.Palette[i].name}", row.root, Center, Center, p, new Vector2(44f, 42f));
 
                 spot.gameObject.AddComponent<Image>().color = new Color(1, 1, 1, 0.001f);
-                var dot = Img(spot, A.dot, Center, Center, Vector2.zero, new Vector2(36f, 36f), CharacterLook.Palette[i].color);
+                var dot = Img(spot, A.dot, Center, Center, Vector2.zero, new Vector2(36f, 36f), CharacterLook.Palette[i].col);
                 Img(spot, A.ring, Center, Center, Vector2.zero, new Vector2(40f, 40f), new Color(Ink.r, Ink.g, Ink.b, 0.55f));
 
                 var btn = spot.gameObject.AddComponent<Button>();

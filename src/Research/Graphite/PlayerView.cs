@@ -184,7 +184,7 @@ namespace Graphite
         {
             if (_root == null || _motor == null) return;
             var gd = Graphite.Game.GameDirector.I;
-            bool show = !HiddenByView && (_health == null || _health.IsAlive) && (gd == null || gd.CurrentPhase != Graphite.Game.GameDirector.Phase.Results);
+            bool show = !HiddenByView && (_health == null || _health.IsAlive) && (gd == null || gd.CurrentPhase != Graphite.Game.GameDirector.Phase.GameOver);
             if (show != _shown)
             {
                 _shown = show;

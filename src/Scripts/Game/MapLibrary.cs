@@ -2,12 +2,12 @@ using UnityEngine;
 
 namespace Graphite.Game
 {
-    public static class MapLibrary
+    public static partial class MapLibrary
     {
         private static void BuildFarm(MapKit k)
         {
             Transform ground = k.Group("Ground");
-            k.Block("Field", ground, new Vector3(0, -0.5f, 0), new Vector3(80, 1, 80), k.ground, solid: true);
+            k.Block("Field", ground, new Vector3(0, -0.5f, 0), new Vector3(80, 1, 80), k.ground, collider: true);
             k.Block("Outer", ground, new Vector3(0, -0.52f, 0), new Vector3(360, 1, 360), k.ground);
             k.Block("Track", ground, new Vector3(0, 0.01f, -12), new Vector3(4.2f, 0.02f, 36), k.light);
             k.Block("Track", ground, new Vector3(-8.5f, 0.012f, -14), new Vector3(13, 0.02f, 3.2f), k.light);
@@ -29,7 +29,7 @@ namespace Graphite.Game
             Windmill(k);
             Cornfield(k);
             Transform yard = k.Group("Yard");
-            k.Cyl("Silo", yard, new Vector3(11, 6, 18), 2.6f, 12f, k.light, solid: true);
+            k.Cyl("Silo", yard, new Vector3(11, 6, 18), 2.6f, 12f, k.light, collider: true);
             k.Ball("Dome", yard, new Vector3(11, 12, 18), new Vector3(5.3f, 3.2f, 5.3f), k.mid);
             for (int i = 0; i < 6; i++)
             {
@@ -90,7 +90,7 @@ namespace Graphite.Game
             };
             foreach (var w in wires)
             {
-                k.Block("Wire", pen, w.pos, w.scale, k.paper, solid: true).GetComponent<MeshRenderer>().enabled = false;
+                k.Block("Wire", pen, w.pos, w.scale, k.paper, collider: true).GetComponent<MeshRenderer>().enabled = false;
                 bool wide = w.scale.x > w.scale.z;
                 float across = wide ? w.scale.x : w.scale.z;
                 Vector3 along = wide ? Vector3.right : Vector3.forward;
@@ -110,7 +110,7 @@ namespace Graphite.Game
                 }
                 k.Shape("WireMesh", pen, mesh, k.mid);
             }
-            k.Block("Coop", pen, new Vector3(-13.8f, 0.75f, -23.6f), new Vector3(1.9f, 1.3f, 1.4f), k.wood, solid: true);
+            k.Block("Coop", pen, new Vector3(-13.8f, 0.75f, -23.6f), new Vector3(1.9f, 1.3f, 1.4f), k.wood, collider: true);
             k.Block("CoopRoof", pen, new Vector3(-13.8f, 1.5f, -23.6f), new Vector3(2.2f, 0.12f, 1.7f), k.dark, new Vector3(8, 0, 0));
             k.Block("Hatch", pen, new Vector3(-13.8f, 0.35f, -22.89f), new Vector3(0.4f, 0.45f, 0.02f), k.ink);
             k.Block("Ramp", pen, new Vector3(-13.8f, 0.18f, -22.45f), new Vector3(0.36f, 0.04f, 0.9f), k.wood, new Vector3(22, 0, 0));
@@ -208,7 +208,7 @@ namespace Graphite.Game
             Material wood = k.wood;
             k.Wall(barn, new Vector3(-7, 0, 6), new Vector3(7, 0, 6), 0, 6, 0.3f, wood, new MapKit.Opening(4.8f, 9.2f, 0, 4.6f));
             k.Wall(barn, new Vector3(-7, 0, 22), new Vector3(7, 0, 22), 0, 6, 0.3f, wood, new MapKit.Opening(5.5f, 8.5f, 0, 5.7f));
-            k.Block("DoorBeam", barn, new Vector3(0, 3.35f, 22), new Vector3(3.02f, 0.7f, 0.3f), wood, solid: true);
+            k.Block("DoorBeam", barn, new Vector3(0, 3.35f, 22), new Vector3(3.02f, 0.7f, 0.3f), wood, collider: true);
             k.Wall(barn, new Vector3(7, 0, 6), new Vector3(7, 0, 22), 0, 6, 0.3f, wood,
                 new MapKit.Opening(10, 12, 0, 2.6f), new MapKit.Opening(2.6f, 3.8f, 1.4f, 2.3f));
             k.Wall(barn, new Vector3(-7, 0, 6), new Vector3(-7, 0, 22), 0, 6, 0.3f, wood,
@@ -226,7 +226,7 @@ namespace Graphite.Game
                 Transform hinge = k.Group("Door", barn);
                 hinge.localPosition = new Vector3(side * 3.3f, 0, 4.95f);
                 hinge.localRotation = Quaternion.Euler(0, side * 72, 0);
-                k.Block("Leaf", hinge, new Vector3(0, 2.25f, 0), new Vector3(2.2f, 4.5f, 0.12f), k.light, solid: true);
+                k.Block("Leaf", hinge, new Vector3(0, 2.25f, 0), new Vector3(2.2f, 4.5f, 0.12f), k.light, collider: true);
                 k.Block("X", hinge, new Vector3(0, 2.25f, -0.08f), new Vector3(0.14f, 4.9f, 0.04f), k.dark, new Vector3(0, 0, 26));
                 k.Block("X", hinge, new Vector3(0, 2.25f, -0.08f), new Vector3(0.14f, 4.9f, 0.04f), k.dark, new Vector3(0, 0, -26));
                 k.Block("Frame", hinge, new Vector3(0, 2.25f, -0.08f), new Vector3(2.2f, 0.14f, 0.04f), k.dark);
@@ -237,7 +237,7 @@ namespace Graphite.Game
                 float z = s == 0 ? 6 : 22;
                 MeshBuilder roof = new MeshBuilder(1);
                 roof.Taper(Vector3.zero, new Vector2(14.3f, 0.3f), new Vector3(0, 4.5f, 0), new Vector2(0.1f, 0.3f), Quaternion.identity);
-                k.Shape("Gable", barn, roof, wood, new Vector3(0, 6, z), solid: true);
+                k.Shape("Gable", barn, roof, wood, new Vector3(0, 6, z), collider: true);
             }
             k.Block("Hayhood", barn, new Vector3(0, 8.2f, 22.9f), new Vector3(1.6f, 0.5f, 2), k.dark, new Vector3(-8, 0, 0));
             k.Block("Pulley", barn, new Vector3(0, 7.7f, 23.7f), new Vector3(0.12f, 0.3f, 0.12f), k.ink);
@@ -248,22 +248,22 @@ namespace Graphite.Game
             k.Cyl("Vane", barn, new Vector3(0, 12.3f, 14), 0.025f, 1.2f, k.ink);
             k.Block("Arrow", barn, new Vector3(0, 12.7f, 14), new Vector3(0.05f, 0.08f, 0.9f), k.ink, new Vector3(0, 35, 0));
             k.Block("Floor", barn, new Vector3(0, 0.02f, 14), new Vector3(13.7f, 0.04f, 15.7f), k.mid);
-            k.Block("Loft", barn, new Vector3(0, 3.3f, 17.425f), new Vector3(13.7f, 0.2f, 8.85f), wood, solid: true);
+            k.Block("Loft", barn, new Vector3(0, 3.3f, 17.425f), new Vector3(13.7f, 0.2f, 8.85f), wood, collider: true);
             for (float x = -5.8f; x < 6; x += 2.4f)
             {
                 k.Block("Beam", barn, new Vector3(x, 3.08f, 17.5f), new Vector3(0.22f, 0.26f, 8.7f), k.dark);
             }
             for (float x = -4.6f; x < 6; x += 4.8f)
             {
-                k.Block("Post", barn, new Vector3(x, 1.6f, 13.15f), new Vector3(0.24f, 3.2f, 0.24f), wood, solid: true);
+                k.Block("Post", barn, new Vector3(x, 1.6f, 13.15f), new Vector3(0.24f, 3.2f, 0.24f), wood, collider: true);
             }
             for (int s = 0; s < 12; s++)
             {
                 k.Block("Step", barn, new Vector3(6.22f, 0.14f * (s + 1), 9 + s * 0.33f + 0.165f),
-                    new Vector3(1.2f, 0.28f * (s + 1), 0.34f), wood, solid: true);
+                    new Vector3(1.2f, 0.28f * (s + 1), 0.34f), wood, collider: true);
             }
             k.Block("StairRail", barn, new Vector3(5.6f, 2.4f, 11), new Vector3(0.05f, 0.05f, 4.4f), k.dark, new Vector3(-38, 0, 0));
-            k.Block("Parapet", barn, new Vector3(-0.6f, 3.85f, 13.1f), new Vector3(12.5f, 0.9f, 0.1f), wood, solid: true);
+            k.Block("Parapet", barn, new Vector3(-0.6f, 3.85f, 13.1f), new Vector3(12.5f, 0.9f, 0.1f), wood, collider: true);
             k.Block("ParapetCap", barn, new Vector3(-0.6f, 4.32f, 13.1f), new Vector3(12.6f, 0.06f, 0.16f), k.dark);
             BaleStack(k, barn, new Vector3(-4.5f, 3.4f, 19.5f), 0, 4, 3);
             BaleStack(k, barn, new Vector3(3.2f, 3.4f, 20.6f), 90, 2, 2);
@@ -276,17 +276,17 @@ namespace Graphite.Game
             for (int i = 0; i < 3; i++)
             {
                 float z = 15 + i * 2.6f;
-                k.Block("Stall", barn, new Vector3(-5.4f, 0.65f, z), new Vector3(3, 1.3f, 0.12f), wood, solid: true);
+                k.Block("Stall", barn, new Vector3(-5.4f, 0.65f, z), new Vector3(3, 1.3f, 0.12f), wood, collider: true);
                 k.Block("StallCap", barn, new Vector3(-5.4f, 1.33f, z), new Vector3(3.05f, 0.06f, 0.18f), k.dark);
             }
-            k.Block("Trough", barn, new Vector3(-6.4f, 0.35f, 17.4f), new Vector3(0.5f, 0.5f, 6), wood, solid: true);
+            k.Block("Trough", barn, new Vector3(-6.4f, 0.35f, 17.4f), new Vector3(0.5f, 0.5f, 6), wood, collider: true);
             for (int i = 0; i < 14; i++)
             {
                 k.Block("Straw", barn, new Vector3(k.R(-6.6f, 3), 0.05f, k.R(14f, 21.6f)),
                     new Vector3(k.R(0.4f, 1.3f), 0.06f, k.R(0.3f, 0.8f)), k.light, new Vector3(0, k.R(0, 180), 0));
             }
-            k.Block("Bench", barn, new Vector3(-6.3f, 0.85f, 12.7f), new Vector3(0.8f, 0.1f, 2.4f), wood, solid: true);
-            k.Block("BenchBody", barn, new Vector3(-6.3f, 0.42f, 12.7f), new Vector3(0.7f, 0.8f, 2.2f), wood, solid: true);
+            k.Block("Bench", barn, new Vector3(-6.3f, 0.85f, 12.7f), new Vector3(0.8f, 0.1f, 2.4f), wood, collider: true);
+            k.Block("BenchBody", barn, new Vector3(-6.3f, 0.42f, 12.7f), new Vector3(0.7f, 0.8f, 2.2f), wood, collider: true);
             for (int i = 0; i < 4; i++)
             {
                 k.Block("Tool", barn, new Vector3(-6.82f, 1.8f, 11.8f + i * 0.5f),

@@ -270,7 +270,7 @@ namespace Graphite.Game
                 var gA = GraphiteAssets.I;
                 var go = new GameObject("Takedown Actor");
                 go.SetActive(false);
-                _actor = Mannequin.Build(go, thinLines: false, gA.enemyPaper, gA.enemyEyesDark, gA.weaponDark, fullBody: true);
+                _actor = Mannequin.Build(go, false, gA.enemyPaper, gA.enemyEyesDark, gA.weaponDark, true);
                 // No collider and no hitbox: the actor cannot be shot or stood on.
                 foreach (var c in go.GetComponentsInChildren<Collider>(true)) { c.enabled = false; Destroy(c); }
                 foreach (var h in go.GetComponentsInChildren<Hitbox>(true)) Destroy(h);

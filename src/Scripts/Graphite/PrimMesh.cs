@@ -96,7 +96,7 @@ namespace Graphite
                         P(sx * (half.x - b), sy * (half.y - b), sz * half.z), N(sx, sy, sz));
         }
         public void Box(Vector3 center, Vector3 size, float bevel = 0) => Box(center, size, Quaternion.identity, bevel);
-        public void Hexa(Vector3[] c) // c[0..3] bottom CCW, c[4..7] top CCW — winding auto-corrected outward vs centroid
+        public void Hexa(params Vector3[] c) // c[0..3] bottom CCW, c[4..7] top CCW — winding auto-corrected outward vs centroid
         {
             Vector3 centroid = Vector3.zero; for (int i = 0; i < 8; i++) centroid += c[i]; centroid /= 8f;
             void Face(int a, int h, int cc, int d)

@@ -76,9 +76,10 @@ namespace Graphite.Game
 
         /// <summary>Local-space box; box collider on by default.</summary>
         public GameObject Block(string name, Transform parent, Vector3 pos, Vector3 size, Material mat,
-                                Vector3 euler = default, bool collider = true)
+                                Vector3 euler = default, bool collider = true, bool castShadow = true)
         {
             var go = Renderable(name, parent, _cube, mat);
+            if (!castShadow) go.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             go.transform.localPosition = pos;
             go.transform.localRotation = Quaternion.Euler(euler);
             go.transform.localScale = size;
@@ -89,9 +90,10 @@ namespace Graphite.Game
         /// <summary>Cylinder of the given radius and height; capsule collider on by
         /// default.</summary>
         public GameObject Cyl(string name, Transform parent, Vector3 pos, float radius, float height,
-                              Material mat, Vector3 euler = default, bool collider = true)
+                              Material mat, Vector3 euler = default, bool collider = true, bool castShadow = true)
         {
             var go = Renderable(name, parent, _cyl, mat);
+            if (!castShadow) go.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             go.transform.localPosition = pos;
             go.transform.localRotation = Quaternion.Euler(euler);
             go.transform.localScale = new Vector3(radius * 2f, height * 0.5f, radius * 2f);

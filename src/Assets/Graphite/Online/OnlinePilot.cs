@@ -45,7 +45,7 @@ namespace Graphite.Testing
             Application.logMessageReceived += (c, st, type) =>
             {
                 if (type == LogType.Exception || type == LogType.Error) Log("[" + type + "] " + c + "\n" + st);
-                else if (c.Contains("[Graphite]")) Log(c);
+                else if (c.Contains("[Graphite]") && !c.StartsWith("[OnlineTest]")) Log(c);
             };
             OnlineChat.Received += (from, text, system) => Log("chat " + (system ? "(system) " : from + ": ") + text);
             StartCoroutine(_mode == "host" ? Host()

@@ -3,7 +3,6 @@ using Graphite.Game;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Graphite.Kit;
 
 namespace Graphite.UI
 {
@@ -213,7 +212,7 @@ namespace Graphite.UI
             Stroke(note, new Vector2(0, 372), 360, 11, 0.8f, Ink);
 
             CyclerRow(note, "art style", new Vector2(0, 330), ArtStyle.Names, (int)ArtStyle.Current,
-                v => ArtStyle.Set((ArtStyle.Look)v, persist: true), ArtStyle.Descriptions);
+                v => ArtStyle.Set((ArtStyle.Look)v, save: true), ArtStyle.Descriptions);
             CyclerRow(note, "graphics", new Vector2(0, 258), GraphicsQuality.Names, GameSettings.Graphics,
                 v => GameSettings.Graphics = v, GraphicsQuality.Descriptions);
             CyclerRow(note, "display mode", new Vector2(0, 196), GameSettings.DisplayModeNames, GameSettings.DisplayMode,

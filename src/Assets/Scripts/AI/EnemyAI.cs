@@ -2,9 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
-using Graphite.Core;
 using Graphite.FX;
-using Graphite.Gameplay;
 using Graphite.Rendering;
 using Graphite.Game;
 
@@ -157,11 +155,11 @@ namespace Graphite.AI
         {
             var root = new GameObject(name + " (template)");
             root.SetActive(false);
-            Mannequin.Build(root, brute, body, eyes, weapon, sketchShader: false);
+            Mannequin.Build(root, brute, body, eyes, weapon, false);
             return root;
         }
 
-        public static EnemyAI Spawn(EnemyType type, Vector3 position, float yaw, int wave,
+        public static EnemyAI Spawn(EnemyType type, Vector3 position, float yaw, int wave = 1,
                                     MatchEntry entry = null)
         {
             if (!NavMesh.SamplePosition(position, out var hit, 4f, NavMesh.AllAreas))

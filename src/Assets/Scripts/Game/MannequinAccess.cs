@@ -1,5 +1,4 @@
 using Graphite.AI;
-using Graphite.Player;
 using System.Reflection;
 using UnityEngine;
 

@@ -74,7 +74,7 @@ namespace Graphite
         {
             Game.GameDirector d = Game.GameDirector.I;
             if (d == null || _pcam == null || _motor == null) return false;
-            if (d.Paused || d.CurrentPhase == Game.GameDirector.Phase.Mission) return false;
+            if (d.Paused || d.CurrentPhase == Game.GameDirector.Phase.Menu) return false;
             if (_health != null && !_health.IsAlive) return false;
             // Another cinematic already has the camera; orbiting out of it would end the
             // wrong one.

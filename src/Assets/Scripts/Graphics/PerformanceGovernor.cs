@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace Graphite
+namespace Graphite.Game
 {
     /// <summary>
     /// Holds a target framerate by trading a little resolution while a firefight is roasting the card.

@@ -245,7 +245,7 @@ namespace Graphite.Online
 			_backToRoomAt = -1f;
 			StartsAt = -1f;
 			Fire();
-			if (was_in_match && Game.GameDirector.I != null && Game.GameDirector.I.CurrentPhase != Game.GameDirector.Phase.MainMenu)
+			if (was_in_match && Game.GameDirector.I != null && Game.GameDirector.I.CurrentPhase != Game.GameDirector.Phase.Menu)
 			{
 				_menuPageOwed = true;
 				Game.GameDirector.I.ReturnToMenu();
@@ -257,7 +257,7 @@ namespace Graphite.Online
 		private void Update()
 		{
 			if (_requeue && Phase == SessionPhase.Offline && Game.GameDirector.I != null
-				&& Game.GameDirector.I.CurrentPhase == Game.GameDirector.Phase.MainMenu && !_menuPageOwed)
+				&& Game.GameDirector.I.CurrentPhase == Game.GameDirector.Phase.Menu && !_menuPageOwed)
 			{
 				_requeue = false;
 				Search(SearchMode, SearchMap);
@@ -377,7 +377,7 @@ namespace Graphite.Online
 			bool page_owed = _menuPageOwed;
 			_menuPageOwed = false;
 			var d = Game.GameDirector.I;
-			if (d == null || d.Menu == null || d.CurrentPhase != Game.GameDirector.Phase.MainMenu) yield break;
+			if (d == null || d.Menu == null || d.CurrentPhase != Game.GameDirector.Phase.Menu) yield break;
 			if (Phase == SessionPhase.Room) d.Menu.ShowOnlineRoom();
 			else if (Phase == SessionPhase.Connecting || _requeue) d.Menu.ShowSearching();
 			else if (page_owed) d.Menu.ShowMultiplayer();

@@ -458,7 +458,7 @@ namespace Graphite.Online
 			return UgsServices.Leave(lobby, was_host);
 		}
 
-		public void Leave(string reason, bool requeue = false)
+		public void Leave(string reason = null, bool requeue = false)
 		{
 			if (Phase == SessionPhase.Offline) return;
 			_searchToken++;
@@ -477,7 +477,7 @@ namespace Graphite.Online
 			_requeue = requeue && !direct;
 			_searchRetries = 0;
 			Fire();
-			if (playing && Game.GameDirector.I != null && Game.GameDirector.I.CurrentPhase != Game.GameDirector.Phase.MainMenu)
+			if (playing && Game.GameDirector.I != null && Game.GameDirector.I.CurrentPhase != Game.GameDirector.Phase.Menu)
 			{
 				_menuPageOwed = true;
 				Game.GameDirector.I.ReturnToMenu();
@@ -606,7 +606,7 @@ namespace Graphite.Online
 			Game.GameDirector d = Game.GameDirector.I;
 			if (d == null) return;
 			Game.GameDirector.TestHoldWaves = true; // online matches start in submission, in every mode
-			if (d.CurrentPhase != Game.GameDirector.Phase.MainMenu)
+			if (d.CurrentPhase != Game.GameDirector.Phase.Menu)
 			{
 				_menuPageOwed = false; // we're already in a run; don't drag it to a menu page
 				d.ReturnToMenu();
@@ -734,12 +734,12 @@ namespace Graphite.Online
 			if (_net == null) return;
 			if (!IsHost)
 			{
-				if (_toHost.Length > 0 && _net.Send(0, _toHost)) _toHost.Reset();
+				if (_toHost.Length > 0 && _net.Send(0, _toHost, true)) _toHost.Reset();
 				return;
 			}
 			foreach (KeyValuePair<int, NetWriter> kv in _outbox)
 			{
-				if (kv.Value.Length > 0 && _net.Send(kv.Key, kv.Value)) kv.Value.Reset();
+				if (kv.Value.Length > 0 && _net.Send(kv.Key, kv.Value, true)) kv.Value.Reset();
 			}
 		}
 

@@ -214,7 +214,7 @@ namespace Graphite.Testing
                     if (part == CharacterLook.Part.Gloves) l.glovesColour = 5;
                     if (part == CharacterLook.Part.Pants) l.pantsColour = 8;
                     CharacterLook.Current = l;
-                    bool face = part == CharacterLook.Part.Face || part == CharacterLook.Part.Body
+                    bool face = part == CharacterLook.Part.Face || part == CharacterLook.Part.Head
                         || part == CharacterLook.Part.Mask || part == CharacterLook.Part.Hat;
                     float pitch = part == CharacterLook.Part.Shoes ? 25f : 28f;
                     preview.Hold(face ? 18f : pitch);

@@ -720,7 +720,7 @@ namespace Graphite.Testing
             while (Time.realtimeSinceStartup < until)
             {
                 var d = GameDirector.I;
-                if (d != null && d.CurrentPhase != GameDirector.Phase.None) break;
+                if (d != null && d.CurrentPhase != GameDirector.Phase.Menu) break;
                 yield return null;
             }
         }

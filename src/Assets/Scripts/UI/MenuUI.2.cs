@@ -295,7 +295,7 @@ namespace Graphite.UI
             _randomCard.name = "Card randomize";
 
             MenuButton(l, "back", null, new Vector2(0, -432), 56,
-                () => { if (!_randomizing) Go(_maps, _play); }, back: true);
+                () => { if (!_randomizing) Go(_maps, _play); });
             return page;
         }
 
@@ -304,7 +304,7 @@ namespace Graphite.UI
             if (_mapRecords == null) return;
             for (int i = 0; i < _mapRecords.Length; i++)
             {
-                if (_chosenMode == GameDirector.GameMode.Solo)
+                if (_chosenMode == GameDirector.GameMode.Waves)
                 {
                     int best = Records.BestWave(i);
                     _mapRecords[i].text = best > 0 ? "best: wave " + best : "";

@@ -181,7 +181,7 @@ namespace Graphite.UI
 
         Page BuildAbout()
         {
-            var p = NewPage("About", new Vector2(110, 0), loudness: 0.35f);
+            var p = NewPage("About", new Vector2(110, 0), wash: 0.35f);
             var sheet = Scrap(p.rt, Center, Center, new Vector2(0, -6), new Vector2(1180, 1010),
                               0.97f, -0.5f).rectTransform;
 
@@ -223,7 +223,7 @@ namespace Graphite.UI
         public void OpenAbout() => Go(_main, _about);
 
         // A difference with its sign and unit, or nothing when it rounds away to zero.
-        static string Signed(float v, string fmt, string unit)
+        static string Signed(float v, string fmt, string unit = "")
         {
             string s = Mathf.Abs(v).ToString(fmt);
             if (float.Parse(s, CultureInfo.InvariantCulture) == 0f && Mathf.Abs(v) < 0.5f) return "";
@@ -237,7 +237,7 @@ namespace Graphite.UI
 
         Page BuildArmory()
         {
-            var p = NewPage("Armory", new Vector2(-110, 0), loudness: 0f);
+            var p = NewPage("Armory", new Vector2(-110, 0), wash: 0f);
             var sheet = Scrap(p.rt, Center, Center, new Vector2(-438, -4), new Vector2(880, 1090),
                               0.97f, -0.6f).rectTransform;
 
@@ -288,7 +288,7 @@ namespace Graphite.UI
             for (int i = 0; i < Stats.Length; i++)
             {
                 float y = 150 - i * 37;
-                Label(card, Stats[i].name, 28, TextAnchor.MiddleRight, Center, new Vector2(1, 0.5f),
+                Label(card, Stats[i].label, 28, TextAnchor.MiddleRight, Center, new Vector2(1, 0.5f),
                       new Vector2(-150, y), new Vector2(220, 36), Ink);
 
                 // The empty trough the bar lives in, then the bar, then the pencil line of the
@@ -411,8 +411,8 @@ namespace Graphite.UI
             var bare = WeaponStats.Compute(def, def.options.ToDictionary(kv => kv.Key, kv => kv.Value[0]));
             for (int i = 0; i < Stats.Length; i++)
             {
-                float v = Mathf.Clamp01(Stats[i].value(cur));
-                float b = Mathf.Clamp01(Stats[i].value(bare));
+                float v = Mathf.Clamp01(Stats[i].fill(cur));
+                float b = Mathf.Clamp01(Stats[i].fill(bare));
                 _bars[i].fill.fillAmount = Mathf.Max(0.02f, v);
                 _bars[i].ghost.rectTransform.anchoredPosition =
                     new Vector2(-130f + BarW * b, _bars[i].ghost.rectTransform.anchoredPosition.y);

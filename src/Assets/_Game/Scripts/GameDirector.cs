@@ -6,7 +6,6 @@ using Graphite.FX;
 using Graphite.Testing;
 using Graphite.UI;
 using Graphite.Weapons;
-using TMPro;
 using Unity.AI.Navigation;
 using UnityEngine;
 using UnityEngine.InputSystem;

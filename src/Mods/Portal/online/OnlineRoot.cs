@@ -174,7 +174,7 @@ namespace Graphite.Online
                     int colon = ip.LastIndexOf(':');   // direct-join shortcut: "IP:port"
                     if (colon > 0)
                     {
-                        ushort.TryParse(ip.Substring(colon + 1), out port);
+                        if (!ushort.TryParse(ip.Substring(colon + 1), out port)) port = 7777;
                         ip = ip.Substring(0, colon);
                     }
                     s.JoinDirect(ip, port);
@@ -188,7 +188,7 @@ namespace Graphite.Online
                     yield return null;
                 }
                 var director = GameDirector.I;
-                if (director != null && director.Menu != null && director.CurrentPhase == GamePhase.Menu)
+                if (director != null && director.Menu != null && director.CurrentPhase == Game.GameDirector.Phase.Menu)
                 {
                     if (s.Phase == SessionPhase.Room)
                     {

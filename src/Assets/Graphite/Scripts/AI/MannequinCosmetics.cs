@@ -14,8 +14,6 @@ using Graphite.Game;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
-using EyeMode = Graphite.Game.CharacterLook.EyeMode;
-using GoggleStyle = Graphite.Game.CharacterLook.GoggleStyle;
 using HeadShape = Graphite.Game.CharacterLook.HeadShape;
 
 namespace Graphite.AI
@@ -94,41 +92,41 @@ namespace Graphite.AI
 
         // ═════════════════════════════════════════════════════════════════════════
 
-        static void ti(float r, bool smooth, Vector2[] c, ref ko a)
-            => a.k.Tube(HeadPath(a.h, smooth ? Smooth(c, 5) : new List<Vector2>(c), -0.0008f, a.I, false, 3f), r, 5, false, true);
+        static void Lines(Kit k, HeadDef h, float r, bool smooth, params Vector2[] c)
+            => k.Tube(HeadPath(h, smooth ? Smooth(c, 5) : new List<Vector2>(c), -0.0008f, Quaternion.identity, false, 3f), r, 5, false, true);
 
-        static void tj(float r, List<Vector2> c, ref ko a)
-            => a.k.Tube(HeadPath(a.h, c, -0.0008f, a.I, true, 3f), r, 5, true, true);
+        static void Ring(Kit k, HeadDef h, float r, List<Vector2> c)
+            => k.Tube(HeadPath(h, c, -0.0008f, Quaternion.identity, true, 3f), r, 5, true, true);
 
-        static void tk(float az, float el, float rx, float ry, [Optional, DefaultParameterValue(0.011f)] float depth, [Optional, DefaultParameterValue(0f)] float roll, ref ko a)
-            => SurfaceDot(a.k, a.h, az, el, rx, ry, depth, roll, 0.45f);
+        static void Dot(Kit k, HeadDef h, float az, float el, float rx, float ry, [Optional, DefaultParameterValue(0.011f)] float depth, [Optional, DefaultParameterValue(0f)] float roll)
+            => SurfaceDot(k, h, az, el, rx, ry, depth, roll, 0.45f);
 
-        static void tl(ref ko a)
+        static void Rim(Kit k, HeadDef h, float az, float el, Quaternion frame)
         {
-            tk(-20f, -2f, 0.013f, 0.016f, 0.011f, 0f, ref a);
-            tk(20f, -2f, 0.013f, 0.016f, 0.011f, 0f, ref a);
+            Dot(k, h, -20f, -2f, 0.013f, 0.016f, 0.011f, 0f);
+            Dot(k, h, 20f, -2f, 0.013f, 0.016f, 0.011f, 0f);
         }
 
-        static void tm([Optional, DefaultParameterValue(0.026f)] float rx, [Optional, DefaultParameterValue(0.011f)] float ry, [Optional, DefaultParameterValue(10f)] float roll, ref ko a)
+        static void Iris(Kit k, HeadDef h, float az, float el, [Optional, DefaultParameterValue(10f)] float roll, [Optional, DefaultParameterValue(0.026f)] float rx, [Optional, DefaultParameterValue(0.011f)] float ry)
         {
-            tk(-21f, -5f, rx, ry, 0.012f, -roll, ref a);
-            tk(21f, -5f, rx, ry, 0.012f, roll, ref a);
+            Dot(k, h, -21f, -5f, rx, ry, 0.012f, -roll);
+            Dot(k, h, 21f, -5f, rx, ry, 0.012f, roll);
         }
 
-        static void tn(float az, float el, float halfW, float bend, [Optional, DefaultParameterValue(0.0052f)] float r, ref ko a)
-            => ti(r, smooth: true, new[] { V(az - halfW, el + bend), V(az - halfW * 0.5f, el + bend * 0.25f), V(az, el), V(az + halfW * 0.5f, el + bend * 0.25f), V(az + halfW, el + bend) }, ref a);
+        static void Stroke(Kit k, HeadDef h, float r, bool smooth, float az, float el, float halfW, float bend)
+            => Lines(k, h, r, smooth: true, new[] { V(az - halfW, el + bend), V(az - halfW * 0.5f, el + bend * 0.25f), V(az, el), V(az + halfW * 0.5f, el + bend * 0.25f), V(az + halfW, el + bend) });
 
-        internal static bool tp(float az, float el) { float ex = az / 62f, ey = (el + 14f) / 52f; return ex * ex + ey * ey < 1f; }
-        internal static float ts(float az) => -11f + 7f * Mathf.Abs(az) / 180f;
-        internal static bool tt(float az, float el) { float ex = az / 42f, ey = (el + 4f) / 12.5f; return ex * ex + ey * ey < 1f || (Mathf.Abs(az) < 36f && el > -13f && el < 5f); }
+        internal static bool InsideHole(float az, float el) { float ex = az / 62f, ey = (el + 14f) / 52f; return ex * ex + ey * ey < 1f; }
+        internal static float BandanaHem(float az) => -11f + 7f * Mathf.Abs(az) / 180f;
+        internal static bool FaceOpening(float az, float el) { float ex = az / 42f, ey = (el + 4f) / 12.5f; return ex * ex + ey * ey < 1f || (Mathf.Abs(az) < 36f && el > -13f && el < 5f); }
 
-        internal static bool tx(float az,float el){float ex=(Mathf.Abs(az)-EyeAz)/10.5f,ey=(el+4f)/7.5f;return ex*ex+ey*ey<1f;}
+        internal static bool DominoEye(float az,float el){float ex=(Mathf.Abs(az)-EyeAz)/10.5f,ey=(el+4f)/7.5f;return ex*ex+ey*ey<1f;}
 
-        internal static bool ty(float az, float el) => Mathf.Abs(az) < 54f && Mathf.Abs(el + 4f) < 9f + 3f * Mathf.Sin(Mathf.Abs(az) / 54f * Mathf.PI) - Mathf.Max(0f, Mathf.Abs(az) - 42f) * 0.4f;
+        internal static bool DominoPlate(float az, float el) => Mathf.Abs(az) < 54f && Mathf.Abs(el + 4f) < 9f + 3f * Mathf.Sin(Mathf.Abs(az) / 54f * Mathf.PI) - Mathf.Max(0f, Mathf.Abs(az) - 42f) * 0.4f;
 
         sealed class PieceData { public Vector3[] v; public Vector3[] n; public int[][] tris; public bool Has(int ch) => tris[ch].Length > 0; }
 
-        sealed partial class ki { public float halfW; public float cz; public float hz; public float y0; public float y1; public float y; }
+        sealed partial class SoleShape { public float halfW; public float cz; public float hz; public float y0; public float y1; public float y; }
 
         /// <summary>Local-space mesh builder: per-vertex normals, one triangle list per
         /// channel (9 channels).</summary>

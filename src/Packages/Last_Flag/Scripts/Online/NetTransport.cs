@@ -4,7 +4,6 @@ using UnityEngine;
 using Unity.Collections;
 using Unity.Networking.Transport;
 using Unity.Networking.Transport.Relay;
-using Unity.Networking.Transport.Utilities;
 
 namespace Graphite.Online
 {

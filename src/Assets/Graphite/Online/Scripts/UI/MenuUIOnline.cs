@@ -69,7 +69,7 @@ namespace Graphite.UI
             {
                 _voiceReturn = _settings;
                 Go(_settings, _voice);
-            }, small: true);
+            });
         }
 
         // ------ back ---------------------------------------------------------
@@ -135,7 +135,7 @@ namespace Graphite.UI
             // The two lines are filled in by TickBadge from the current state.
             var btn = MenuButton(_main.rt, "-", "-", new Vector2(-290f, -84f), 44,
                                  () => { if (Account.SignedIn) ShowMultiplayer(); else ShowAccount(); },
-                                 pivot: mid);
+                                 anchor: mid);
             btn.name = "Button account";
             var texts = btn.GetComponentsInChildren<UnityEngine.UI.Text>(true);
             _badgeName = texts.Length > 0 ? texts[0] : null;
@@ -182,9 +182,9 @@ namespace Graphite.UI
             // ---- sign in / create -------------------------------------------------------------------
             _accForm = Rect("Form", parent, Center, Center, Vector2.zero, new Vector2(1000, 700));
             _tabSignIn = MenuButton(_accForm, "sign in", null, new Vector2(-190, 268),
-                                    50, () => SetCreating(false), small: true);
+                                    50, () => SetCreating(false));
             _tabCreate = MenuButton(_accForm, "create account", null, new Vector2(210, 268),
-                                    50, () => SetCreating(true), small: true);
+                                    50, () => SetCreating(true));
 
             _inUser = SketchInput.Create(_accForm, "username", new Vector2(0, 160), 620, 40,
                                           "3-16 letters, numbers or _", contentType: InputField.ContentType.Standard,
@@ -203,9 +203,9 @@ namespace Graphite.UI
 
             // one of these two is live at a time, depending on the tab
             _btnSignIn = MenuButton(_accForm, "sign in", null, new Vector2(0, -160), 64,
-                                    SubmitForm, small: true);
+                                    SubmitForm);
             _btnCreate = MenuButton(_accForm, "create account", null, new Vector2(0, -160),
-                                    64, SubmitForm, small: true);
+                                    64, SubmitForm);
             _accFormNote = Label(_accForm, "", 26, TextAnchor.MiddleCenter, Center, Center,
                                  new Vector2(0, -232), new Vector2(980, 36), Pencil);
 
@@ -222,13 +222,13 @@ namespace Graphite.UI
             ((Text)_inCode.placeholder).alignment = TextAnchor.MiddleCenter;
             _inCode.onEndEdit.AddListener(_ => { if (EnterPressed) Account.Verify(_inCode.text); });
             MenuButton(_accCode, "verify", null, new Vector2(0, -50), 64,
-                       () => Account.Verify(_inCode.text), small: true);
-            MenuButton(_accCode, "send a new code", null, new Vector2(0, -140), 40, Account.Resend, small: true);
+                       () => Account.Verify(_inCode.text));
+            MenuButton(_accCode, "send a new code", null, new Vector2(0, -140), 40, Account.Resend);
             MenuButton(_accCode, "use a different account", null, new Vector2(0, -212), 40, () =>
             {
                 Account.Cancel();
                 _inCode.text = "";
-            }, small: true);
+            });
 
             // ---- signed in --------------------------------------------------------------------------
             _accSignedIn = Rect("SignedIn", parent, Center, Center, Vector2.zero, new Vector2(1000, 700));
@@ -239,7 +239,7 @@ namespace Graphite.UI
             _accEmail = Label(_accSignedIn, "", 28, TextAnchor.MiddleCenter, Center, Center,
                   new Vector2(0, 128), new Vector2(980, 40), Pencil);
             MenuButton(_accSignedIn, "multiplayer", "pick a mode and a map, find a match",
-                       new Vector2(0, 40), 66, ShowMultiplayer, small: true);
+                       new Vector2(0, 40), 66, ShowMultiplayer);
             _inNewName = SketchInput.Create(_accSignedIn, "newname", new Vector2(-120, -96), 420,
                                             36, "new username", contentType: InputField.ContentType.Standard,
                                             characterLimit: 16, purpose: "change your username");
@@ -247,7 +247,7 @@ namespace Graphite.UI
             _inNewName.onEndEdit.AddListener(_ => { if (EnterPressed) Account.ChangeUsername(_inNewName.text); });
             TextButton(_accSignedIn, "change", new Vector2(190, -100), 40,
                        160, () => Account.ChangeUsername(_inNewName.text));
-            MenuButton(_accSignedIn, "log out", null, new Vector2(0, -196), 46, Account.LogOut, small: true);
+            MenuButton(_accSignedIn, "log out", null, new Vector2(0, -196), 46, Account.LogOut);
 
             // ---- shared status / error lines ---------------------------------------------------------
             _accStatus = Label(parent, "", 30, TextAnchor.MiddleCenter, Center, Center,
@@ -258,7 +258,7 @@ namespace Graphite.UI
             _accError.lineSpacing = 0.9f;
 
             page.first = MenuButton(parent, "back", null, new Vector2(0, -440), 52,
-                                    () => Go(_account, _main), small: true);
+                                    () => Go(_account, _main));
             SetCreating(false);
             return page;
         }
@@ -400,7 +400,7 @@ namespace Graphite.UI
                                       new Vector2(0, 80), new Vector2(1060, 300), Ink);
             _multiBlockedText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _multiBlockedButton = MenuButton(_multiBlocked, "sign in", "or create an account",
-                                             new Vector2(0, -130), 60, ShowAccount, small: true);
+                                             new Vector2(0, -130), 60, ShowAccount);
 
             // ---- the lobby form -----------------------------------------------------------------------
             _multiBody = Rect("Body", parent, Center, Center, Vector2.zero, new Vector2(1100, 700));
@@ -408,9 +408,9 @@ namespace Graphite.UI
             Label(_multiBody, "mode", 34, TextAnchor.MiddleCenter, Center, Center,
                   new Vector2(0, 226), new Vector2(400, 44), Pencil);
             _modeFfa = MenuButton(_multiBody, NetConst.ModeNames[0], ModeBlurbs[0],
-                                  new Vector2(-260, 150), 54, () => _wantMode = OnlineMode.FreeForAll, small: true);
+                                  new Vector2(-260, 150), 54, () => _wantMode = OnlineMode.FreeForAll);
             _modeTdm = MenuButton(_multiBody, NetConst.ModeNames[1], ModeBlurbs[1],
-                                  new Vector2(260, 150), 54, () => _wantMode = OnlineMode.TeamDeathmatch, small: true);
+                                  new Vector2(260, 150), 54, () => _wantMode = OnlineMode.TeamDeathmatch);
 
             Label(_multiBody, "map", 34, TextAnchor.MiddleCenter, Center, Center,
                   new Vector2(0, 50), new Vector2(400, 44), Pencil);
@@ -430,7 +430,7 @@ namespace Graphite.UI
             });
 
             var find = MenuButton(_multiBody, "find match", "joins the fastest server with room for you",
-                                  new Vector2(0, -140), 78, StartSearch, small: true);
+                                  new Vector2(0, -140), 78, StartSearch);
             find.name = "Button find match";
             page.first = find;
             _multiError = Label(parent, "", 30, TextAnchor.UpperCenter, Center, Center,
@@ -438,7 +438,7 @@ namespace Graphite.UI
             _multiError.horizontalOverflow = HorizontalWrapMode.Wrap;
 
             MenuButton(parent, "back", null, new Vector2(0, -410), 52,
-                       () => Go(_multi, _multiReturn ?? _main), small: true);
+                       () => Go(_multi, _multiReturn ?? _main));
             return page;
         }
 
@@ -454,7 +454,7 @@ namespace Graphite.UI
             var s = NetSession.I;
             if (s == null || !Account.SignedIn) return;
             if (s.Phase == SessionPhase.Room) { Go(_multi, _room); return; }
-            if (s.Phase != SessionPhase.Idle) { Go(_multi, _searching); return; }
+            if (s.Phase != SessionPhase.Offline) { Go(_multi, _searching); return; }
             s.FindMatch(_wantMode, _wantMap);
             Go(_multi, _searching);
         }

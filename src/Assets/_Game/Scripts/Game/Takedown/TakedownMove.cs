@@ -219,7 +219,7 @@ namespace Graphite.Game
                 foreach (var r in knife.GetComponentsInChildren<Renderer>(true)) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
             }
             // Same rebuild rule for the sidearm: its variant plus attachments.
-            var pd = Loadout.Def(WeaponKind.Pistol);
+            var pd = Loadout.Def(2);
             var attach = Loadout.Attachments(pd);
             string pk = pd.id + string.Join(",", attach.Values);
             if (pistol == null || _pistolKey != pk)

@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Graphite.Online;
+using UnityEngine;
+using Xunit;
+
+namespace Graphite.Tests
+{
+    /// <summary>The game's SupabaseClient against the account server stand-in started in-process on a free port.</summary>
+    [Collection("engine")]
+    public class AccountServerTests : IDisposable
+    {
+        const string Password = "correct horse";
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "graphite-accounts-" + Guid.NewGuid().ToString("N"));
+        readonly AccountServer.Server _server;
+
+        public AccountServerTests()
+        {
+            _server = AccountServer.Server.Start(0, _dir);
+            OnlineConfig.Override(new OnlineConfig { supabaseUrl = _server.Url, supabaseAnonKey = AccountServer.Server.DefaultKey });
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            OnlineConfig.Override(null);
+            Directory.Delete(_dir, true);
+        }
+
+        // the client's replies come on the main thread: run engine frames until the call is answered
+        static T Run<T>(Func<Task<T>> call)
+        {
+            EngineLoop.RunFrame();
+            var task = call();
+            var until = DateTime.UtcNow.AddSeconds(20);
+            while (!task.IsCompleted && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(2);
+                EngineLoop.RunFrame();
+            }
+            Assert.True(task.IsCompleted, "no reply within 20 s");
+            return task.Result;
+        }
+
+        string LastCode(string email) =>
+            File.ReadAllLines(Path.Combine(_dir, "outbox.txt")).Last(l => l.Contains(" " + email + " ")).Split(' ').Last();
+
+        SupabaseSession NewAccount(string email, string username)
+        {
+            Assert.True(Run(() => SupabaseClient.SignUp(email, Password, username)).ok);
+            var r = Run(() => SupabaseClient.Verify(email, LastCode(email), "signup"));
+            Assert.True(r.ok, r.error);
+            return r.session;
+        }
+
+        [Fact]
+        public void SignUpVerifyAndLogIn()
+        {
+            const string email = "inky@example.com";
+            Assert.True(Run(() => SupabaseClient.SignUp(email, Password, "Inky")).ok);
+            Assert.Equal("email_not_confirmed", Run(() => SupabaseClient.PasswordLogin(email, Password)).code);
+
+            string code = LastCode(email);
+            string wrong = ((int.Parse(code) + 1) % 1000000).ToString("D6");
+            var bad = Run(() => SupabaseClient.Verify(email, wrong, "signup"));
+            Assert.Equal("otp_expired", bad.code);
+            Assert.StartsWith("that code is wrong", bad.error);
+
+            var ok = Run(() => SupabaseClient.Verify(email, code, "signup"));
+            Assert.True(ok.ok, ok.error);
+            Assert.Equal("Inky", ok.session.username);
+
+            var wrongPass = Run(() => SupabaseClient.PasswordLogin(email, "not the password"));
+            Assert.Equal("invalid_credentials", wrongPass.code);
+            Assert.Equal("wrong email or password", wrongPass.error);
+            var login = Run(() => SupabaseClient.PasswordLogin(email, Password));
+            Assert.True(login.ok, login.error);
+            Assert.Equal(ok.session.userId, login.session.userId);
+        }
+
+        [Fact]
+        public void TakenUsernameIsReportedTakenInAnyCase()
+        {
+            NewAccount("first@example.com", "Inky");
+            var other = NewAccount("second@example.com", "Pencil");
+            Assert.Equal((false, (string)null), Run(() => SupabaseClient.UsernameAvailable("INKY")));
+            Assert.Equal((true, (string)null), Run(() => SupabaseClient.UsernameAvailable("Eraser")));
+
+            var r = Run(() => SupabaseClient.SetUsername(other, "inky"));
+            Assert.Equal("taken", r.code);
+            Assert.Equal("Pencil", Run(() => SupabaseClient.FetchUsername(other)).username);
+        }
+
+        [Fact]
+        public void RefreshTokenWorksOnce()
+        {
+            var s = NewAccount("once@example.com", "Once");
+            var fresh = Run(() => SupabaseClient.Refresh(s.refreshToken));
+            Assert.True(fresh.ok, fresh.error);
+            Assert.NotEqual(s.refreshToken, fresh.session.refreshToken);
+
+            var again = Run(() => SupabaseClient.Refresh(s.refreshToken));
+            Assert.Equal("refresh_token_already_used", again.code);
+            Assert.Equal("your saved sign-in expired - please sign in again", again.error);
+        }
+    }
+}
