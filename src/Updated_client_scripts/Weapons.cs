@@ -354,6 +354,24 @@ namespace Graphite.Weapons
         public WeaponHolder holder;
         Transform _fistR, _fistL, _foreR, _foreL, _upperR, _upperL, _elbowR, _elbowL;
 
+        // Builds the pieces under the holder with the game's arm meshes (fist and forearm: glove,
+        // sleeve; upper arm and elbow: sleeve), on the viewmodel's layer, then dresses them.
+        void Start()
+        {
+            PlayerOutfit.Ensure();
+            Transform Piece(GameObject go) { go.layer = Layers.IgnoreRaycast; return go.transform; }
+            _fistR = Piece(WeaponModels.BuildFist("FistR", transform, false));
+            _fistL = Piece(WeaponModels.BuildFist("FistL", transform, true));
+            _foreR = Piece(WeaponModels.BuildForearm("ForearmR", transform, ForeLen));
+            _foreL = Piece(WeaponModels.BuildForearm("ForearmL", transform, ForeLen));
+            _upperR = Piece(WeaponModels.BuildUpperArm("UpperArmR", transform, UpperLen));
+            _upperL = Piece(WeaponModels.BuildUpperArm("UpperArmL", transform, UpperLen));
+            _elbowR = Piece(WeaponModels.BuildElbow("ElbowR", transform));
+            _elbowL = Piece(WeaponModels.BuildElbow("ElbowL", transform));
+            PlayerOutfit.Changed += Dress;
+            Dress();
+        }
+
         void LateUpdate()
         {
             var weapon = holder != null ? holder.Current : null;

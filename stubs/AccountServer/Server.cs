@@ -51,15 +51,18 @@ namespace AccountServer
             b.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert)));
             s.App = b.Build();
             s.App.Run(s.Handle);
-            s.App.StartAsync().GetAwaiter().GetResult();
+            Task.Run(() => s.App.StartAsync()).GetAwaiter().GetResult();   // off any caller's SynchronizationContext
             s.Port = new Uri(s.App.Urls.First()).Port;
             return s;
         }
 
         public void Dispose()
         {
-            App.StopAsync().GetAwaiter().GetResult();
-            ((IDisposable)App).Dispose();
+            Task.Run(async () =>
+            {
+                await App.StopAsync();
+                await App.DisposeAsync();
+            }).GetAwaiter().GetResult();
         }
 
         static X509Certificate2 SelfSigned()

@@ -20,7 +20,7 @@ namespace Unity.Services.Core
     public class InitializationOptions
     {
         internal string Environment = "production", Profile = "default";
-        internal string VivoxServer, VivoxDomain, VivoxIssuer, VivoxKey;
+        internal string VivoxDomain;
     }
 
     public static class UnityServices
@@ -60,7 +60,8 @@ namespace Unity.Services.Core.Environments
     {
         public static InitializationOptions SetEnvironmentName(this InitializationOptions options, string environmentName)
         {
-            if (string.IsNullOrWhiteSpace(environmentName)) throw new ArgumentException("the environment needs a name");
+            if (!System.Text.RegularExpressions.Regex.IsMatch(environmentName ?? "", "^[A-Za-z0-9_-]{1,64}$"))
+                throw new ArgumentException("an environment name is letters, digits, '-' or '_'");
             options.Environment = environmentName;
             return options;
         }

@@ -56,7 +56,7 @@ namespace Unity.Services.Core
         internal static string NewId(int length, string alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789")
         {
             var c = new char[length];
-            for (int i = 0; i < length; i++) c[i] = alphabet[Random.Shared.Next(alphabet.Length)];
+            for (int i = 0; i < length; i++) c[i] = alphabet[System.Random.Shared.Next(alphabet.Length)];
             return new string(c);
         }
     }

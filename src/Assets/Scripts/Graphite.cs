@@ -1,7 +1,6 @@
 using System;
 using System.Buffers;
 using Unity.Collections;
-using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.EventSystems;

@@ -180,6 +180,162 @@ namespace Graphite.Game
         }
 
 
+        // --- Build: each map's own life ------------------------------------------------------------
+
+        private void Build(int map)
+        {
+            foreach (var m in Resources.FindObjectsOfTypeAll<Material>())
+            {
+                if (m == null) continue;
+                if (m.name == "Level_Ink") _ink = m;
+                else if (m.name == "Level_Paper") _paper = m;
+                else if (m.name == "Level_Mid") _mid = m;
+                else if (m.name == "Level_Dark") _dark = m;
+                else if (m.name == "Level_Light") _light = m;
+            }
+            _paper ??= _light ?? _mid; _light ??= _paper; _mid ??= _light; _dark ??= _mid; _ink ??= _dark;
+            if (_cube == null)
+            {
+                var c = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                var s = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                _cube = c.GetComponent<MeshFilter>().sharedMesh;
+                _sphere = s.GetComponent<MeshFilter>().sharedMesh;
+                Destroy(c); Destroy(s); // only the meshes are kept
+            }
+
+            var seeded = new SeededRng { rng = new System.Random(map * 131) };
+            float R(float a, float b) => SeededRange(a, b, ref seeded);
+            void Birds(int n, Vector3 c, float r0, float r1, float h0, float h1, float size)
+            {
+                for (int i = 0; i < n; i++) AddBird(c, R(r0, r1), R(h0, h1), R(3f, 5.5f), size, R(0f, 6.28f));
+            }
+            void Smoke(Vector3 at, int n, float size, float top)
+            {
+                for (int i = 0; i < n; i++)
+                    _puffs.Add(new Puff
+                    {
+                        t = Piece(transform, _sphere, at, Vector3.one * size, Quaternion.identity, i % 2 == 0 ? _light : _mid),
+                        basePos = at, size = size * R(0.8f, 1.2f), rise = R(0.7f, 1.1f), top = top, offset = (float)i / n
+                    });
+            }
+
+            switch (map)
+            {
+                case 1: // Harbor 9: gulls over the water, funnel smoke, a flag on the mast, rain and rings in the puddles
+                    Birds(5, new Vector3(-8f, 0f, -42f), 10f, 22f, 12f, 18f, 1.1f);
+                    Smoke(new Vector3(-30f, 12.9f, -36.4f), 10, 1.2f, 9f);
+                    BuildFlag(new Vector3(-26f, 16.6f, -36.4f));
+                    BuildRain(320, new Vector3(.012f, .45f, .012f), _mid);
+                    _ripples = new GameObject("Ripples").transform;
+                    _ripples.SetParent(transform, false);
+                    for (int i = 0; i < 24; i++)
+                        Piece(_ripples, _sphere, new Vector3(R(-30f, 30f), 0.015f, R(-26f, 8f)), Vector3.zero, Quaternion.identity, _ink);
+                    break;
+                case 2: // Old Town: pigeons round the church tower, a flag over the arch
+                    Birds(7, new Vector3(-5.7f, 0f, 2.2f), 5f, 12f, 16f, 23f, 0.8f);
+                    BuildFlag(new Vector3(0f, 10.6f, -22f));
+                    break;
+                case 3: // The Ruins: smoke off the wrecks, crows, ash drifting down
+                    Smoke(new Vector3(14f, 1.2f, -5f), 8, 0.9f, 7f);
+                    Smoke(new Vector3(-5f, 2.4f, -9f), 8, 1.1f, 9f);
+                    Birds(3, Vector3.zero, 14f, 24f, 20f, 26f, 1.2f);
+                    _flutter = 1.2f;
+                    _fallVel = new Vector3(0.5f, -1.2f, 0.2f);
+                    BuildRain(140, new Vector3(.05f, .005f, .05f), _dark);
+                    break;
+                case 4: // The Station: pigeons under the roof trusses
+                    Birds(6, Vector3.zero, 6f, 16f, 8.4f, 9.4f, 0.6f);
+                    break;
+                case 5: // Hollow Farm: the windmill, hens in their run, chimney smoke, crows over the corn
+                    BuildWindmillHead(new Vector3(24f, 10.45f, 14f));
+                    for (int i = 0; i < 6; i++) AddHen(new Vector3(R(HenRun.xMin, HenRun.xMax), 0f, R(HenRun.yMin, HenRun.yMax)));
+                    Smoke(new Vector3(-24.6f, 6.9f, -11.2f), 8, 0.7f, 6f);
+                    Birds(5, new Vector3(17f, 0f, -15f), 6f, 14f, 9f, 15f, 1f);
+                    break;
+                case 6: // The Range: a wind flag on the west wall, birds over the berm
+                    BuildFlag(new Vector3(-19.8f, 4.8f, 50f));
+                    Birds(3, new Vector3(0f, 0f, 90f), 8f, 18f, 14f, 20f, 1f);
+                    break;
+            }
+        }
+
+        private void Update()
+        {
+            float t = Time.time, dt = Time.deltaTime;
+            foreach (var b in _birds)
+            {
+                // Circle the centre; bursts of flapping between glides.
+                float a = b.phase + t * b.speed / b.radius;
+                b.t.localPosition = b.center + new Vector3(Mathf.Cos(a) * b.radius, b.height + Mathf.Sin(a * 3f) * 0.3f, Mathf.Sin(a) * b.radius);
+                b.t.localRotation = Quaternion.LookRotation(new Vector3(-Mathf.Sin(a), 0f, Mathf.Cos(a)));
+                float beat = Mathf.Sin(t * 0.7f + b.flap) > 0f ? Mathf.Sin(t * 11f + b.flap) : 0.15f;
+                b.wingL.localRotation = Quaternion.Euler(0f, 0f, -beat * 30f);
+                b.wingR.localRotation = Quaternion.Euler(0f, 0f, beat * 30f);
+            }
+            if (_windHead != null)
+            {
+                _windHead.localRotation = Quaternion.Euler(0f, 215f + Mathf.Sin(t * 0.07f) * 30f, 0f);
+                _rotor.localRotation = Quaternion.Euler(0f, 0f, -t * 75f);
+            }
+            foreach (var h in _hens)
+            {
+                if (h.wait > 0f)
+                {
+                    // Peck about, then pick another spot in the run.
+                    h.wait -= dt;
+                    h.peck += dt * 7f;
+                    float dip = Mathf.Max(0f, Mathf.Sin(h.peck));
+                    h.head.localPosition = new Vector3(0f, 0.36f - dip * 0.18f, 0.13f + dip * 0.07f);
+                    if (h.wait <= 0f)
+                        h.target = new Vector3(UnityEngine.Random.Range(HenRun.xMin, HenRun.xMax), h.t.localPosition.y,
+                            UnityEngine.Random.Range(HenRun.yMin, HenRun.yMax));
+                    continue;
+                }
+                Vector3 to = h.target - h.t.localPosition;
+                if (to.sqrMagnitude < 0.0025f) { h.wait = UnityEngine.Random.Range(0.8f, 3.5f); continue; }
+                h.t.localRotation = Quaternion.Slerp(h.t.localRotation, Quaternion.LookRotation(to), dt * 8f);
+                h.t.localPosition = Vector3.MoveTowards(h.t.localPosition, h.target, h.speed * dt);
+                h.head.localPosition = new Vector3(0f, 0.36f, 0.13f + Mathf.Sin(t * 14f) * 0.03f);
+            }
+            foreach (var p in _puffs)
+            {
+                // Rise, swell and drift downwind, then start again at the stack.
+                float life = Mathf.Repeat(t * p.rise / p.top + p.offset, 1f);
+                p.t.localPosition = p.basePos + new Vector3(life * life * 2.5f, life * p.top, life * 0.8f);
+                p.t.localScale = Vector3.one * (p.size * Mathf.Lerp(0.35f, 1.8f, life));
+            }
+            for (int i = 0; i < _flag.Count; i++)
+                _flag[i].localRotation = Quaternion.Euler(0f, Mathf.Sin(t * 5f - i * 0.8f) * (6f + i * 4f), Mathf.Sin(t * 3.1f - i) * 2f);
+            if (_ripples != null)
+                for (int i = 0; i < _ripples.childCount; i++)
+                {
+                    float s = Mathf.Repeat(t * 0.9f + i * 0.37f, 1f) * 0.8f;
+                    _ripples.GetChild(i).localScale = new Vector3(s, 0.004f, s);
+                }
+            if (_rain.Count == 0) return;
+            Camera cam = Camera.main;
+            Vector3 eye = cam != null ? cam.transform.position : Vector3.up * 2f;
+            Vector3 fall = _fallVel * dt;
+            for (int i = 0; i < _rain.Count; i++)
+            {
+                var d = _rain[i];
+                if (!d.t.gameObject.activeSelf)
+                {
+                    if ((i + Time.frameCount) % 30 == 0) Respawn(d, false);
+                    continue;
+                }
+                Vector3 p = d.t.position + fall;
+                if (_flutter > 0f)
+                {
+                    p += new Vector3(Mathf.Sin(t * 2.3f + i), 0f, Mathf.Cos(t * 1.9f + i * 0.7f)) * (_flutter * dt);
+                    d.t.localRotation = Quaternion.Euler(t * 90f + i * 37f, i * 53f, t * 70f);
+                }
+                d.t.position = p;
+                float dx = p.x - eye.x, dz = p.z - eye.z;
+                if (p.y < d.floor || dx * dx + dz * dz > 400f) Respawn(d, false);
+            }
+        }
+
         // --- Lifecycle --------------------------------------------------------------------------
 
         private void Start()

@@ -21,6 +21,8 @@ namespace UnityEngine
 
     public static class Resources
     {
+        static Resources() => Placeholders.Install();
+
         /// <summary>The folder the assets are read from: "Resources" beside the program, or GRAPHITE_RESOURCES.</summary>
         internal static string Folder => Environment.GetEnvironmentVariable("GRAPHITE_RESOURCES")
             ?? Path.Combine(AppContext.BaseDirectory, "Resources");

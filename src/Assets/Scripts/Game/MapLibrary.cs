@@ -262,6 +262,76 @@ namespace Graphite.Game
             for (int i = 1; i < Mathf.FloorToInt(dw / 1.6f); i++)
                 k.Block("Mullion", t, new Vector3(a + i * 1.6f, y0 + 1.75f, z), new Vector3(0.06f, 1.2f, 0.06f), k.mid, collider: false);
         }
+
+        /// The shooting range (Range): a covered firing line at z -1..-6, lanes 5 m wide centred on
+        /// x = -7.5, -2.5, 2.5, 7.5 with a target stand at 10, 25, 50 and 100 m, the walker's crossing
+        /// at z 35.5 kept clear, the takedown pen at the west end and a berm behind the last stand.
+        static void BuildRange(MapKit k)
+        {
+            var ground = k.Group("Ground");
+            k.Block("Floor", ground, new Vector3(0, -0.5f, 48.5f), new Vector3(40, 1, 113), k.ground);
+            k.Block("Outer", ground, new Vector3(0, -0.52f, 48.5f), new Vector3(300, 1, 300), k.ground, collider: false, castShadow: false);
+            for (int i = 0; i <= 4; i++)                                 // painted lane lines
+                k.Block("LaneLine", ground, new Vector3(-10 + i * 5f, 0.006f, 50.5f), new Vector3(0.08f, 0.01f, 101), k.paper, collider: false);
+            foreach (float d in new[] { 10f, 25f, 50f, 100f })           // distance marks across the lanes
+                k.Block("Mark", ground, new Vector3(0, 0.007f, d), new Vector3(20, 0.01f, 0.12f), k.paper, collider: false);
+
+            // ---- Firing line: a raised pad under a roof, one long bench --------
+            var line = k.Group("FiringLine");
+            k.Block("Pad", line, new Vector3(0, 0.075f, -3.5f), new Vector3(26, 0.15f, 5), k.concrete);
+            k.Block("BenchFront", line, new Vector3(0, 0.575f, -0.62f), new Vector3(25, 0.85f, 0.06f), k.wood);
+            k.Block("BenchTop", line, new Vector3(0, 1.0f, -0.9f), new Vector3(25.4f, 0.08f, 0.75f), k.wood);
+            k.Block("BackWall", line, new Vector3(0, 1.6f, -7.8f), new Vector3(40, 3.2f, 0.4f), k.light);
+            foreach (float x in new[] { -12.8f, -4.3f, 4.3f, 12.8f })
+                foreach (float z in new[] { -6f, -1.2f })
+                    k.Block("Post", line, new Vector3(x, 1.6f, z), new Vector3(0.2f, 3.2f, 0.2f), k.dark);
+            k.Block("Roof", line, new Vector3(0, 3.25f, -3.6f), new Vector3(27, 0.15f, 6), k.mid);
+            for (int i = -1; i <= 1; i++) k.HangingLight(line, new Vector3(i * 8f, 3.17f, -3.2f), 0.4f, 1.4f, 8);
+
+            // ---- Lanes: low dividers off the bench, a stand per distance -------
+            var lanes = k.Group("Lanes");
+            for (int i = 0; i <= 4; i++)
+                k.Block("Divider", lanes, new Vector3(-10 + i * 5f, 0.45f, 5), new Vector3(0.12f, 0.9f, 9), k.concrete);
+            float[] dist = { 10f, 25f, 50f, 100f };
+            for (int i = 0; i < 4; i++)
+            {
+                // The dummy stands at (x, 0, d + 1) between two posts, a steel backer behind it.
+                var st = k.Group("Stand " + dist[i], lanes);
+                st.localPosition = new Vector3(-7.5f + i * 5f, 0, dist[i] + 1f);
+                k.Block("Mat", st, new Vector3(0, 0.01f, 0), new Vector3(1.4f, 0.02f, 1.2f), k.dark, collider: false);
+                k.Block("PostL", st, new Vector3(-0.8f, 1.1f, 0.3f), new Vector3(0.12f, 2.2f, 0.12f), k.wood);
+                k.Block("PostR", st, new Vector3(0.8f, 1.1f, 0.3f), new Vector3(0.12f, 2.2f, 0.12f), k.wood);
+                k.Block("Beam", st, new Vector3(0, 2.25f, 0.3f), new Vector3(1.8f, 0.12f, 0.12f), k.wood, collider: false);
+                k.Block("Backer", st, new Vector3(0, 1.0f, 0.8f), new Vector3(1.6f, 2f, 0.08f), k.metal);
+                // Post under the lane's distance board (the board itself is ShootingRange's).
+                k.Block("BoardPost", lanes, new Vector3(-9.8f + i * 5f, 0.56f, dist[i] + 0.05f), new Vector3(0.1f, 1.12f, 0.1f), k.dark);
+            }
+
+            // ---- Walls and the berm -------------------------------------------
+            var walls = k.Group("Walls");
+            foreach (float x in new[] { -19.8f, 19.8f })
+                k.Block("SideWall", walls, new Vector3(x, 1.5f, 48.5f), new Vector3(0.4f, 3, 113), k.light);
+            k.Block("Berm", walls, new Vector3(0, 2.5f, 103.6f), new Vector3(39.2f, 5, 2.8f), k.ground);
+            k.Block("BermFace", walls, new Vector3(0, 1.5f, 102.1f), new Vector3(39.2f, 0.4f, 3.6f), k.ground, new Vector3(-55, 0, 0), collider: false);
+            Sandbags(k, walls, new Vector3(-14f, 0, 101.6f), 0, 8, 3);
+            Sandbags(k, walls, new Vector3(14f, 0, 101.6f), 0, 8, 3);
+
+            // ---- Takedown pen west of the line, open towards it ---------------
+            var pen = k.Group("Pen");
+            k.Block("Straw", pen, new Vector3(-16.9f, 0.01f, 2.8f), new Vector3(5.2f, 0.02f, 6.6f), k.light, collider: false);
+            k.Block("Rail", pen, new Vector3(-16.9f, 0.55f, 6.2f), new Vector3(5.4f, 1.1f, 0.12f), k.wood);
+            k.Block("Rail", pen, new Vector3(-14.2f, 0.55f, 2.8f), new Vector3(0.12f, 1.1f, 6.8f), k.wood);
+            k.Block("Rail", pen, new Vector3(-19.1f, 0.55f, -0.6f), new Vector3(1f, 1.1f, 0.12f), k.wood);
+            k.Block("Rail", pen, new Vector3(-14.8f, 0.55f, -0.6f), new Vector3(1.2f, 1.1f, 0.12f), k.wood);
+            CrateStack(k, pen, new Vector3(-13f, 0, 8f), 10f);
+            Barrels(k, line, new Vector3(15f, 0, -6.6f), 3);
+
+            Skyline(k, new Vector3(0, 0, 48), 80f, 140f, 18, 6f, 18f);
+            foreach (var s in new[] { new Vector3(-8, 0.25f, -4), new Vector3(-4, 0.25f, -4), new Vector3(4, 0.25f, -4),
+                                      new Vector3(8, 0.25f, -4), new Vector3(-16, 0.1f, -4), new Vector3(16, 0.1f, -4) })
+                k.Spawn(s);
+        }
+
         public static int Count => Maps.Length;
         public static int RangeIndex => Maps.Length;     // one past the regular maps
 

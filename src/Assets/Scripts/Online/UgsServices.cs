@@ -118,7 +118,7 @@ namespace Graphite.Online
                 var auth = AuthenticationService.Instance;
                 if (auth.Profile != profile)
                 {
-                    if (auth.IsSignedIn) auth.SignOut(clearSessionToken: false);
+                    if (auth.IsSignedIn) auth.SignOut(clearCredentials: false);
                     auth.SwitchProfile(profile);
                 }
                 if (!auth.IsSignedIn) await auth.SignInAnonymouslyAsync();

@@ -62,7 +62,7 @@ namespace Graphite.Online
             OnlineChat.Wire();
             if (!DevRun)
             {
-                _ = Account.ResumeSaved();
+                Account.ResumeSaved();
             }
 
             // The session must be left and voice shut down before the process exits.

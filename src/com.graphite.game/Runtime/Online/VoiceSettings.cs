@@ -6,8 +6,6 @@ using UnityEngine.InputSystem.Controls;
 
 namespace Graphite.Online
 {
-    public enum VoiceMode { PushToTalk, OpenMic }
-
     /// <summary>
     /// The voice-chat settings, in plain PlayerPrefs (a setting, not an identity).
     /// </summary>

@@ -84,15 +84,16 @@ namespace Graphite.UI
             => Rect(name, parent, anchor, anchor, pivot, pos, size);
 
         protected Text Label(Transform parent, string text, int size, TextAnchor align,
-            Vector2 anchor, Vector2 pivot, Vector2 pos, Vector2 box, Color color, bool halo)
+            Vector2 anchor, Vector2 pivot, Vector2 pos, Vector2 box, Color? color = null, bool halo = false, bool outside = false)
         {
+            halo |= outside; // a label outside the paper gets the paper halo
             var r = Rect("Text", parent, anchor, pivot, pos, box);
             var t = r.gameObject.AddComponent<Text>();
             t.font = Font;
             t.fontSize = size;
             t.text = text;
             t.alignment = align;
-            t.color = color;
+            t.color = color ?? Ink;
             t.material = UIMat;
             t.horizontalOverflow = HorizontalWrapMode.Overflow;
             t.verticalOverflow = VerticalWrapMode.Overflow;
@@ -107,13 +108,13 @@ namespace Graphite.UI
         }
 
         protected Image Img(Transform parent, Sprite sprite, Vector2 anchor, Vector2 pivot,
-            Vector2 pos, Vector2 size, Color color, Image.Type type = Image.Type.Simple)
+            Vector2 pos, Vector2 size, Color? color = null, Image.Type type = Image.Type.Simple)
         {
             var r = Rect(sprite != null ? sprite.name : "Image", parent, anchor, pivot, pos, size);
             var i = r.gameObject.AddComponent<Image>();
             i.sprite = sprite;
             i.type = type;
-            i.color = color;
+            i.color = color ?? Ink;
             i.material = UIMat;
             i.raycastTarget = false;
             return i;
@@ -121,7 +122,7 @@ namespace Graphite.UI
 
         /// A stroke segment: the kit's stroke sprite stretched to length and rotated.
         protected Image Stroke(Transform parent, Vector2 pos, float length, float thickness,
-            float angle, Color color)
+            float angle, Color? color = null)
         {
             var img = Img(parent, A.stroke, Center, Center, pos,
                 new Vector2(length, thickness), color, Image.Type.Simple);
@@ -132,11 +133,11 @@ namespace Graphite.UI
         /// A torn paper scrap, sliced and optionally rotated: the "note" body
         /// the HUD/menu panels sit on.
         protected Image Scrap(Transform parent, Vector2 anchor, Vector2 pivot,
-            Vector2 pos, Vector2 size, float alpha = 1f, float angle = 0f)
+            Vector2 pos, Vector2 size, float alpha = 1f, float rot = 0f)
         {
             var img = Img(parent, A.scrap, anchor, pivot, pos, size,
                 new Color(1f, 1f, 1f, alpha), Image.Type.Sliced);
-            img.rectTransform.localRotation = Quaternion.Euler(0f, 0f, angle);
+            img.rectTransform.localRotation = Quaternion.Euler(0f, 0f, rot);
             return img;
         }
 

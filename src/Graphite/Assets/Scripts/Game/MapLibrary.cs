@@ -296,5 +296,111 @@ namespace Graphite.Game
             // Gable shell closes the attic and reads as a steep pitched roof.
             k.Gable(ch, new Vector3(-15.2f, 6.4f, -8.9f), 6.2f, 7.2f, 2.2f, 0f, k.dark);
         }
+
+        /// <summary>The church at the head of the plaza, between the two hand-placed houses:
+        /// an enterable nave (x -4..4, z 0.5..9.8) with its door onto the plaza, and a bell
+        /// tower at its west front with a belfry, a clock and a spire.</summary>
+        private static void BuildChurch(MapKit k)
+        {
+            var church = k.Group("Church", null);
+            const float h = 7f;
+            k.Wall(church, new Vector3(-4, 0, 0.75f), new Vector3(4, 0, 0.75f), 0, h, 0.5f, k.light,
+                new MapKit.Opening(3.1f, 4.9f, 0, 3.2f));             // door
+            k.Cyl("RoseWindow", church, new Vector3(0, 5f, 0.48f), 0.75f, 0.04f, k.dark, new Vector3(90, 0, 0), collider: false);
+            k.Wall(church, new Vector3(-4, 0, 9.55f), new Vector3(4, 0, 9.55f), 0, h, 0.5f, k.light,
+                new MapKit.Opening(3.5f, 4.5f, 3f, 5.8f));
+            foreach (var x in new[] { -3.75f, 3.75f })
+            {
+                k.Wall(church, new Vector3(x, 0, 1f), new Vector3(x, 0, 9.3f), 0, h, 0.5f, k.light,
+                    new MapKit.Opening(3.4f, 4.3f, 2.4f, 5.4f), new MapKit.Opening(6f, 6.9f, 2.4f, 5.4f));
+                foreach (var z in new[] { 6.45f, 8.9f })
+                    k.Block("Buttress", church, new Vector3(x + Mathf.Sign(x) * 0.4f, 2f, z), new Vector3(0.3f, 4f, 0.6f), k.concrete);
+            }
+            k.Block("Ceiling", church, new Vector3(0, h + 0.1f, 5.15f), new Vector3(8, 0.2f, 9.3f), k.mid);
+            k.Gable(church, new Vector3(0, h + 0.2f, 5.15f), 8f, 9.3f, 3f, 0f, k.dark);
+            // Door leaves standing open, steps up from the plaza.
+            k.Block("Door", church, new Vector3(-0.95f, 1.6f, 0.2f), new Vector3(0.08f, 3.1f, 0.9f), k.wood, new Vector3(0, 20, 0), collider: false);
+            k.Block("Door", church, new Vector3(0.95f, 1.6f, 0.2f), new Vector3(0.08f, 3.1f, 0.9f), k.wood, new Vector3(0, -20, 0), collider: false);
+            k.Block("Step", church, new Vector3(0, 0.08f, 0.25f), new Vector3(3.2f, 0.16f, 0.5f), k.concrete);
+            k.Block("Threshold", church, new Vector3(0, 0.08f, 0.75f), new Vector3(1.8f, 0.16f, 0.5f), k.concrete);
+            // Inside: floor, two rows of pews either side of the aisle, an altar and lamps.
+            k.Block("Floor", church, new Vector3(0, 0.08f, 5.15f), new Vector3(7, 0.16f, 8.3f), k.wood);
+            for (int r = 0; r < 5; r++)
+                foreach (var x in new[] { -2.05f, 2.05f })
+                {
+                    k.Block("Pew", church, new Vector3(x, 0.6f, 2.6f + r * 1.2f), new Vector3(2.3f, 0.1f, 0.45f), k.wood);
+                    k.Block("PewBack", church, new Vector3(x, 0.95f, 2.38f + r * 1.2f), new Vector3(2.3f, 0.7f, 0.06f), k.wood, collider: false);
+                }
+            k.Block("Altar", church, new Vector3(0, 0.65f, 8.6f), new Vector3(2.4f, 1f, 0.9f), k.paper);
+            k.Block("AltarCloth", church, new Vector3(0, 1.16f, 8.6f), new Vector3(2.5f, 0.04f, 1f), k.mid, collider: false);
+            k.HangingLight(church, new Vector3(0, h, 3.5f), 1.2f, 1.4f, 7);
+            k.HangingLight(church, new Vector3(0, h, 6.8f), 1.2f, 1.4f, 7);
+
+            // Tower (x -7.4..-4, z 0.5..3.9): shaft, clock, open belfry with its bell, spire and cross.
+            var tc = new Vector3(-5.7f, 0, 2.2f);
+            k.Block("Tower", church, tc + new Vector3(0, 6.5f, 0), new Vector3(3.4f, 13, 3.4f), k.light);
+            k.Block("TowerPlinth", church, tc + new Vector3(0, 0.4f, 0), new Vector3(3.5f, 0.8f, 3.5f), k.concrete);
+            k.Cyl("Clock", church, tc + new Vector3(0, 10.6f, -1.72f), 0.75f, 0.06f, k.paper, new Vector3(90, 0, 0), collider: false);
+            k.Block("Hand", church, tc + new Vector3(0, 10.85f, -1.76f), new Vector3(0.06f, 0.5f, 0.02f), k.ink, collider: false);
+            k.Block("Hand", church, tc + new Vector3(0.2f, 10.6f, -1.76f), new Vector3(0.4f, 0.06f, 0.02f), k.ink, collider: false);
+            k.Block("BelfryFloor", church, tc + new Vector3(0, 13.1f, 0), new Vector3(3.7f, 0.3f, 3.7f), k.mid);
+            foreach (var sx in new[] { -1.45f, 1.45f })
+                foreach (var sz in new[] { -1.45f, 1.45f })
+                    k.Block("Pier", church, tc + new Vector3(sx, 14.75f, sz), new Vector3(0.5f, 3f, 0.5f), k.light);
+            k.Block("BelfryTop", church, tc + new Vector3(0, 16.4f, 0), new Vector3(3.7f, 0.3f, 3.7f), k.mid);
+            k.Cyl("Bell", church, tc + new Vector3(0, 15.1f, 0), 0.5f, 0.9f, k.metal, collider: false);
+            k.Block("Yoke", church, tc + new Vector3(0, 15.7f, 0), new Vector3(2.9f, 0.14f, 0.14f), k.wood, collider: false);
+            var spire = new MeshBuilder();
+            spire.Taper(Vector3.zero, new Vector2(3.5f, 3.5f), new Vector3(0, 5.5f, 0), new Vector2(0.08f, 0.08f), Quaternion.identity);
+            k.Shape("Spire", church, spire, k.dark, tc + new Vector3(0, 16.55f, 0), default, false);
+            k.Block("Cross", church, tc + new Vector3(0, 22.6f, 0), new Vector3(0.08f, 1.2f, 0.08f), k.ink, collider: false);
+            k.Block("Cross", church, tc + new Vector3(0, 22.8f, 0), new Vector3(0.6f, 0.08f, 0.08f), k.ink, collider: false);
+        }
+
+        /// <summary>The plaza in front of the church: a paved ring round a fountain at its
+        /// middle, benches facing the water, lamps at the church steps and market stalls.</summary>
+        private static void BuildPlaza(MapKit k)
+        {
+            var plaza = k.Group("Plaza", null);
+            var c = new Vector3(0, 0, -5f);
+            for (int i = 0; i < 24; i++)                                  // paving ring
+                k.Block("Paving", plaza, c + Quaternion.Euler(0, i * 15f, 0) * new Vector3(0, 0.03f, 3.1f),
+                    new Vector3(0.85f, 0.02f, 1.2f), i % 2 == 0 ? k.concrete : k.mid, new Vector3(0, i * 15f, 0), false);
+            for (int i = 0; i < 8; i++)                                   // octagonal basin rim
+                k.Block("Rim", plaza, c + Quaternion.Euler(0, i * 45f, 0) * new Vector3(0, 0.3f, 2.1f),
+                    new Vector3(1.84f, 0.6f, 0.35f), k.light, new Vector3(0, i * 45f, 0));
+            k.Cyl("Water", plaza, c + new Vector3(0, 0.42f, 0), 2f, 0.04f, k.mid, collider: false);
+            k.Cyl("Column", plaza, c + new Vector3(0, 1f, 0), 0.25f, 2f, k.light);
+            k.Cyl("Bowl", plaza, c + new Vector3(0, 1.75f, 0), 0.9f, 0.16f, k.light, collider: false);
+            k.Ball("Finial", plaza, c + new Vector3(0, 2.1f, 0), new Vector3(0.35f, 0.45f, 0.35f), k.paper);
+            for (int i = 0; i < 4; i++)                                   // benches facing the fountain
+            {
+                var yaw = 45f + i * 90f;
+                var q = Quaternion.Euler(0, yaw, 0);
+                k.Block("Bench", plaza, c + q * new Vector3(0, 0.45f, 4.4f), new Vector3(1.8f, 0.1f, 0.5f), k.wood, new Vector3(0, yaw, 0));
+                k.Block("BenchBack", plaza, c + q * new Vector3(0, 0.8f, 4.65f), new Vector3(1.8f, 0.5f, 0.06f), k.wood, new Vector3(0, yaw, 0), false);
+                foreach (var s in new[] { -0.75f, 0.75f })
+                    k.Block("Leg", plaza, c + q * new Vector3(s, 0.2f, 4.4f), new Vector3(0.08f, 0.4f, 0.45f), k.dark, new Vector3(0, yaw, 0), false);
+            }
+            Lamp(k, plaza, new Vector3(-2.6f, 0, -0.6f), 180f);
+            Lamp(k, plaza, new Vector3(2.6f, 0, -0.6f), 180f);
+            // Market stalls: counter, four poles, a striped canopy, produce and a crate.
+            foreach (var (pos, yaw) in new[] { (new Vector3(-8.5f, 0, -1.5f), 90f), (new Vector3(8.5f, 0, -2f), -90f), (new Vector3(7.5f, 0, -9f), -45f) })
+            {
+                var st = k.Group("Stall", plaza);
+                st.localPosition = pos;
+                st.localRotation = Quaternion.Euler(0, yaw, 0);
+                k.Block("Counter", st, new Vector3(0, 0.45f, 0), new Vector3(2.4f, 0.9f, 0.8f), k.wood);
+                foreach (var sx in new[] { -1.15f, 1.15f })
+                    foreach (var sz in new[] { -0.7f, 0.35f })
+                        k.Cyl("Pole", st, new Vector3(sx, 1.2f, sz), 0.04f, 2.4f, k.dark, collider: false);
+                k.Block("Canopy", st, new Vector3(0, 2.45f, -0.15f), new Vector3(2.7f, 0.06f, 1.7f), k.light, new Vector3(-12, 0, 0), false);
+                for (int s = 0; s < 4; s++)
+                    k.Block("Stripe", st, new Vector3(-1.0f + s * 0.67f, 2.47f, -0.15f), new Vector3(0.3f, 0.07f, 1.72f), k.mid, new Vector3(-12, 0, 0), false);
+                for (int s = 0; s < 4; s++)
+                    k.Ball("Produce", st, new Vector3(-0.8f + s * 0.55f, 1.0f, 0), new Vector3(0.4f, 0.22f, 0.35f), k.Pick(k.foliage, k.light, k.paper));
+                Crate(k, st, new Vector3(0.6f, 0, -0.9f), 0.6f, k.R(-10f, 10f));
+            }
+        }
     }
 }

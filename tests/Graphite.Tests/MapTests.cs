@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.Linq;
+using Graphite.Game;
+using UnityEngine;
+using Xunit;
+
+namespace Graphite.Tests
+{
+    [Collection("engine")]
+    public class MapTests
+    {
+        const QueryTriggerInteraction NoTriggers = QueryTriggerInteraction.Ignore;
+
+        [Fact]
+        public void RangeHasGroundUnderItsSpawnsAndClearLanes()
+        {
+            EngineLoop.Reset();
+            var spawns = MapLibrary.Build(MapLibrary.RangeIndex);
+            Assert.NotEmpty(spawns);
+            foreach (var s in spawns)
+                Assert.True(Physics.Raycast(s + Vector3.up * 0.5f, Vector3.down, 3f, ~0, NoTriggers), "no ground under " + s);
+
+            var range = MapLibrary.Range;
+            Assert.True(Physics.Raycast(range.playerStart + Vector3.up * 0.5f, Vector3.down, 3f, ~0, NoTriggers));
+            var eye = range.playerStart + Vector3.up * 1.6f;
+            float[] dist = { 10f, 25f, 50f, 100f };
+            for (int i = 0; i < 4; i++)
+            {
+                // The stand is where ShootingRange puts lane i's dummy.
+                var stand = GameObject.Find("Stand " + dist[i]).transform.position;
+                Assert.Equal(new Vector3(-7.5f + i * 5f, 0f, dist[i] + 1f), stand);
+                Assert.True(range.bounds.Contains(new Vector2(stand.x, stand.z)));
+                Assert.False(Physics.Linecast(eye, stand + Vector3.up * 1.2f, ~0, NoTriggers), "lane " + dist[i] + " m is blocked");
+            }
+            // The walker's crossing at z 35.5 is open.
+            Assert.False(Physics.Linecast(new Vector3(-11f, 1f, 35.5f), new Vector3(11f, 1f, 35.5f), ~0, NoTriggers));
+        }
+
+        [Fact]
+        public void OldTownChurchAndPlazaLieInsideItsBounds()
+        {
+            EngineLoop.Reset();
+            Assert.NotEmpty(MapLibrary.Build(2));
+            var b = MapLibrary.Get(2).bounds;
+            foreach (var part in new[] { "Church", "Plaza" })
+            {
+                var colliders = GameObject.Find(part).GetComponentsInChildren<Collider>(true);
+                Assert.NotEmpty(colliders);
+                foreach (var c in colliders)
+                {
+                    var cb = c.bounds;
+                    Assert.True(cb.min.x >= b.xMin && cb.max.x <= b.xMax && cb.min.z >= b.yMin && cb.max.z <= b.yMax,
+                        $"{part}/{c.name} at {cb.center} sticks out of {b}");
+                }
+            }
+        }
+
+        [Fact]
+        public void MapLifeMovesOverFrames()
+        {
+            EngineLoop.Reset();
+            MapLibrary.Build(5);
+            var life = MapLife.Create(new GameObject("Director").transform, 5);
+            Assert.NotNull(life);
+            var moving = life.GetComponentsInChildren<Transform>(true)
+                .Where(t => t.name == "Bird" || t.name == "Hen" || t.name == "Rotor").ToList();
+            Assert.Contains(moving, t => t.name == "Bird");
+            Assert.Contains(moving, t => t.name == "Hen");
+            Assert.Contains(moving, t => t.name == "Rotor");
+            var before = moving.Select(t => (t.position, t.rotation)).ToList();
+            for (int f = 0; f < 60; f++) EngineLoop.RunFrame(0.05f);
+            for (int i = 0; i < moving.Count; i++)
+                Assert.True(moving[i].position != before[i].position || Quaternion.Angle(moving[i].rotation, before[i].rotation) > 1f,
+                    moving[i].name + " never moved");
+        }
+    }
+}
