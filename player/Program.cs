@@ -1,6 +1,7 @@
 // The start: what Unity's player did for Graphite, and no more. It runs the game assembly's start-up
 // methods, builds the scene Unity held (it is not written as a file), and runs frames until Application.Quit.
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Graphite.Game;
 using Graphite.Rendering;
@@ -13,6 +14,9 @@ namespace Graphite.Player
 {
     public static class Boot
     {
+        // The scene's own surfaces, which the maps and showcases look up by name: blank placeholders.
+        static readonly List<Material> SceneMaterials = new List<Material>();
+
         /// <summary>Starts the game as the player does: BeforeSceneLoad, the scene, AfterSceneLoad.</summary>
         public static void Start()
         {
@@ -20,6 +24,10 @@ namespace Graphite.Player
             // the project's render pipeline holds the pencil pass in its renderer
             var urp = (UniversalRenderPipelineAsset)GraphicsSettings.defaultRenderPipeline;
             urp.rendererDataList[0].rendererFeatures.Add(new SketchRendererFeature { name = "Sketch" });
+
+            if (SceneMaterials.Count == 0)
+                foreach (var n in new[] { "Paper", "Light", "Concrete", "Mid", "Dark", "Ground", "Wood", "Metal", "Foliage", "Ink" })
+                    SceneMaterials.Add(new Material(GraphiteAssets.I.enemyPaper) { name = "Level_" + n });
 
             RunStartupMethods(RuntimeInitializeLoadType.BeforeSceneLoad);
             EngineLoop.SceneBuilder = BuildScene;

@@ -27,8 +27,9 @@ namespace UnityEngine
         internal static string Folder => Environment.GetEnvironmentVariable("GRAPHITE_RESOURCES")
             ?? Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        /// <summary>Fills the fields of a loaded asset that refer to other assets (art): the engine's placeholders.</summary>
-        internal static Action<Object> ResolveReferences;
+        /// <summary>Fills the fields of a loaded asset that refer to other assets (art), given the asset's file (which
+        /// names them): the engine's placeholders.</summary>
+        internal static Action<Object, string> ResolveReferences;
 
         public static T Load<T>(string path) where T : Object
         {
@@ -43,7 +44,7 @@ namespace UnityEngine
             {
                 asset = ScriptableObject.CreateInstance(typeof(T));
                 JsonUtility.FromJsonOverwrite(text, asset);
-                ResolveReferences?.Invoke(asset);
+                ResolveReferences?.Invoke(asset, text);
             }
             else return null;
             asset.name = Path.GetFileName(path);

@@ -1,7 +1,9 @@
 // Stand-in for the art of assets authored in the editor: a loaded asset's empty Shader, Material, Texture2D and
-// Sprite fields get blank placeholders named after the field (white material and 4x4 white texture).
+// Sprite fields get blank placeholders (white material and 4x4 white texture) under the name the asset's file gives
+// the field, else the field's own name.
 using System;
 using System.Reflection;
+using System.Text.Json;
 
 namespace UnityEngine
 {
@@ -9,15 +11,17 @@ namespace UnityEngine
     {
         internal static void Install() => Resources.ResolveReferences = Fill;
 
-        static void Fill(Object asset)
+        static void Fill(Object asset, string json)
         {
+            using var doc = JsonDocument.Parse(json);
             const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             for (var t = asset.GetType(); t != null && t != typeof(ScriptableObject); t = t.BaseType)
                 foreach (var f in t.GetFields(all))
                 {
                     if (f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField)))) continue;
                     if (f.GetValue(asset) is Object o && o != null) continue;
-                    var made = Make(f.FieldType, f.Name);
+                    var named = doc.RootElement.TryGetProperty(f.Name, out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : f.Name;
+                    var made = Make(f.FieldType, named);
                     if (made != null) f.SetValue(asset, made);
                 }
         }
