@@ -37,6 +37,25 @@ namespace Graphite.Tests
         }
 
         [Fact]
+        public void EveryBuiltMapHasItsSpawnsOnGroundInsideItsBounds()
+        {
+            for (int map = 1; map < MapLibrary.RangeIndex; map++)
+            {
+                EngineLoop.Reset();
+                var spawns = MapLibrary.Build(map);
+                Assert.NotEmpty(spawns);
+                // the play area: the map's bounds widened by the barriers it placed, as the game fences it
+                MapBounds.Create(new GameObject("Game").transform, map);
+                var b = MapBounds.Area;
+                foreach (var s in spawns)
+                {
+                    Assert.True(b.Contains(new Vector2(s.x, s.z)), $"map {map}: spawn {s} outside {b}");
+                    Assert.True(Physics.Raycast(s + Vector3.up * 0.5f, Vector3.down, 3f, ~0, NoTriggers), $"map {map}: no ground under {s}");
+                }
+            }
+        }
+
+        [Fact]
         public void OldTownChurchAndPlazaLieInsideItsBounds()
         {
             EngineLoop.Reset();

@@ -123,7 +123,6 @@ namespace Graphite.Game
             // Spawns wander the streets, never in front of a doorway.
             foreach (var p in new[] {
                 new Vector3(-33, 0.1f, 0), new Vector3(33, 0.1f, 0), new Vector3(0, 0.1f, -33),
-                new Vector3(-8, 0.1f, 33), new Vector3(8, 0.1f, 33), new Vector3(-10.5f, 0.1f, 22), new Vector3(10.5f, 0.1f, 22),
                 new Vector3(-22, 0.1f, -1.5f), new Vector3(24, 0.1f, 1.5f), new Vector3(1.5f, 0.1f, -24),
                 new Vector3(-8, 0.1f, -8), new Vector3(6.5f, 0.1f, 6.5f),
             })
