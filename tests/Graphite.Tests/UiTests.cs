@@ -94,5 +94,33 @@ namespace Graphite.Tests
             EngineLoop.RunFrame(1f / 60f);
             Assert.Equal(new[] { pressFrame }, probe.Frames);
         }
+    
+        sealed class Sheet : Graphite.UI.SketchUIBehaviour
+        {
+            public Text label;
+            public Button arrow;
+
+            void Awake()
+            {
+                InitKit();
+                var c = CreateCanvas("Sheet Canvas", 1);
+                label = Label(c, "top right", 30, TextAnchor.MiddleRight, Vector2.one, Vector2.one, new Vector2(-20f, -10f), new Vector2(200f, 50f));
+                arrow = ArrowButton(c, ">", new Vector2(100f, 0f), () => { });
+            }
+        }
+
+        [Fact]
+        public void SketchLabelAndButtonSitWhereTheirAnchorsPutThem()
+        {
+            EngineLoop.Reset();
+            var sheet = new GameObject("sheet").AddComponent<Sheet>();
+            var corners = new Vector3[4];
+            sheet.label.rectTransform.GetWorldCorners(corners);
+            Assert.Equal(new Vector3(1700f, 1020f, 0f), corners[0]);      // bottom-left
+            Assert.Equal(new Vector3(1900f, 1070f, 0f), corners[2]);      // top-right, 20 and 10 in from the screen's corner
+            ((RectTransform)sheet.arrow.transform).GetWorldCorners(corners);
+            Assert.Equal(new Vector3(1032f, 512f, 0f), corners[0]);       // 100 right of the centre, 56 square
+            Assert.Equal(new Vector3(1088f, 568f, 0f), corners[2]);
+        }
     }
 }
