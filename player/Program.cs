@@ -47,6 +47,11 @@ namespace Graphite.Player
             var start = MapLibrary.Get(0);
             PlayerFactory.Build(start.playerStart, start.playerYaw);
 
+            // the Yard's own level is not written: its room is a bare floor over the map-0 bounds (GameDirector hides it elsewhere)
+            var floor = new GameObject("Level").AddComponent<BoxCollider>();
+            floor.size = new Vector3(84f, 1f, 84f);
+            floor.center = new Vector3(0f, -0.5f, 0f);
+
             var director = new GameObject("Game");
             director.AddComponent<GameDirector>();
             director.AddComponent<ChatBox>();

@@ -225,15 +225,9 @@ namespace Graphite.AI
         // Skin from a ring toward a point above its centre, capped by a fan when `lid` is set.
         private static void Crown(Kit k, Vector3[] ring, Vector3 centre, float height, float topScale, bool lid, int nu = 32)
         {
-            k.Grid(nu, 2,
-                (float u, float v) => Vector3.Lerp(RingAt(ring, u), centre + Vector3.up * height, v * 0.5f * (1f + (1f - v) * topScale)),
-                (float u, float v) =>
-                {
-                    var outward = RingAt(ring, u) - centre;
-                    outward.y = 0f;
-                    return outward.normalized;
-                }, null, null);
-            if (lid) k.Fan(centre + Vector3.up * height, nu, u => RingAt(ring, u), Vector3.up);
+            var s = new kq { ring = ring, centre = centre, topScale = topScale, height = height };
+            k.Grid(nu, 2, s.byp, s.byq);
+            if (lid) k.Fan(centre + Vector3.up * height, nu, s.byr, Vector3.up);
         }
 
         // A fluffy ball: a slightly irregular sphere.

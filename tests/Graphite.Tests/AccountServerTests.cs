@@ -56,42 +56,18 @@ namespace Graphite.Tests
             return r.session;
         }
 
+        // sign-up, codes, log-in and taken names through Account are in AccountTests
         [Fact]
-        public void SignUpVerifyAndLogIn()
+        public void PasswordLoginRefusesAnUnverifiedAccountAndAWrongPassword()
         {
             const string email = "inky@example.com";
             Assert.True(Run(() => SupabaseClient.SignUp(email, Password, "Inky")).ok);
             Assert.Equal("email_not_confirmed", Run(() => SupabaseClient.PasswordLogin(email, Password)).code);
 
-            string code = LastCode(email);
-            string wrong = ((int.Parse(code) + 1) % 1000000).ToString("D6");
-            var bad = Run(() => SupabaseClient.Verify(email, wrong, "signup"));
-            Assert.Equal("otp_expired", bad.code);
-            Assert.StartsWith("that code is wrong", bad.error);
-
-            var ok = Run(() => SupabaseClient.Verify(email, code, "signup"));
-            Assert.True(ok.ok, ok.error);
-            Assert.Equal("Inky", ok.session.username);
-
+            Assert.True(Run(() => SupabaseClient.Verify(email, LastCode(email), "signup")).ok);
             var wrongPass = Run(() => SupabaseClient.PasswordLogin(email, "not the password"));
             Assert.Equal("invalid_credentials", wrongPass.code);
             Assert.Equal("wrong email or password", wrongPass.error);
-            var login = Run(() => SupabaseClient.PasswordLogin(email, Password));
-            Assert.True(login.ok, login.error);
-            Assert.Equal(ok.session.userId, login.session.userId);
-        }
-
-        [Fact]
-        public void TakenUsernameIsReportedTakenInAnyCase()
-        {
-            NewAccount("first@example.com", "Inky");
-            var other = NewAccount("second@example.com", "Pencil");
-            Assert.Equal((false, (string)null), Run(() => SupabaseClient.UsernameAvailable("INKY")));
-            Assert.Equal((true, (string)null), Run(() => SupabaseClient.UsernameAvailable("Eraser")));
-
-            var r = Run(() => SupabaseClient.SetUsername(other, "inky"));
-            Assert.Equal("taken", r.code);
-            Assert.Equal("Pencil", Run(() => SupabaseClient.FetchUsername(other)).username);
         }
 
         [Fact]

@@ -80,9 +80,8 @@ namespace Graphite.AI
                     foreach (Vector3 p in ring) rx = Mathf.Max(rx, Mathf.Abs(p.x - c.x));
                     Crown(k, ring, c, 0.088f, 0.86f, false, 32);
                     Vector3 top = c + Vector3.up * 0.088f;
-                    k.Grid(32, 5,
-                        (a, _) => top + Quaternion.AngleAxis(a, Vector3.up) * new Vector3(rx, 0f, 0f),
-                        (a, _) => Quaternion.AngleAxis(a, Vector3.up) * new Vector3(rx, 0.022f, 0f));
+                    var crownTop = new kt { ring = ring, c = c, top = top, rx = rx };
+                    k.Grid(32, 5, crownTop.byw, crownTop.byx);
                     Brim(k, h, 22f, 0.006f, f, -180f, 180f,
                         az => 0.088f,
                         (az, v) => 0.05f * v * v * Sq(Mathf.Sin(az * Mathf.Deg2Rad)) -
@@ -153,14 +152,9 @@ namespace Graphite.AI
                     Vector3 up = f * Vector3.up;
                     Vector3 disc = OnHead(h, up, 0.004f) + f * new Vector3(-0.022f, 0f, -0.01f);
                     float L = Vector3.Dot(ring[0] - c, f * Vector3.right);
-                    k.Grid(32, 6,
-                        (a, t) => c + Quaternion.AngleAxis(a, up) * (f * Vector3.right * (L * (1f - t))),
-                        (a, t) => disc + Quaternion.AngleAxis(a, up) * (f * Vector3.right * (L * t)) +
-                                  up * ((0.012f + 0.014f * t) * Mathf.Sqrt(1f - t * t)));
-                    k.Grid(32, 4,
-                        (a, _) => disc + Quaternion.AngleAxis(a, up) * (f * Vector3.right * (L * 0.29f)),
-                        (a, t) => disc + Quaternion.AngleAxis(a, up) * (f * Vector3.right * Mathf.Lerp(L * 0.29f, 0f, t)) +
-                                  up * (0.010f * Mathf.Sin(t * Mathf.PI)));
+                    var soft = new ku { disc = disc, f = f, up = up, ring = ring, c = c };
+                    k.Grid(32, 6, soft.byz, soft.bza);
+                    k.Grid(32, 4, soft.bzb, soft.bzc);
                     var sl = new List<Vector3>();
                     for (int i = 0; i < 32; i++)
                     {
@@ -259,14 +253,8 @@ namespace Graphite.AI
                     Quaternion f = Tilt(-6f, 0f, 0f);
                     Vector3 c;
                     Vector3[] ring = BandRing(h, 26f, 0.006f, f, 32, out c);
-                    k.Grid(32, 9,
-                        (a, t) =>
-                        {
-                            Vector3 p = OnHead(h, f * Dir(a, Mathf.Lerp(26f, 84f, t)), -0.002f);
-                            Vector3 o = p - c; o.y = 0f; o = o.normalized;
-                            return p + o * Mathf.Lerp(0.006f, -0.012f, t * t) + Vector3.up * (0.085f * t);
-                        },
-                        (a, t) => OnHead(h, f * Dir(a, Mathf.Lerp(22f, 38f, t)), -0.002f) - c);
+                    var dome = new kw { ring = ring, c = c };
+                    k.Grid(32, 9, dome.bzd, dome.bze);
                     Brim(k, h, 26f, 0.006f, f, -180f, 180f,
                         az => 0.034f,
                         (az, v) => 0.02f * v * v * Sq(Mathf.Sin(az * Mathf.Deg2Rad)),

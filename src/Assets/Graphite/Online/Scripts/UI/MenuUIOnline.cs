@@ -134,7 +134,7 @@ namespace Graphite.UI
 
             // The two lines are filled in by TickBadge from the current state.
             var btn = MenuButton(_main.rt, "-", "-", new Vector2(-290f, -84f), 44,
-                                 () => { if (Account.SignedIn) ShowMultiplayer(); else ShowAccount(); },
+                                 () => { if (Account.SignedIn && NetSession.I != null && NetSession.I.Phase != SessionPhase.Offline) ShowMultiplayer(); else ShowAccount(); },
                                  anchor: mid);
             btn.name = "Button account";
             var texts = btn.GetComponentsInChildren<UnityEngine.UI.Text>(true);
