@@ -51,6 +51,7 @@ namespace Graphite.Player
             var floor = new GameObject("Level").AddComponent<BoxCollider>();
             floor.size = new Vector3(84f, 1f, 84f);
             floor.center = new Vector3(0f, -0.5f, 0f);
+            floor.gameObject.AddComponent<Unity.AI.Navigation.NavMeshSurface>();
 
             var director = new GameObject("Game");
             director.AddComponent<GameDirector>();

@@ -299,7 +299,7 @@ namespace UnityEngine.AI
             corners.Add(from);
             var at = from;
             int k = 0;
-            while (!Clear(at, end))
+            while (k + 1 < cells.Count && !Clear(at, end))
             {
                 int far = k + 1;
                 while (far + 1 < cells.Count && Clear(at, Centre(cells[far + 1]))) far++;

@@ -1,0 +1,126 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Graphite.Game;
+using Graphite.Weapons;
+using Unity.AI.Navigation;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Graphite.Tests
+{
+    [Collection("engine")]
+    public class MenuTests
+    {
+        // as MenuPilot.Click does: the active button of that name; then frames for the pages to turn
+        static void Press(string name)
+        {
+            var b = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(x => x.name == name);
+            Assert.True(b != null, "no active " + name);
+            b.onClick.Invoke();
+            Game.Run(0.5f);
+        }
+
+        static GameDirector BootToMain()
+        {
+            Loadout.Volatile = false;
+            Game.Boot();
+            if (!ArtStyle.Chosen) Press("Card graphite");   // a first run asks for the style first
+            return GameDirector.I;
+        }
+
+        // play, solo, waves, Harbor 9: the scene reloads and play begins
+        static GameDirector PlayWaves()
+        {
+            Press("Button play");
+            Press("Card solo");
+            Press("Card waves");
+            Press("Card harbor 9");
+            for (int f = 0; f < 600 && (GameDirector.I == null || GameDirector.I.CurrentPhase == GameDirector.Phase.Menu); f++)
+                EngineLoop.RunFrame(1f / 60f);
+            Assert.NotEqual(GameDirector.Phase.Menu, GameDirector.I.CurrentPhase);
+            return GameDirector.I;
+        }
+
+        [Fact]
+        public void EscPausesTheMatchAndResumeRestartsTime()
+        {
+            BootToMain();
+            var d = PlayWaves();
+            Keyboard.current.escapeKey.Set(true);
+            Game.Run(0.1f);
+            Keyboard.current.escapeKey.Set(false);
+            Assert.True(d.Paused);
+            Assert.Equal(0f, Time.timeScale);
+
+            Press("Button resume");
+            Assert.False(d.Paused);
+            Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
+        public void ASettingChangedIsSavedAndAppliedAfterARestart()
+        {
+            GameSettings.InvertY = false;
+            BootToMain();
+            Press("Button settings");
+            var invert = Object.FindObjectsByType<Toggle>(FindObjectsSortMode.None).Single(t => t.name == "Toggle invert look");
+            invert.isOn = true;                                // a click on the row flips it
+            Press("Button back");
+            var saved = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Application.DataPath, "PlayerPrefs.json")));
+            Assert.Equal("i:1", saved["graphite.inverty"]);
+
+            GInput.InvertY = false;                            // what a new process starts with
+            BootToMain();
+            Assert.True(GInput.InvertY);
+            GameSettings.InvertY = false;
+            PlayerPrefs.Save();
+        }
+
+        [Fact]
+        public void TheWeaponChosenInTheArmoryIsTheOneHeldAtTheNextMatch()
+        {
+            BootToMain();
+            Press("Button armory");
+            string before = Loadout.WeaponId(0);
+            // the ">" beside the weapon's name, on the sheet that holds "back" (the attachment rows have their own)
+            var sheet = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "Button back").transform.parent;
+            var next = sheet.GetComponentsInChildren<Button>().Single(b => b.name == "Arrow" && b.transform.parent == sheet
+                && b.GetComponentInChildren<Text>().text == ">");
+            next.onClick.Invoke();
+            string chosen = Loadout.WeaponId(0);
+            Assert.NotEqual(before, chosen);
+            Press("Button back");
+
+            var d = PlayWaves();
+            Assert.Equal(chosen, d.Holder.Weapons[0].def.id);
+            Assert.Equal(chosen, d.Holder.Current.def.id);
+            Loadout.SetWeapon(0, before);
+        }
+
+        // the menu job's free-for-all hit this: a bot off the walkable edge with its goal in the same edge cell
+        [Fact]
+        public void APathFromJustOffTheWalkableEdgeToItsOwnCellIsFound()
+        {
+            EngineLoop.Reset();
+            var map = new GameObject("map");
+            var floor = new GameObject("floor");
+            floor.transform.SetParent(map.transform, false);
+            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            floor.transform.localScale = new Vector3(10f, 1f, 10f);
+            floor.AddComponent<BoxCollider>();
+            var surface = map.AddComponent<NavMeshSurface>();
+            surface.collectObjects = CollectObjects.Children;
+            surface.BuildNavMesh();
+
+            var path = new NavMeshPath();
+            Assert.True(NavMesh.CalculatePath(new Vector3(5.3f, 0f, 0f), new Vector3(4.6f, 0f, 0f), NavMesh.AllAreas, path));
+            Assert.Equal(NavMeshPathStatus.PathComplete, path.status);
+            Assert.Equal(new Vector3(4.6f, 0f, 0f), path.corners[path.corners.Length - 1]);
+        }
+    }
+}
