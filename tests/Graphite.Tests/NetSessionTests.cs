@@ -38,7 +38,7 @@ namespace Graphite.Tests
 
         static (NetSession host, NetSession client) Pair()
         {
-            Game.Boot();
+            Assert.Equal(GameDirector.Phase.Menu, Game.Boot().CurrentPhase);
             UnityEngine.Object.DestroyImmediate(NetSession.I);   // the start's own session
             var client = Session("Client");
             var host = Session("Host");
@@ -79,6 +79,7 @@ namespace Graphite.Tests
             Assert.Equal(host.Match.id, client.Match.id);
             Assert.Equal(host.Map, client.Map);
             Assert.Equal(OnlineMode.FreeForAll, client.Mode);
+            Assert.True(RunUntil(() => OnlineMatch.I != null && OnlineMatch.I.Ready && GameDirector.I.MapIndex == host.Map, 10f));
         }
 
         [Fact]

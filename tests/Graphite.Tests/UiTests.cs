@@ -83,6 +83,7 @@ namespace Graphite.Tests
         public void GInputReportsAKeyPressedForExactlyTheFrameItWentDown()
         {
             EngineLoop.Reset();
+            GInput.Enabled = true;                   // a game booted before may have left play input off
             var probe = new GameObject("probe").AddComponent<JumpProbe>();
             EngineLoop.RunFrame(1f / 60f);
             Keyboard.current.spaceKey.Set(true);

@@ -14,6 +14,7 @@ namespace UnityEngine
     {
         public int width, height;
         public RefreshRate refreshRateRatio;
+        public override string ToString() => width + " x " + height + " @ " + refreshRateRatio.value + "Hz";
     }
 
     public static class Screen

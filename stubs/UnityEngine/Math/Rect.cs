@@ -25,5 +25,8 @@ namespace UnityEngine
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+
+        public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 }
