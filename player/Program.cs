@@ -43,6 +43,7 @@ namespace Graphite.Player
             light.type = LightType.Directional;
             light.shadows = LightShadows.Soft;
             sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+            sun.AddComponent<AmbientSetup>();
 
             var start = MapLibrary.Get(0);
             PlayerFactory.Build(start.playerStart, start.playerYaw);
