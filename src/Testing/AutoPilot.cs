@@ -1960,7 +1960,7 @@ namespace Graphite.Testing
                 yield return Equip(Weapons.WeaponCatalog.Get(take == 0 ? "mk4" : "vektor"));
                 var rushers = new[] { SpawnAhead(13f, -2.5f, true, EnemyType.Rusher),
                                       SpawnAhead(15f, 2f, true, EnemyType.Rusher),
-                                      SpawnAhead(17f, -0.5f, true, take == 0 ? EnemyType.Grunt : EnemyType.Grunt) };
+                                      SpawnAhead(17f, -0.5f, true, EnemyType.Grunt) };
                 StartClip("fight" + take, false);
                 yield return GameWait(1.9f);
                 float t0 = Time.time;

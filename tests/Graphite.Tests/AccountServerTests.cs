@@ -31,7 +31,7 @@ namespace Graphite.Tests
         }
 
         // the client's replies come on the main thread: run engine frames until the call is answered
-        static T Run<T>(Func<Task<T>> call)
+        internal static T Run<T>(Func<Task<T>> call)
         {
             EngineLoop.RunFrame();
             var task = call();
@@ -45,13 +45,14 @@ namespace Graphite.Tests
             return task.Result;
         }
 
-        string LastCode(string email) =>
-            File.ReadAllLines(Path.Combine(_dir, "outbox.txt")).Last(l => l.Contains(" " + email + " ")).Split(' ').Last();
+        // the code the server last "emailed" to this address
+        internal static string LastCode(string dir, string email) =>
+            File.ReadAllLines(Path.Combine(dir, "outbox.txt")).Last(l => l.Contains(" " + email + " ")).Split(' ').Last();
 
         SupabaseSession NewAccount(string email, string username)
         {
             Assert.True(Run(() => SupabaseClient.SignUp(email, Password, username)).ok);
-            var r = Run(() => SupabaseClient.Verify(email, LastCode(email), "signup"));
+            var r = Run(() => SupabaseClient.Verify(email, LastCode(_dir, email), "signup"));
             Assert.True(r.ok, r.error);
             return r.session;
         }
@@ -64,7 +65,7 @@ namespace Graphite.Tests
             Assert.True(Run(() => SupabaseClient.SignUp(email, Password, "Inky")).ok);
             Assert.Equal("email_not_confirmed", Run(() => SupabaseClient.PasswordLogin(email, Password)).code);
 
-            Assert.True(Run(() => SupabaseClient.Verify(email, LastCode(email), "signup")).ok);
+            Assert.True(Run(() => SupabaseClient.Verify(email, LastCode(_dir, email), "signup")).ok);
             var wrongPass = Run(() => SupabaseClient.PasswordLogin(email, "not the password"));
             Assert.Equal("invalid_credentials", wrongPass.code);
             Assert.Equal("wrong email or password", wrongPass.error);

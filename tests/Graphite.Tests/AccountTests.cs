@@ -1,12 +1,9 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using Graphite.Game;
 using Graphite.Online;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Graphite.Tests
@@ -56,19 +53,7 @@ namespace Graphite.Tests
             Assert.False(Account.Busy, "no reply within 20 s");
         }
 
-        static T Run<T>(Task<T> task)
-        {
-            var until = DateTime.UtcNow.AddSeconds(20);
-            while (!task.IsCompleted && DateTime.UtcNow < until)
-            {
-                Thread.Sleep(2);
-                EngineLoop.RunFrame();
-            }
-            return task.Result;
-        }
-
-        string LastCode(string email) =>
-            File.ReadAllLines(Path.Combine(_dir, "outbox.txt")).Last(l => l.Contains(" " + email + " ")).Split(' ').Last();
+        string LastCode(string email) => AccountServerTests.LastCode(_dir, email);
 
         [Fact]
         public void SignUpWithTheEmailedCodeThenLogOutAndLogInWithANewCode()
@@ -109,8 +94,8 @@ namespace Graphite.Tests
         {
             foreach (var (email, name) in new[] { ("inky@example.com", "Inky"), ("pencil@example.com", "Pencil") })
             {
-                Assert.True(Run(SupabaseClient.SignUp(email, Password, name)).ok);
-                Assert.True(Run(SupabaseClient.Verify(email, LastCode(email), "signup")).ok);
+                Assert.True(AccountServerTests.Run(() => SupabaseClient.SignUp(email, Password, name)).ok);
+                Assert.True(AccountServerTests.Run(() => SupabaseClient.Verify(email, LastCode(email), "signup")).ok);
             }
             Account.SignUp("inky", "other@example.com", Password);
             Settle();
@@ -135,15 +120,9 @@ namespace Graphite.Tests
             Account.DevSignIn("Inky");
             d.Menu.ShowMain();
             Game.Run(0.5f);
-            Click("account");
-            Click("log out");
+            Game.Press("Button account");
+            Game.Press("Button log out");
             Assert.Equal(AccountState.SignedOut, Account.State);
-        }
-
-        static void Click(string label)
-        {
-            UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "Button " + label).onClick.Invoke();
-            Game.Run(0.5f);
         }
     }
 }

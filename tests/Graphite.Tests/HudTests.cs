@@ -13,17 +13,8 @@ namespace Graphite.Tests
     {
         static GameDirector StartWaves(int map = 0)
         {
-            EngineLoop.Reset();
-            Graphite.Player.Boot.Start();
-            Run(0.1f);
-            GameDirector.I.StartMatch(GameDirector.GameMode.Waves, map);
-            for (int f = 0; f < 300 && GameDirector.I.CurrentPhase == GameDirector.Phase.Menu; f++) Run(1f / 60f);
-            return GameDirector.I;
-        }
-
-        static void Run(float seconds)
-        {
-            for (float t = 0f; t < seconds; t += 1f / 60f) EngineLoop.RunFrame(1f / 60f);
+            Game.Boot();
+            return Game.Start(GameDirector.GameMode.Waves, map);
         }
 
         static T Field<T>(HUD hud, string name) where T : class =>
@@ -36,15 +27,15 @@ namespace Graphite.Tests
         {
             var d = StartWaves(1);                       // a built map: pads and a navmesh to spawn on
             var hud = d.Hud;
-            Run(0.1f);
+            Game.Run(0.1f);
             Assert.Equal("wave 1", Text(hud, "_wave"));
             Assert.Equal("3 left", Text(hud, "_left"));
             Assert.Equal("0", Text(hud, "_score"));
 
-            for (int f = 0; f < 600 && EnemyAI.All.Count == 0; f++) Run(1f / 60f);
+            for (int f = 0; f < 600 && EnemyAI.All.Count == 0; f++) EngineLoop.RunFrame(1f / 60f);
             Assert.NotEmpty(EnemyAI.All);
             EnemyAI.All[0].TakeHit(10000f, d.Player.EyePoint, d.Player);
-            Run(0.1f);
+            Game.Run(0.1f);
             Assert.Equal(110, d.Score);                  // 100 + 10 a wave
             Assert.Equal("110", Text(hud, "_score"));
             Assert.Equal(d.EnemiesLeft + " left", Text(hud, "_left"));
@@ -52,7 +43,7 @@ namespace Graphite.Tests
 
             d.TestClearQueue();
             foreach (var left in EnemyAI.All.ToArray()) left.TakeHit(10000f, d.Player.EyePoint, d.Player);
-            Run(4.5f);                                   // cleared, bonus, then the next wave
+            Game.Run(4.5f);                              // cleared, bonus, then the next wave
             Assert.Equal("wave 2", Text(hud, "_wave"));
             Assert.Equal(d.Score.ToString(), Text(hud, "_score"));
             Assert.Equal(d.EnemiesLeft + " left", Text(hud, "_left"));
@@ -62,14 +53,14 @@ namespace Graphite.Tests
         public void AnnounceShowsTitleAndSubThenFades()
         {
             var d = StartWaves();
-            Run(0.5f);
+            Game.Run(0.5f);
             d.Hud.Announce("Wave 9", "nine sketches incoming");
-            Run(0.3f);
+            Game.Run(0.3f);
             var group = Field<CanvasGroup>(d.Hud, "_announce");
             Assert.Equal("Wave 9", Text(d.Hud, "_title"));
             Assert.Equal("nine sketches incoming", Text(d.Hud, "_sub"));
             Assert.Equal(1f, group.alpha);
-            Run(4f);
+            Game.Run(4f);
             Assert.Equal(0f, group.alpha);
         }
 
@@ -82,11 +73,11 @@ namespace Graphite.Tests
                 var d = StartWaves();
                 var fps = Field<Text>(d.Hud, "_fps");
                 GameSettings.SetShowFps(true);
-                Run(0.5f);
+                Game.Run(0.5f);
                 Assert.True(fps.enabled);
                 Assert.Equal("60 fps", fps.text);
                 GameSettings.SetShowFps(false);
-                Run(0.1f);
+                Game.Run(0.1f);
                 Assert.False(fps.enabled);
             }
             finally { GameSettings.SetShowFps(was); }

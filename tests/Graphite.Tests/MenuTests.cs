@@ -16,48 +16,24 @@ namespace Graphite.Tests
     [Collection("engine")]
     public class MenuTests
     {
-        // as MenuPilot.Click does: the active button of that name; then frames for the pages to turn
-        static void Press(string name)
-        {
-            var b = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(x => x.name == name);
-            Assert.True(b != null, "no active " + name);
-            b.onClick.Invoke();
-            Game.Run(0.5f);
-        }
-
-        static GameDirector BootToMain()
+        static void BootToMain()
         {
             Loadout.Volatile = false;
-            Game.Boot();
-            if (!ArtStyle.Chosen) Press("Card graphite");   // a first run asks for the style first
-            return GameDirector.I;
-        }
-
-        // play, solo, waves, Harbor 9: the scene reloads and play begins
-        static GameDirector PlayWaves()
-        {
-            Press("Button play");
-            Press("Card solo");
-            Press("Card waves");
-            Press("Card harbor 9");
-            for (int f = 0; f < 600 && (GameDirector.I == null || GameDirector.I.CurrentPhase == GameDirector.Phase.Menu); f++)
-                EngineLoop.RunFrame(1f / 60f);
-            Assert.NotEqual(GameDirector.Phase.Menu, GameDirector.I.CurrentPhase);
-            return GameDirector.I;
+            Game.BootToMenu();
         }
 
         [Fact]
         public void EscPausesTheMatchAndResumeRestartsTime()
         {
             BootToMain();
-            var d = PlayWaves();
+            var d = Game.Play("waves", 1);
             Keyboard.current.escapeKey.Set(true);
             Game.Run(0.1f);
             Keyboard.current.escapeKey.Set(false);
             Assert.True(d.Paused);
             Assert.Equal(0f, Time.timeScale);
 
-            Press("Button resume");
+            Game.Press("Button resume");
             Assert.False(d.Paused);
             Assert.Equal(1f, Time.timeScale);
         }
@@ -67,10 +43,10 @@ namespace Graphite.Tests
         {
             GameSettings.InvertY = false;
             BootToMain();
-            Press("Button settings");
+            Game.Press("Button settings");
             var invert = Object.FindObjectsByType<Toggle>(FindObjectsSortMode.None).Single(t => t.name == "Toggle invert look");
             invert.isOn = true;                                // a click on the row flips it
-            Press("Button back");
+            Game.Press("Button back");
             var saved = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Application.DataPath, "PlayerPrefs.json")));
             Assert.Equal("i:1", saved["graphite.inverty"]);
 
@@ -85,7 +61,7 @@ namespace Graphite.Tests
         public void TheWeaponChosenInTheArmoryIsTheOneHeldAtTheNextMatch()
         {
             BootToMain();
-            Press("Button armory");
+            Game.Press("Button armory");
             string before = Loadout.WeaponId(0);
             // the ">" beside the weapon's name, on the sheet that holds "back" (the attachment rows have their own)
             var sheet = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "Button back").transform.parent;
@@ -94,9 +70,9 @@ namespace Graphite.Tests
             next.onClick.Invoke();
             string chosen = Loadout.WeaponId(0);
             Assert.NotEqual(before, chosen);
-            Press("Button back");
+            Game.Press("Button back");
 
-            var d = PlayWaves();
+            var d = Game.Play("waves", 1);
             Assert.Equal(chosen, d.Holder.Weapons[0].def.id);
             Assert.Equal(chosen, d.Holder.Current.def.id);
             Loadout.SetWeapon(0, before);

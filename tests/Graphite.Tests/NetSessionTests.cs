@@ -1,8 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Graphite.Game;
 using Graphite.Online;
 using UnityEngine;
@@ -19,16 +16,6 @@ namespace Graphite.Tests
     {
         public void Dispose() => EngineLoop.Reset();
 
-        static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 1f / 60f)
-            {
-                EngineLoop.RunFrame(1f / 60f);
-                Thread.Sleep(1);
-            }
-            return done();
-        }
-
         static NetSession Session(string name)
         {
             var go = new GameObject(name);
@@ -42,16 +29,11 @@ namespace Graphite.Tests
             UnityEngine.Object.DestroyImmediate(NetSession.I);   // the start's own session
             var client = Session("Client");
             var host = Session("Host");
-            ushort port;
-            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-            {
-                s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-                port = (ushort)((IPEndPoint)s.LocalEndPoint).Port;
-            }
+            ushort port = TransportTests.FreePort();
             // a map other than the one shown: the match reloads the scene, so both sessions' loads meet one director
             host.HostDirect(port, OnlineMode.FreeForAll, GameDirector.I.MapIndex == 1 ? 2 : 1);
             client.JoinDirect("127.0.0.1", port);
-            Assert.True(RunUntil(() => client.Phase == SessionPhase.Room && client.Players.Count == 2, 10f), client.Error);
+            Assert.True(Game.RunUntil(() => client.Phase == SessionPhase.Room && client.Players.Count == 2, 10f), client.Error);
             Assert.Equal(NetSession.I, host);
             return (host, client);
         }
@@ -65,9 +47,9 @@ namespace Graphite.Tests
 
             // each line is delivered twice here: once to the host's screen, once to the client's
             client.SendChat("hello host");
-            Assert.True(RunUntil(() => OnlineChat.History.Count(l => l.text == "hello host" && l.from == client.Local.name) == 2, 3f));
+            Assert.True(Game.RunUntil(() => OnlineChat.History.Count(l => l.text == "hello host" && l.from == client.Local.name) == 2, 3f));
             host.SendChat("hello client");
-            Assert.True(RunUntil(() => OnlineChat.History.Count(l => l.text == "hello client" && l.from == host.Local.name) == 2, 3f));
+            Assert.True(Game.RunUntil(() => OnlineChat.History.Count(l => l.text == "hello client" && l.from == host.Local.name) == 2, 3f));
         }
 
         [Fact]
@@ -75,11 +57,11 @@ namespace Graphite.Tests
         {
             var (host, client) = Pair();
             host.StartMatch();
-            Assert.True(RunUntil(() => client.Phase == SessionPhase.Loading, 3f));
+            Assert.True(Game.RunUntil(() => client.Phase == SessionPhase.Loading, 3f));
             Assert.Equal(host.Match.id, client.Match.id);
             Assert.Equal(host.Map, client.Map);
             Assert.Equal(OnlineMode.FreeForAll, client.Mode);
-            Assert.True(RunUntil(() => OnlineMatch.I != null && OnlineMatch.I.Ready && GameDirector.I.MapIndex == host.Map, 10f));
+            Assert.True(Game.RunUntil(() => OnlineMatch.I != null && OnlineMatch.I.Ready && GameDirector.I.MapIndex == host.Map, 10f));
         }
 
         [Fact]
@@ -87,11 +69,11 @@ namespace Graphite.Tests
         {
             var (host, client) = Pair();
             host.StartMatch();
-            Assert.True(RunUntil(() => OnlineMatch.I != null && OnlineMatch.I.Ready, 10f));
+            Assert.True(Game.RunUntil(() => OnlineMatch.I != null && OnlineMatch.I.Ready, 10f));
             client.SendLoaded();                     // what the client's own match says once its map is up
             var m = OnlineMatch.I;
             byte shooter = client.LocalId;
-            Assert.True(RunUntil(() => m.Started && !m.LocalDead && m.Avatars.ContainsKey(shooter), 5f));   // respawned on the host
+            Assert.True(Game.RunUntil(() => m.Started && !m.LocalDead && m.Avatars.ContainsKey(shooter), 5f));   // respawned on the host
             Game.Run(1.6f);                          // past the spawn protection
 
             // the host stands 6 m in front of the client, in the open
@@ -117,10 +99,10 @@ namespace Graphite.Tests
             w.I32(7); w.U8(0); w.F32(client.ServerTime);
             client.EndToHost();
 
-            Assert.True(RunUntil(() => confirmed && m.LocalDead, 3f));
+            Assert.True(Game.RunUntil(() => confirmed && m.LocalDead, 3f));
             Assert.Equal(1, host.Find(shooter).kills);
             Assert.Equal(1, host.Local.deaths);
-            Assert.True(RunUntil(() => client.Local.kills == 1, 2f));   // the room the client sees carries its score
+            Assert.True(Game.RunUntil(() => client.Local.kills == 1, 2f));   // the room the client sees carries its score
             Assert.Contains(m.Feed, f => f.text == client.Local.name + "  erased  you");
         }
     }

@@ -12,27 +12,10 @@ namespace Graphite.Tests
     [Collection("engine")]
     public class PlayTests
     {
-        // as MenuPilot.Click does: the active button of that name
-        static void Press(string name)
-        {
-            var b = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(x => x.name == name);
-            Assert.True(b != null, "no active " + name);
-            b.onClick.Invoke();
-            Game.Run(0.1f);
-        }
-
-        // play, solo, the mode's card, the map's card; another map reloads the scene before play begins
         static GameDirector Play(string mode, int map)
         {
-            Game.Boot();
-            if (!ArtStyle.Chosen) Press("Card graphite");
-            Press("Button play");
-            Press("Card solo");
-            Press("Card " + mode);
-            Press("Card " + MapLibrary.Get(map).name.ToLowerInvariant());
-            for (int f = 0; f < 600 && (GameDirector.I == null || GameDirector.I.CurrentPhase == GameDirector.Phase.Menu); f++)
-                EngineLoop.RunFrame(1f / 60f);
-            var d = GameDirector.I;
+            Game.BootToMenu();
+            var d = Game.Play(mode, map);
             Assert.Equal(map, d.MapIndex);
             d.Player.Invulnerable = true;
             return d;
@@ -107,9 +90,9 @@ namespace Graphite.Tests
 
             // back in the menu the map's card shows it
             Game.Boot();
-            Press("Button play");
-            Press("Card solo");
-            Press("Card waves");
+            Game.Press("Button play");
+            Game.Press("Card solo");
+            Game.Press("Card waves");
             var card = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).First(x => x.name == "Card " + MapLibrary.Get(1).name.ToLowerInvariant());
             Assert.Contains(card.GetComponentsInChildren<Text>(), t => t.text == "best: wave 1");
         }

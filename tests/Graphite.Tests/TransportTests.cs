@@ -24,7 +24,7 @@ namespace Graphite.Tests
             Assert.True(until(), "timed out");
         }
 
-        static ushort FreePort()
+        internal static ushort FreePort()
         {
             using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             s.Bind(new IPEndPoint(IPAddress.Loopback, 0));

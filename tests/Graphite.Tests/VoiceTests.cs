@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Graphite.Game;
 using Graphite.Online;
@@ -30,17 +29,7 @@ namespace Graphite.Tests
             EngineLoop.Reset();
         }
 
-        static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 1f / 60f)
-            {
-                EngineLoop.RunFrame(1f / 60f);
-                Thread.Sleep(1);
-            }
-            return done();
-        }
-
-        static void Pump(Task t) => Assert.True(RunUntil(() => t.IsCompleted, 5f) && !t.IsFaulted, t.Exception?.ToString());
+        static void Pump(Task t) => Assert.True(Game.RunUntil(() => t.IsCompleted, 5f) && !t.IsFaulted, t.Exception?.ToString());
 
         static void Press(Key key)
         {
@@ -88,12 +77,12 @@ namespace Graphite.Tests
             var v = VoiceChat.I;
             v.JoinSession("graphite_ptt");
             // the channel's own participant speaks only while the input device is unmuted
-            Assert.True(RunUntil(() => v.State == VoiceChat.VState.Connected && !v.IsSpeaking(me), 5f), v.Problem);
+            Assert.True(Game.RunUntil(() => v.State == VoiceChat.VState.Connected && !v.IsSpeaking(me), 5f), v.Problem);
             Keyboard.current[Key.T].Set(true);
-            Assert.True(RunUntil(() => v.IsSpeaking(me), 2f));
+            Assert.True(Game.RunUntil(() => v.IsSpeaking(me), 2f));
             Assert.True(v.Transmitting);
             Keyboard.current[Key.T].Set(false);
-            Assert.True(RunUntil(() => !v.IsSpeaking(me), 2f));
+            Assert.True(Game.RunUntil(() => !v.IsSpeaking(me), 2f));
             Assert.False(v.Transmitting);
         }
 
@@ -110,7 +99,7 @@ namespace Graphite.Tests
             SignIn("alice");
             var v = VoiceChat.I;
             v.JoinSession("graphite_room");
-            Assert.True(RunUntil(() => v.IsSpeaking(bob), 5f), v.Problem);
+            Assert.True(Game.RunUntil(() => v.IsSpeaking(bob), 5f), v.Problem);
             VivoxParticipant Bob() => VivoxService.Instance.ActiveChannels["graphite_room"].Single(p => p.PlayerId == bob);
             Assert.False(Bob().IsMuted);
 

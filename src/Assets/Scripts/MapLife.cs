@@ -193,7 +193,6 @@ namespace Graphite.Game
                 else if (m.name == "Level_Dark") _dark = m;
                 else if (m.name == "Level_Light") _light = m;
             }
-            _paper ??= _light ?? _mid; _light ??= _paper; _mid ??= _light; _dark ??= _mid; _ink ??= _dark;
             if (_cube == null)
             {
                 var c = GameObject.CreatePrimitive(PrimitiveType.Cube);

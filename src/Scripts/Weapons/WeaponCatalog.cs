@@ -354,7 +354,7 @@ namespace Graphite.Weapons
         }
 
         public static AttachmentDef Attachment(string id) =>
-            id != null && _attachments.TryGetValue(id, out var a) ? a : null;
+            _attachments.TryGetValue(id, out var a) ? a : null;
 
         public static IEnumerable<WeaponDef> ForSlot(bool sidearm)
         {

@@ -31,8 +31,8 @@ namespace UnityEngine.AI
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            bool found = Sample(sourcePosition, maxDistance, areaMask, out _, out var at, out var d, out _);
-            hit = found ? new NavMeshHit(at, d) : default;
+            bool found = Sample(sourcePosition, maxDistance, areaMask, out _, out var at, out _, out _);
+            hit = found ? new NavMeshHit(at) : default;
             return found;
         }
 
@@ -51,8 +51,8 @@ namespace UnityEngine.AI
         {
             hit = default;
             if (!Sample(sourcePosition, Probe, areaMask, out var grid, out var at, out _, out _)
-                || !grid.Edge(at, 20f, out var edge, out var d)) return false;
-            hit = new NavMeshHit(edge, d);
+                || !grid.Edge(at, 20f, out var edge, out _)) return false;
+            hit = new NavMeshHit(edge);
             return true;
         }
     }
@@ -69,16 +69,9 @@ namespace UnityEngine.AI
 
     public struct NavMeshHit
     {
-        internal NavMeshHit(Vector3 position, float distance)
-        {
-            this.position = position;
-            this.distance = distance;
-            hit = true;
-        }
+        internal NavMeshHit(Vector3 position) { this.position = position; }
 
         public Vector3 position { get; }
-        public float distance { get; }
-        public bool hit { get; }
     }
 
     public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }

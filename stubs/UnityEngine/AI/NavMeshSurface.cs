@@ -19,7 +19,7 @@ namespace Unity.AI.Navigation
         {
             var found = collectObjects == CollectObjects.Children ? GetComponentsInChildren<Collider>() : Object.FindObjectsByType<Collider>();
             var sources = new List<Collider>();
-            int mask = layerMask;
+            int mask = layerMask.m_Mask;
             foreach (var c in found)
                 if (!(c is CharacterController) && (mask & (1 << c.gameObject.layer)) != 0 && c.Live()) sources.Add(c);
             m_Grid = new NavGrid(sources);

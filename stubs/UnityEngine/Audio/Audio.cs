@@ -34,8 +34,6 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++) m_Data[(at + i) % m_Data.Length] = data[i];
             return true;
         }
-
-        internal float[] GetData() => (float[])m_Data.Clone();
     }
 
     public class AudioListener : Behaviour
@@ -66,9 +64,6 @@ namespace UnityEngine
         public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
         public bool isPlaying => m_Playing;
-
-        // Seconds into the clip.
-        internal float time => m_At;
 
         public void Play()
         {

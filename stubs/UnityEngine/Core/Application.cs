@@ -17,7 +17,8 @@ namespace UnityEngine
 
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static RuntimePlatform platform => OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer
+            : OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
 
         // The player's settings (the player program may set them before the first frame).
@@ -68,14 +69,9 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 
         public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null", null);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null", null);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null", Environment.StackTrace);
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogException(Exception exception) => LogException(exception, null);
-
-        public static void LogException(Exception exception, Object context)
+        public static void LogException(Exception exception)
         {
             if (exception == null) return;
             Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");

@@ -7,8 +7,7 @@ namespace UnityEngine
     {
         Action<AsyncOperation> m_Completed;
 
-        public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
+        internal bool isDone { get; private set; }
 
         public event Action<AsyncOperation> completed
         {

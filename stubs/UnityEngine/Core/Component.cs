@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Component and Behaviour: what every component shares.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -11,14 +10,11 @@ namespace UnityEngine
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.m_Transform;
         public override string name { get => m_GameObject?.name ?? ""; set { if (m_GameObject != null) m_GameObject.name = value; } }
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-        public bool CompareTag(string t) => m_GameObject.tag == t;
+        internal bool CompareTag(string t) => m_GameObject.tag == t;
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
+        internal T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
+        internal T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
@@ -58,7 +54,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
+        internal bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
 
         internal virtual void OnEnabledChanged(bool value) { }
     }

@@ -33,13 +33,10 @@ namespace UnityEngine
         public static Action<int> SceneBuilder;
 
         /// <summary>True once Application.Quit went through.</summary>
-        public static bool QuitRequested { get; internal set; }
-
-        /// <summary>The main thread's context: async game code resumes on it.</summary>
-        public static SynchronizationContext Context => s_Context;
+        internal static bool QuitRequested { get; set; }
 
         /// <summary>Runs an action on the main thread at the next frame (thread-safe).</summary>
-        public static void Post(Action a) => s_Context.Post(_ => a(), null);
+        internal static void Post(Action a) => s_Context.Post(_ => a(), null);
 
         internal static void Register(MonoBehaviour b)
         {
@@ -64,7 +61,7 @@ namespace UnityEngine
 
         /// <summary>Runs one frame. With no step given the frame lasts as long as the wall clock says
         /// (or Time.captureDeltaTime when that is set).</summary>
-        public static void RunFrame(float? step = null)
+        internal static void RunFrame(float? step = null)
         {
             SynchronizationContext.SetSynchronizationContext(s_Context);
             s_Context.OwnerThread = Thread.CurrentThread;
@@ -182,7 +179,7 @@ namespace UnityEngine
         }
 
         /// <summary>Destroys every object, the ones kept across loads too, and clears what runs (tests boot afresh).</summary>
-        public static void Reset()
+        internal static void Reset()
         {
             foreach (var go in GameObject.s_Live.ToArray())
                 if (!go.m_Destroyed && go.transform.parent == null) go.DestroyNow();

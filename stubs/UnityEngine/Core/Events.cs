@@ -11,9 +11,8 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         internal readonly List<Delegate> m_Listeners = new List<Delegate>();
-        public void RemoveAllListeners() => m_Listeners.Clear();
 
-        protected void InvokeAll(Action<Delegate> call)
+        internal void InvokeAll(Action<Delegate> call)
         {
             foreach (var l in m_Listeners.ToArray())
             {
@@ -27,7 +26,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_Listeners.Remove(call);
         public void Invoke() => InvokeAll(l => ((UnityAction)l)());
     }
 
@@ -35,7 +33,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Listeners.Remove(call);
-        public void Invoke(T0 arg0) => InvokeAll(l => ((UnityAction<T0>)l)(arg0));
+        internal void Invoke(T0 arg0) => InvokeAll(l => ((UnityAction<T0>)l)(arg0));
     }
 }

@@ -17,8 +17,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool isStatic { get; set; }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -32,7 +30,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
 
         public bool activeInHierarchy
@@ -45,8 +42,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string t) => tag == t;
-
         public void SetActive(bool value)
         {
             if (m_ActiveSelf == value) return;
@@ -57,7 +52,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type))
             {
@@ -69,8 +64,7 @@ namespace UnityEngine
                 return rt;
             }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var r in new[] { req.m_Type0, req.m_Type1 })
-                    if (r != null && GetComponent(r) == null) AddComponent(r);
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             var c = (Component)Activator.CreateInstance(type);
             Attach(c);
             return c;
@@ -86,36 +80,28 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
 
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (var c in m_Components)
                 if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
+        internal T[] GetComponents<T>()
         {
             var list = new List<T>();
             foreach (var c in m_Components) if (!c.m_Destroyed && c is T t) list.Add(t);
             return list.ToArray();
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        internal T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
-        public T GetComponentInChildren<T>(bool includeInactive)
+        internal T GetComponentInChildren<T>(bool includeInactive)
         {
             var l = new List<T>();
             Collect(this, includeInactive, l, true);
             return l.Count > 0 ? l[0] : default;
         }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -124,7 +110,7 @@ namespace UnityEngine
             return l.ToArray();
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        internal void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
         {
             result.Clear();
             Collect(this, includeInactive, result, false);
@@ -146,7 +132,7 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInParent<T>()
+        internal T GetComponentInParent<T>()
         {
             for (var t = m_Transform; t != null; t = t.parent)
             {
@@ -161,13 +147,6 @@ namespace UnityEngine
         {
             foreach (var go in s_Live)
                 if (!go.m_Destroyed && go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (var go in s_Live)
-                if (!go.m_Destroyed && go.tag == tag && go.activeInHierarchy) return go;
             return null;
         }
 

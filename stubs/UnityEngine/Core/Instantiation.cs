@@ -9,8 +9,8 @@ namespace UnityEngine
 {
     static class Instantiation
     {
-        internal static GameObject CloneHierarchy(GameObject src, Transform parent, bool worldStays, bool place,
-            Vector3 pos, Quaternion rot, out Dictionary<Object, Object> map)
+        internal static GameObject CloneHierarchy(GameObject src, Transform parent, bool place, Vector3 pos, Quaternion rot,
+            out Dictionary<Object, Object> map)
         {
             map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             var behaviours = new List<(MonoBehaviour copy, MonoBehaviour original)>();
@@ -19,7 +19,7 @@ namespace UnityEngine
             if (place) root.transform.SetPositionAndRotation(pos, rot);
             if (parent != null)
             {
-                if (worldStays || place) root.transform.SetParent(parent, true);
+                if (place) root.transform.SetParent(parent, true);
                 else root.transform.SetParentRaw(parent);
             }
             foreach (var (copy, original) in behaviours) CopyFields(original, copy, map);

@@ -89,7 +89,7 @@ namespace UnityEngine
         {
             if (m == null) return;
             try { m.Invoke(this, m.GetParameters().Length == 0 ? null : args); }
-            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException, this); }
+            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
         }
 
         // Sends a message by name to this behaviour (the engine's own components use it, e.g. collisions).
@@ -119,19 +119,11 @@ namespace UnityEngine
             routine.Stop();
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in m_Coroutines.ToArray())
-                if (c.Root == routine) c.Stop();
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var c in m_Coroutines.ToArray()) c.Stop();
             m_Coroutines.Clear();
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     // The message methods a behaviour type declares, found once per type.
@@ -210,12 +202,10 @@ namespace UnityEngine
         internal object m_Wait;
         internal float m_WaitUntil;
         internal bool m_Done;
-        internal IEnumerator Root { get; }
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            Root = routine;
             m_Stack.Push(routine);
         }
 
@@ -249,7 +239,7 @@ namespace UnityEngine
                 try { more = top.MoveNext(); }
                 catch (Exception ex)
                 {
-                    Debug.LogException(ex, m_Owner);
+                    Debug.LogException(ex);
                     Stop();
                     return;
                 }

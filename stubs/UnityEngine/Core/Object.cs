@@ -13,7 +13,7 @@ namespace UnityEngine
         string m_Name = "";
         internal bool m_Destroyed;
 
-        public Object()
+        internal Object()
         {
             lock (s_All)
             {
@@ -23,7 +23,6 @@ namespace UnityEngine
         }
 
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
-        public int GetInstanceID() => m_InstanceId;
 
         static bool IsNull(Object o) => o is null || o.m_Destroyed;
         public static implicit operator bool(Object o) => !IsNull(o);
@@ -45,7 +44,7 @@ namespace UnityEngine
             EngineLoop.ScheduleDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj)
+        internal static void DestroyImmediate(Object obj)
         {
             if (IsNull(obj)) return;
             if (obj is GameObject go) go.DestroyNow();
@@ -59,19 +58,12 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.m_DontDestroy = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, default, default, false);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var copy = Clone(original, null, false, position, rotation, true);
-            return copy;
-        }
+            => Clone(original, null, position, rotation, true);
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => Clone(original, parent, worldPositionStays, default, default, false);
-
-        static T Clone<T>(T original, Transform parent, bool worldStays, Vector3 pos, Quaternion rot, bool place) where T : Object
+        static T Clone<T>(T original, Transform parent, Vector3 pos, Quaternion rot, bool place) where T : Object
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -82,7 +74,7 @@ namespace UnityEngine
                 o.name = original.name + "(Clone)";
                 return (T)o;
             }
-            var go = Instantiation.CloneHierarchy(srcGo, parent, worldStays, place, pos, rot, out var map);
+            var go = Instantiation.CloneHierarchy(srcGo, parent, place, pos, rot, out var map);
             if (original is GameObject) return (T)(Object)go;
             return (T)map[original];
         }
@@ -93,7 +85,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
         public static T[] FindObjectsByType<T>() where T : Object => FindAll<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive) where T : Object
@@ -124,5 +115,5 @@ namespace UnityEngine
     }
 
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 }

@@ -44,7 +44,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue)
             => TryGet(key, 'i', out var v) ? int.Parse(v, CultureInfo.InvariantCulture) : defaultValue;
 
-        public static float GetFloat(string key) => GetFloat(key, 0f);
         public static float GetFloat(string key, float defaultValue)
             => TryGet(key, 'f', out var v) ? float.Parse(v, CultureInfo.InvariantCulture) : defaultValue;
 
@@ -53,7 +52,6 @@ namespace UnityEngine
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
 
         public static void Save()
         {

@@ -8,15 +8,15 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly string m_Text;
-        public TextAsset(string text) { m_Text = text ?? ""; }
+        internal TextAsset(string text) { m_Text = text ?? ""; }
         public string text => m_Text;
         public override string ToString() => m_Text;
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+        internal static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        internal static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
     }
 
     public static class Resources

@@ -3,14 +3,12 @@ using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
         internal Scene(int index) { buildIndex = index; }
         public int buildIndex { get; }
-        public string name => "Scene" + buildIndex;
-        public bool IsValid() => buildIndex >= 0;
     }
 
     public static class SceneManager

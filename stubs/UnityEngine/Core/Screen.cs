@@ -2,17 +2,17 @@
 namespace UnityEngine
 {
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public struct RefreshRate
     {
-        public uint numerator, denominator;
+        internal uint numerator, denominator;
         public double value => denominator == 0 ? 0 : (double)numerator / denominator;
     }
 
     public struct Resolution
     {
-        public int width, height;
+        internal int width, height;
         public RefreshRate refreshRateRatio;
         public override string ToString() => width + " x " + height + " @ " + refreshRateRatio.value + "Hz";
     }

@@ -12,9 +12,8 @@ namespace UnityEngine
         public static float unscaledTime => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;
         public static float realtimeSinceStartup => s_Unscaled;
-        public static float fixedTime => s_FixedTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        internal static float fixedDeltaTime { get; } = 0.02f;
+        internal static float maximumDeltaTime { get; } = 1f / 3f;
         public static int frameCount { get; private set; }
 
         public static float timeScale

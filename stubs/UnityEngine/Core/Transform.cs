@@ -19,7 +19,7 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public Transform root
+        internal Transform root
         {
             get
             {
@@ -32,14 +32,6 @@ namespace UnityEngine
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0;
-
-        public void SetAsLastSibling()
-        {
-            if (m_Parent == null) return;
-            m_Parent.m_Children.Remove(this);
-            m_Parent.m_Children.Add(this);
-        }
 
         public bool IsChildOf(Transform p)
         {
@@ -59,8 +51,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -156,18 +146,17 @@ namespace UnityEngine
             get
             {
                 var local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
-                return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+                return m_Parent == null ? local : Matrix4x4.Multiply(m_Parent.localToWorldMatrix, local);
             }
         }
 
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        internal Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
     }
 
     // Its members (rect, anchors, pivot) are in the UI part of the stand-in.

@@ -6,7 +6,7 @@ namespace UnityEngine.InputSystem
 {
     public abstract class InputControl
     {
-        protected InputControl(string displayName) { this.displayName = displayName; }
+        internal InputControl(string displayName) { this.displayName = displayName; }
         public string displayName { get; }
     }
 
@@ -17,7 +17,7 @@ namespace UnityEngine.InputSystem
         TValue m_Before;
 
         // A per-frame control (delta, scroll) goes back to zero the frame after it was set.
-        protected InputControl(string displayName, bool perFrame = false) : base(displayName) { m_PerFrame = perFrame; }
+        internal InputControl(string displayName, bool perFrame = false) : base(displayName) { m_PerFrame = perFrame; }
 
         public TValue ReadValue() => ValueAt(Time.frameCount);
 

@@ -43,10 +43,10 @@ namespace UnityEngine
 
     public struct Color32
     {
-        public byte r;
-        public byte g;
-        public byte b;
-        public byte a;
+        internal byte r;
+        internal byte g;
+        internal byte b;
+        internal byte a;
 
         public Color32(byte r, byte g, byte b, byte a)
         {
@@ -59,6 +59,6 @@ namespace UnityEngine
         static byte ToByte(float f) => (byte)MathF.Round(Mathf.Clamp01(f) * 255f);
 
         public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        internal static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 }

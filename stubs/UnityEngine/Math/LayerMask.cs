@@ -3,9 +3,8 @@ namespace UnityEngine
 {
     public struct LayerMask
     {
-        int _mask;
+        internal int m_Mask;
 
-        public static implicit operator LayerMask(int intVal) => new LayerMask { _mask = intVal };
-        public static implicit operator int(LayerMask mask) => mask._mask;
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
     }
 }

@@ -14,29 +14,13 @@ namespace UnityEngine
 
         Cells _m;
 
-        public float this[int index]
-        {
-            get => _m[index];
-            set => _m[index] = value;
-        }
-
-        public float this[int row, int column]
+        internal float this[int row, int column]
         {
             get => _m[row + column * 4];
             set => _m[row + column * 4] = value;
         }
 
-        public static Matrix4x4 identity
-        {
-            get
-            {
-                var m = new Matrix4x4();
-                m[0, 0] = m[1, 1] = m[2, 2] = m[3, 3] = 1f;
-                return m;
-            }
-        }
-
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        internal static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             var m = new Matrix4x4();
             Vector3 r = q * new Vector3(s.x, 0f, 0f), u = q * new Vector3(0f, s.y, 0f), f = q * new Vector3(0f, 0f, s.z);
@@ -71,7 +55,7 @@ namespace UnityEngine
         }
 
         // Gauss-Jordan with partial pivoting; a singular matrix gives the zero matrix, as in Unity.
-        public Matrix4x4 inverse
+        internal Matrix4x4 inverse
         {
             get
             {
@@ -141,7 +125,7 @@ namespace UnityEngine
             this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
             this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
 
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        internal static Matrix4x4 Multiply(Matrix4x4 a, Matrix4x4 b)
         {
             var m = new Matrix4x4();
             for (int i = 0; i < 4; i++)

@@ -5,12 +5,12 @@ namespace UnityEngine
 {
     public struct Quaternion
     {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
+        internal float x;
+        internal float y;
+        internal float z;
+        internal float w;
 
-        public Quaternion(float x, float y, float z, float w)
+        internal Quaternion(float x, float y, float z, float w)
         {
             this.x = x;
             this.y = y;

@@ -21,7 +21,7 @@ namespace UnityEngine
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
+        internal static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
@@ -50,7 +50,7 @@ namespace UnityEngine
             this = Normalize(this);
         }
 
-        public static Vector3 Normalize(Vector3 value)
+        internal static Vector3 Normalize(Vector3 value)
         {
             float mag = value.magnitude;
             return mag > 1e-5f ? value / mag : zero;

@@ -76,6 +76,27 @@ namespace UnityEngine
             return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z);
         }
 
+        // Whether a world box may show: no plane of the view's frustum has all eight corners outside it.
+        internal bool Sees(Bounds b)
+        {
+            float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            var toLocal = transform.worldToLocalMatrix;
+            Vector3 c = b.center, e = b.extents;
+            int left = 0, right = 0, below = 0, above = 0, near = 0, far = 0;
+            for (int i = 0; i < 8; i++)
+            {
+                var p = toLocal.MultiplyPoint3x4(c + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z));
+                float h = p.z * t, w = h * aspect;
+                if (p.x < -w) left++;
+                if (p.x > w) right++;
+                if (p.y < -h) below++;
+                if (p.y > h) above++;
+                if (p.z < nearClipPlane) near++;
+                if (p.z > farClipPlane) far++;
+            }
+            return left < 8 && right < 8 && below < 8 && above < 8 && near < 8 && far < 8;
+        }
+
         // The ray from the near plane through a screen pixel (the inverse of WorldToScreenPoint).
         internal (Vector3 origin, Vector3 direction) ScreenPointToRay(Vector3 pos)
         {

@@ -26,11 +26,6 @@ namespace UnityEngine
             lock (s_GlobalFloats) s_GlobalFloats[nameID] = value;
         }
 
-        internal static float GetGlobalFloat(int nameID)
-        {
-            lock (s_GlobalFloats) return s_GlobalFloats.TryGetValue(nameID, out var v) ? v : 0f;
-        }
-
         // One shader object per name (the placeholders of the game's authored shaders).
         internal static Shader Find(string name)
         {
@@ -85,6 +80,5 @@ namespace UnityEngine
         public Color GetColor(int nameID) => m_Colors.TryGetValue(nameID, out var c) ? c : default;
 
         public void SetFloat(string name, float value) => m_Floats[Shader.PropertyToID(name)] = value;
-        internal float GetFloat(string name) => m_Floats.TryGetValue(Shader.PropertyToID(name), out var v) ? v : 0f;
     }
 }

@@ -44,9 +44,6 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
         public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(this);
 
-        internal bool isPlaying => m_Playing;
-        internal int particleCount => m_Deaths.Count;
-
         internal override void OnAdded()
         {
             s_Live.Add(this);

@@ -14,7 +14,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool isVisible => enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
+        // Seen by a camera that renders: in its view, as Unity's culling finds it.
+        public bool isVisible => enabled && m_GameObject != null && m_GameObject.activeInHierarchy
+            && Camera.s_All.Exists(c => c.isActiveAndEnabled && c.Sees(bounds));
 
         public Material[] sharedMaterials
         {
@@ -118,8 +120,6 @@ namespace UnityEngine
             }
             m_Positions[index] = position;
         }
-
-        internal Vector3 GetPosition(int index) => m_Positions[index];
 
         internal override Bounds WorldBounds()
         {

@@ -82,8 +82,6 @@ namespace UnityEngine.Rendering
 
         Coefficients m_C;
 
-        internal float this[int rgb, int coefficient] => m_C[rgb * 9 + coefficient];
-
         public void AddAmbientLight(Color color)
         {
             m_C[0] += color.r;

@@ -43,7 +43,7 @@ namespace UnityEngine
                 throw new ArgumentException("Texture rectangle is out of bounds");
             var c = new Color[blockWidth * blockHeight];
             for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) c[j * blockWidth + i] = Pixel(x + i, y + j);
+                for (int i = 0; i < blockWidth; i++) c[j * blockWidth + i] = Color32.ToColor(Pixel(x + i, y + j));
             return c;
         }
 

@@ -85,7 +85,7 @@ namespace UnityEngine.UI
         }
 
         void Refresh() => GetComponent<Canvas>()?.Refresh();
-        protected override void OnEnable() => Refresh();
+        internal override void OnEnable() => Refresh();
         protected override void OnDisable() => Refresh();
     }
 

@@ -8,20 +8,20 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        protected abstract void OnEnable();
+        internal abstract void OnEnable();
         protected abstract void OnDisable();
     }
 
     public interface ISelectHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler { void OnDeselect(BaseEventData eventData); }
+    interface IDeselectHandler { void OnDeselect(BaseEventData eventData); }
     public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
+    interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
 
     public class BaseEventData { }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left }
         public InputButton button { get; set; }
     }
 
@@ -64,7 +64,7 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        protected override void OnEnable() => s_Enabled.Add(this);
+        internal override void OnEnable() => s_Enabled.Add(this);
         protected override void OnDisable() => s_Enabled.Remove(this);
     }
 }

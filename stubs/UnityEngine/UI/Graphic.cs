@@ -89,7 +89,7 @@ namespace UnityEngine.UI
 
         public void SetVerticesDirty() => s_Dirty.Add(this);
 
-        protected void Set<T>(ref T field, T value)
+        internal void Set<T>(ref T field, T value)
         {
             if (EqualityComparer<T>.Default.Equals(field, value)) return;
             field = value;
@@ -119,7 +119,7 @@ namespace UnityEngine.UI
             }
         }
 
-        protected override void OnEnable() => SetVerticesDirty();
+        internal override void OnEnable() => SetVerticesDirty();
         protected override void OnDisable() => new VertexHelper().FillMesh(canvasRenderer);
     }
 
@@ -136,7 +136,7 @@ namespace UnityEngine.UI
         internal virtual void ModifyMesh(VertexHelper vh) => vh.Echo(vh.currentVertCount, vh.currentIndexCount, m_EffectDistance, m_EffectColor);
 
         void Redraw() => GetComponent<Graphic>()?.SetVerticesDirty();
-        protected override void OnEnable() => Redraw();
+        internal override void OnEnable() => Redraw();
         protected override void OnDisable() => Redraw();
     }
 

@@ -5,7 +5,7 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced, Filled }
         public enum FillMethod { Horizontal, Radial360 }
-        public enum Origin360 { Bottom, Right, Top, Left }
+        public enum Origin360 { Left = 3 }
 
         Sprite m_Sprite;
         Type m_Type;

@@ -55,7 +55,7 @@ namespace UnityEngine.UI
         public virtual void OnPointerEnter(PointerEventData eventData) { m_Hovered = true; Tint(); }
         public virtual void OnPointerExit(PointerEventData eventData) { m_Hovered = false; Tint(); }
 
-        protected override void OnEnable() => Tint();
+        internal override void OnEnable() => Tint();
 
         protected override void OnDisable()
         {

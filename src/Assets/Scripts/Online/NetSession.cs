@@ -672,7 +672,7 @@ namespace Graphite.Online
 			return _msg;
 		}
 
-		internal void EndToAll(bool includeSelf, int exceptPeer = -1)
+		internal void EndToAll(bool includeSelf = true, int exceptPeer = -1)
 		{
 			_msg.EndMsg(_msgAt);
 			foreach (NetPlayer p in Players)
@@ -734,12 +734,12 @@ namespace Graphite.Online
 			if (_net == null) return;
 			if (!IsHost)
 			{
-				if (_toHost.Length > 0 && _net.Send(0, _toHost, true)) _toHost.Reset();
+				if (_toHost.Length > 0 && _net.Send(0, _toHost)) _toHost.Reset();
 				return;
 			}
 			foreach (KeyValuePair<int, NetWriter> kv in _outbox)
 			{
-				if (kv.Value.Length > 0 && _net.Send(kv.Key, kv.Value, true)) kv.Value.Reset();
+				if (kv.Value.Length > 0 && _net.Send(kv.Key, kv.Value)) kv.Value.Reset();
 			}
 		}
 

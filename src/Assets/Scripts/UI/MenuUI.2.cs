@@ -348,7 +348,7 @@ namespace Graphite.UI
         // A sketch card: a hand-drawn border (4 pencil pieces), a doodle
         // in the middle, and text — marker title above pencil description.
         private SketchCard Card(Transform parent, Vector2 pos, Vector2 size,
-            string title, string blurb, System.Action<RectTransform> doodle, System.Action onClick, float tilt)
+            string title, string blurb, System.Action<RectTransform> doodle, System.Action onClick, float rot)
         {
             var root = Rect("Card " + title, parent, Center, Center, pos, size);
             var hit = root.gameObject.AddComponent<Image>();     // transparent click target
@@ -383,7 +383,7 @@ namespace Graphite.UI
             badge.fillMethod = Image.FillMethod.Radial360; badge.enabled = false;
             var card = root.gameObject.AddComponent<SketchCard>();
             card.targetGraphic = hit;
-            card.Setup(f, shadow, segs, badge, tilt);
+            card.Setup(f, shadow, segs, badge, rot);
             card.onClick.AddListener(() => onClick());
             return card;
         }

@@ -31,7 +31,7 @@ namespace Graphite.UI
 
         // The status bars in the viewing panel. "damage" is the whole burst — pellets times
         // per-pellet damage — so a shotgun and a rifle are directly comparable.
-        private static readonly (string label, Func<WeaponStats, float> fill, Func<WeaponStats, string> text, Func<WeaponStats, WeaponStats, string> delta)[] Stats =
+        private static readonly (string name, Func<WeaponStats, float> value, Func<WeaponStats, string> text, Func<WeaponStats, WeaponStats, string> delta)[] Stats =
         {
             ("damage",      s => Mathf.Clamp01(s.damage * s.pellets / 140f),
                             s => s.pellets > 1 ? $"{s.pellets} x {s.damage:0}" : $"{s.damage:0}",

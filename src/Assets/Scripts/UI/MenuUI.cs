@@ -288,7 +288,7 @@ namespace Graphite.UI
             for (int i = 0; i < Stats.Length; i++)
             {
                 float y = 150 - i * 37;
-                Label(card, Stats[i].label, 28, TextAnchor.MiddleRight, Center, new Vector2(1, 0.5f),
+                Label(card, Stats[i].name, 28, TextAnchor.MiddleRight, Center, new Vector2(1, 0.5f),
                       new Vector2(-150, y), new Vector2(220, 36), Ink);
 
                 // The empty trough the bar lives in, then the bar, then the pencil line of the
@@ -411,8 +411,8 @@ namespace Graphite.UI
             var bare = WeaponStats.Compute(def, def.options.ToDictionary(kv => kv.Key, kv => kv.Value[0]));
             for (int i = 0; i < Stats.Length; i++)
             {
-                float v = Mathf.Clamp01(Stats[i].fill(cur));
-                float b = Mathf.Clamp01(Stats[i].fill(bare));
+                float v = Mathf.Clamp01(Stats[i].value(cur));
+                float b = Mathf.Clamp01(Stats[i].value(bare));
                 _bars[i].fill.fillAmount = Mathf.Max(0.02f, v);
                 _bars[i].ghost.rectTransform.anchoredPosition =
                     new Vector2(-130f + BarW * b, _bars[i].ghost.rectTransform.anchoredPosition.y);

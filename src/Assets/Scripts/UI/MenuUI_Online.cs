@@ -426,15 +426,15 @@ namespace Graphite.UI
 
             var cardSize = new Vector2(400f, 296f);
             var first = Card(sheet, new Vector2(-420f, 132f), cardSize, "waves", "hold out against endless sketches. they keep coming, you keep reloading", DoodleWaves,
-                () => PickMode(GameDirector.GameMode.Waves), tilt: -1.4f);
+                () => PickMode(GameDirector.GameMode.Waves), rot: -1.4f);
             Card(sheet, new Vector2(0f, 132f), cardSize, "free-for-all", "you vs seven mannequins  ·  first to " + 15 + "  ·  kills hand you back ammo", DoodleFfa,
-                () => PickMode(GameDirector.GameMode.FreeForAll), tilt: 0.7f);
+                () => PickMode(GameDirector.GameMode.FreeForAll), rot: 0.7f);
             Card(sheet, new Vector2(420f, 132f), cardSize, "team deathmatch", "you and three pencils vs four inks  ·  first team to " + 30, DoodleTeams,
-                () => PickMode(GameDirector.GameMode.TeamDeathmatch), tilt: 1.3f);
+                () => PickMode(GameDirector.GameMode.TeamDeathmatch), rot: 1.3f);
 
             // the range gets its own row below the three modes
             Card(sheet, new Vector2(0f, -190f), cardSize, "shooting range", "lanes out to 100 m, a walking target, takedown practice  ·  try any build", DoodleRange,
-                () => GameDirector.I.StartMatch(GameDirector.GameMode.ShootingRange, MapLibrary.RangeIndex), tilt: -0.9f);
+                () => GameDirector.I.StartMatch(GameDirector.GameMode.ShootingRange, MapLibrary.RangeIndex), rot: -0.9f);
 
             p.first = first;
             MenuButton(sheet, "back", null, new Vector2(0f, -428f), 54, () => Go(_play, _playKind));
@@ -453,9 +453,9 @@ namespace Graphite.UI
 
             var size = new Vector2(500f, 420f);
             var solo = Card(sheet, new Vector2(-280f, -30f), size, "solo", "vs the mannequins  ·  waves, free-for-all, teams  ·  the range", DoodleSolo,
-                () => Go(_playKind, _play), tilt: -1.2f);
+                () => Go(_playKind, _play), rot: -1.2f);
             Card(sheet, new Vector2(280f, -30f), size, "multiplayer", "find a match online  ·  free-for-all or teams  ·  voice and text chat", DoodleOnline,
-                OpenMultiplayer, tilt: 1.1f);
+                OpenMultiplayer, rot: 1.1f);
             _onlineNote = Label(sheet, "", 26, TextAnchor.MiddleCenter, Center, Center,
                 new Vector2(0f, -282f), new Vector2(1100f, 40f), Pencil);
 

@@ -14,12 +14,12 @@ namespace Graphite.UI
             string placeholder, InputField.ContentType contentType, int characterLimit, string purpose = null)
         {
             var a = GraphiteAssets.I;
-            float height = size + 16f;
-            var box = Rect("Input " + name, parent, new Vector2(0.5f, 0.5f), pos, new Vector2(width, height));
+            var mid = new Vector2(0.5f, 0.5f);
+            var box = SketchUIBehaviour.Rect("Input " + name, parent, mid, mid, mid, pos, new Vector2(width, size + 16f));
             var hit = box.gameObject.AddComponent<Image>(); // invisible: the field's clickable area
             hit.color = new Color(1f, 1f, 1f, 0.001f);
 
-            var rule = Rect("Rule", box, new Vector2(0f, 0f), new Vector2(0f, 2f), new Vector2(width, 6f));
+            var rule = SketchUIBehaviour.Rect("Rule", box, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(0f, 2f), new Vector2(width, 6f));
             var ruleImg = rule.gameObject.AddComponent<Image>();
             ruleImg.sprite = a.stroke;
             ruleImg.color = SketchUIBehaviour.Ink;
@@ -53,24 +53,10 @@ namespace Graphite.UI
             return field;
         }
 
-        static RectTransform Rect(string name, Transform parent, Vector2 anchor, Vector2 pos, Vector2 size)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            var r = (RectTransform)go.transform;
-            r.anchorMin = r.anchorMax = anchor;
-            r.pivot = anchor;
-            r.anchoredPosition = pos;
-            r.sizeDelta = size;
-            return r;
-        }
-
         // A line of handwriting filling the box above its rule.
         static Text Write(RectTransform box, string name, string value, int size, Color color, Material material)
         {
-            var r = Rect(name, box, new Vector2(0f, 0f), new Vector2(8f, 6f), Vector2.zero);
-            r.anchorMax = new Vector2(1f, 1f);
-            r.sizeDelta = new Vector2(-16f, -8f);
+            var r = SketchUIBehaviour.Rect(name, box, Vector2.zero, Vector2.one, Vector2.zero, new Vector2(8f, 6f), new Vector2(-16f, -8f));
             var t = r.gameObject.AddComponent<Text>();
             t.font = SketchUIBehaviour.HandwritingFont;
             t.fontSize = size;

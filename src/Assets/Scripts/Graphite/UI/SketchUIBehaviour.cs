@@ -65,7 +65,7 @@ namespace Graphite.UI
             return go.transform as RectTransform;
         }
 
-        protected static RectTransform Rect(string name, Transform parent,
+        protected internal static RectTransform Rect(string name, Transform parent,
             Vector2 anchorMin, Vector2 anchorMax, Vector2 pivot, Vector2 pos, Vector2 size)
         {
             var go = new GameObject(name, typeof(RectTransform));

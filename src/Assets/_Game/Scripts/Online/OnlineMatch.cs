@@ -401,7 +401,7 @@ namespace Graphite.Online
             float now = Net.ServerTime;
             EndTime = now + Info.timeLimit;
             var w = Net.AllMsg(Msg.Go); w.I32(Info.id); w.F32(EndTime);
-            Net.EndToAll(true);
+            Net.EndToAll();
             // spawn everyone who's loaded, staggered a touch
             int i = 0;
             foreach (var p in Net.Players)
@@ -486,7 +486,7 @@ namespace Graphite.Online
                                        flags = StateFlags.Grounded });
             var w = Net.AllMsg(Msg.Respawn);
             w.U8(s.id); w.Vec3(sp.pos); w.Angle(sp.yaw);
-            Net.EndToAll(true);
+            Net.EndToAll();
         }
 
         /// <summary>Far from opponents; in teams, closer to your own side.</summary>
@@ -685,7 +685,7 @@ namespace Graphite.Online
 
             var fx = Net.AllMsg(Msg.HitFx);
             fx.U8(victimId); fx.Vec3(point); fx.Vec3Small(dir); fx.Bool(dead); fx.F32(amount);
-            Net.EndToAll(true);
+            Net.EndToAll();
 
             if (dead) HostKill(v, attackerId, head, weapon, dir);
             return dead;
@@ -708,7 +708,7 @@ namespace Graphite.Online
 
             var w = Net.AllMsg(Msg.Death);
             w.U8(v.id); w.U8(killerId); w.Bool(head); w.U8(weapon); w.Vec3Small(dir);
-            Net.EndToAll(true);
+            Net.EndToAll();
             HostSendScore();
 
             int limit = Info.killLimit;
@@ -726,7 +726,7 @@ namespace Graphite.Online
             w.I16((short)TeamScore[1]);
             w.U8((byte)_sim.Count);
             foreach (var s in _sim.Values) { w.U8(s.id); w.I16((short)s.kills); w.I16((short)s.deaths); }
-            Net.EndToAll(true);
+            Net.EndToAll();
             foreach (var p in Net.Players)
                 if (_sim.TryGetValue(p.id, out var s)) { p.kills = s.kills; p.deaths = s.deaths; }
             Net.MarkRoomDirty();
@@ -756,7 +756,7 @@ namespace Graphite.Online
             }
             var w = Net.AllMsg(Msg.MatchOver);
             w.U8(kind); w.U8(who); w.Bool(timeUp);
-            Net.EndToAll(true);
+            Net.EndToAll();
             Net.ScheduleBackToRoom(9f);
         }
 

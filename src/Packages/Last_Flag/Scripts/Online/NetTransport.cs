@@ -132,7 +132,7 @@ namespace Graphite.Online
             }
         }
 
-        public bool Send(int peer, NetWriter w, bool reliable)
+        public bool Send(int peer, NetWriter w, bool reliable = true)
         {
             if (!_driver.IsCreated || w.Length == 0) return true;
             int slot = IsHost ? peer - 1 : 0;
