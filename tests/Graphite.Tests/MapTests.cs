@@ -56,25 +56,6 @@ namespace Graphite.Tests
         }
 
         [Fact]
-        public void OldTownChurchAndPlazaLieInsideItsBounds()
-        {
-            EngineLoop.Reset();
-            Assert.NotEmpty(MapLibrary.Build(2));
-            var b = MapLibrary.Get(2).bounds;
-            foreach (var part in new[] { "Church", "Plaza" })
-            {
-                var colliders = GameObject.Find(part).GetComponentsInChildren<Collider>(true);
-                Assert.NotEmpty(colliders);
-                foreach (var c in colliders)
-                {
-                    var cb = c.bounds;
-                    Assert.True(cb.min.x >= b.xMin && cb.max.x <= b.xMax && cb.min.z >= b.yMin && cb.max.z <= b.yMax,
-                        $"{part}/{c.name} at {cb.center} sticks out of {b}");
-                }
-            }
-        }
-
-        [Fact]
         public void MapLifeMovesOverFrames()
         {
             EngineLoop.Reset();

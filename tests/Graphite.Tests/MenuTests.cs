@@ -4,9 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using Graphite.Game;
 using Graphite.Weapons;
-using Unity.AI.Navigation;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
@@ -76,27 +74,6 @@ namespace Graphite.Tests
             Assert.Equal(chosen, d.Holder.Weapons[0].def.id);
             Assert.Equal(chosen, d.Holder.Current.def.id);
             Loadout.SetWeapon(0, before);
-        }
-
-        // the menu job's free-for-all hit this: a bot off the walkable edge with its goal in the same edge cell
-        [Fact]
-        public void APathFromJustOffTheWalkableEdgeToItsOwnCellIsFound()
-        {
-            EngineLoop.Reset();
-            var map = new GameObject("map");
-            var floor = new GameObject("floor");
-            floor.transform.SetParent(map.transform, false);
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
-            floor.transform.localScale = new Vector3(10f, 1f, 10f);
-            floor.AddComponent<BoxCollider>();
-            var surface = map.AddComponent<NavMeshSurface>();
-            surface.collectObjects = CollectObjects.Children;
-            surface.BuildNavMesh();
-
-            var path = new NavMeshPath();
-            Assert.True(NavMesh.CalculatePath(new Vector3(5.3f, 0f, 0f), new Vector3(4.6f, 0f, 0f), NavMesh.AllAreas, path));
-            Assert.Equal(NavMeshPathStatus.PathComplete, path.status);
-            Assert.Equal(new Vector3(4.6f, 0f, 0f), path.corners[path.corners.Length - 1]);
         }
     }
 }

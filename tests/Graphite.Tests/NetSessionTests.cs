@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Graphite.Game;
 using Graphite.Online;
 using UnityEngine;
@@ -23,13 +25,20 @@ namespace Graphite.Tests
             return go.AddComponent<NetSession>();
         }
 
+        static ushort FreePort()
+        {
+            using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            return (ushort)((IPEndPoint)s.LocalEndPoint).Port;
+        }
+
         static (NetSession host, NetSession client) Pair()
         {
             Assert.Equal(GameDirector.Phase.Menu, Game.Boot().CurrentPhase);
             UnityEngine.Object.DestroyImmediate(NetSession.I);   // the start's own session
             var client = Session("Client");
             var host = Session("Host");
-            ushort port = TransportTests.FreePort();
+            ushort port = FreePort();
             // a map other than the one shown: the match reloads the scene, so both sessions' loads meet one director
             host.HostDirect(port, OnlineMode.FreeForAll, GameDirector.I.MapIndex == 1 ? 2 : 1);
             client.JoinDirect("127.0.0.1", port);
@@ -50,6 +59,26 @@ namespace Graphite.Tests
             Assert.True(Game.RunUntil(() => OnlineChat.History.Count(l => l.text == "hello host" && l.from == client.Local.name) == 2, 3f));
             host.SendChat("hello client");
             Assert.True(Game.RunUntil(() => OnlineChat.History.Count(l => l.text == "hello client" && l.from == host.Local.name) == 2, 3f));
+        }
+
+        [Fact]
+        public void FindMatchHostsALobbyThatAnotherPlayersFindMatchJoins()
+        {
+            Game.Boot();
+            UnityEngine.Object.DestroyImmediate(NetSession.I);
+            var client = Session("Client");
+            var host = Session("Host");
+            Account.DevSignIn("alice");                // each finds the match under its own account
+            host.FindMatch(OnlineMode.TeamDeathmatch, 3);
+            Assert.True(Game.RunUntil(() => host.Phase == SessionPhase.Room, 10f), host.Error);
+            Assert.True(host.IsHost);
+
+            Account.DevSignIn("bob");
+            client.FindMatch(OnlineMode.TeamDeathmatch, 3);
+            Assert.True(Game.RunUntil(() => client.Phase == SessionPhase.Room && client.Players.Count == 2, 10f), client.Error);
+            Assert.False(client.IsHost);
+            Assert.Equal(host.LobbyId, client.LobbyId);
+            Assert.Equal(new[] { "alice", "bob" }, host.Players.Select(p => p.name).OrderBy(n => n));
         }
 
         [Fact]

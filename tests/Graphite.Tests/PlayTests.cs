@@ -26,6 +26,8 @@ namespace Graphite.Tests
         {
             var d = Play("waves", 1);
             Assert.Equal(GameDirector.GameMode.Waves, d.Mode);
+            Assert.Equal("wave 1", HudTests.Text(d.Hud, "_wave"));
+            Assert.Equal("0", HudTests.Text(d.Hud, "_score"));
             GInput.Virtual = new GInput.VirtualInput { active = true };
             Game.Run(1f);                                  // the rifle comes up
             var pt = d.Player.transform;
@@ -48,6 +50,15 @@ namespace Graphite.Tests
             Assert.True(d.Holder.Current.Ammo < ammo);
             Assert.Equal(1, d.Kills);
             Assert.True(d.Score >= 110, "score " + d.Score);   // 100 a kill, 10 a wave, 50 more for the head
+            Game.Run(0.1f);
+            Assert.Equal(d.Score.ToString(), HudTests.Text(d.Hud, "_score"));
+            Assert.Equal(d.EnemiesLeft + " left", HudTests.Text(d.Hud, "_left"));
+
+            d.TestClearQueue();
+            foreach (var left in EnemyAI.All.ToArray()) left.TakeHit(10000f, d.Player.EyePoint, d.Player);
+            Game.Run(4.5f);                                // cleared, bonus, then the next wave
+            Assert.Equal("wave 2", HudTests.Text(d.Hud, "_wave"));
+            Assert.Equal(d.Score.ToString(), HudTests.Text(d.Hud, "_score"));
         }
 
         [Fact]

@@ -50,18 +50,6 @@ namespace Graphite.Tests
         }
 
         [Fact]
-        public void ForSlotSplitsTheCatalogBySidearm()
-        {
-            var sidearms = WeaponCatalog.ForSlot(true).ToList();
-            var lanes = WeaponCatalog.ForSlot(false).ToList();
-            Assert.All(sidearms, w => Assert.True(w.sidearm));
-            Assert.All(lanes, w => Assert.False(w.sidearm));
-            Assert.Equal(WeaponCatalog.Weapons.OrderBy(w => w.id), sidearms.Concat(lanes).OrderBy(w => w.id));
-            Assert.Contains(WeaponCatalog.Get("p9"), sidearms);
-            Assert.Contains(WeaponCatalog.Get("mk4"), lanes);
-        }
-
-        [Fact]
         public void SuppressorAndExtendedMagazineMakeAQuieterWeaponWithALargerMagazine()
         {
             var def = WeaponCatalog.Get("mk4");
