@@ -74,8 +74,12 @@ namespace Graphite.Tests
             Game.Run(0.1f);
             Assert.Equal(1, d.Match.PlayerEntry.kills);
             Assert.Equal("you  erased  " + bot.name.ToLowerInvariant(), d.Match.Feed.Last(x => x.involvesPlayer).text);
+            var popup = HudTests.Field<Text>(d.Hud, "_popup");
+            Assert.Equal("erased " + bot.name.ToLowerInvariant(), popup.text);      // the kill's own note, then the lead it gave
+            Game.Run(1.25f);
+            Assert.Equal("you take the lead", popup.text);
 
-            Game.Run(5.5f);                                // a bot waits 4.5 s, then draws in again
+            Game.Run(4.3f);                                // a bot waits 4.5 s, then draws in again
             Assert.NotSame(body, bot.current);
             Assert.Contains((EnemyAI)bot.current, EnemyAI.All);
         }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Graphite.Game;
 using Graphite.Online;
 using Graphite.Weapons;
@@ -35,6 +36,8 @@ namespace Graphite.UI
 
         float _announcedAt = -10f, _hintFrom = -10f, _hintUntil = -10f, _popupAt = -10f;
         float _fpsAvg = 1f / 60f, _fpsShownAt;
+        // popups waiting their turn; the latest goes first, so a kill's own note comes before what the match says of it
+        readonly List<(string text, bool loud)> _popups = new List<(string text, bool loud)>();
 
         void Awake()
         {
@@ -129,8 +132,10 @@ namespace Graphite.UI
             _hintUntil = _hintFrom + seconds;
         }
 
-        /// A short note under the crosshair; a loud one is bigger and in ink.
-        public void Popup(string text, bool loud)
+        /// A short note under the crosshair; a loud one is bigger and in ink. Notes posted together show one after the other.
+        public void Popup(string text, bool loud) => _popups.Add((text, loud));
+
+        void ShowPopup(string text, bool loud)
         {
             _popup.text = text;
             _popup.fontSize = loud ? 46 : 34;
@@ -152,6 +157,12 @@ namespace Graphite.UI
             _announce.alpha = age < AnnounceHold ? 1f : 1f - Mathf.Clamp01((age - AnnounceHold) / AnnounceFade);
             _announceRoot.localScale = Vector3.one * Mathf.Lerp(0.85f, 1f, Ease.OutBack(Mathf.Clamp01(age / 0.25f)));
             SetAlpha(_hint, Mathf.Clamp01((now - _hintFrom) / 0.3f) * Mathf.Clamp01((_hintUntil - now) / 0.6f));
+            if (_popups.Count > 0 && now - _popupAt >= PopupLife)
+            {
+                var next = _popups[_popups.Count - 1];
+                _popups.RemoveAt(_popups.Count - 1);
+                ShowPopup(next.text, next.loud);
+            }
             float pop = (now - _popupAt) / PopupLife;
             SetAlpha(_popup, 1f - Mathf.Clamp01((pop - 0.6f) / 0.4f));
             _popup.rectTransform.anchoredPosition = new Vector2(0f, -110f + Mathf.Clamp01(pop) * 30f);
@@ -249,7 +260,7 @@ namespace Graphite.UI
                     : "first to " + m.Limit);
                 FillScoreboard(_rows, m);
             }
-            SetText(_center, dead ? "redrawing you in " + Mathf.CeilToInt(Mathf.Max(0f, m.PlayerRespawnAt - now)) : "");
+            SetText(_center, dead && m.PlayerRespawnAt > now ? "redrawing you in " + Mathf.CeilToInt(m.PlayerRespawnAt - now) : "");
             _center.rectTransform.anchoredPosition = new Vector2(0f, board ? -390f : -150f);
         }
 
