@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using Graphite.Game;
 using Graphite.Online;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace Graphite.Tests
@@ -91,6 +92,28 @@ namespace Graphite.Tests
             Assert.Equal(host.Map, client.Map);
             Assert.Equal(OnlineMode.FreeForAll, client.Mode);
             Assert.True(Game.RunUntil(() => OnlineMatch.I != null && OnlineMatch.I.Ready && GameDirector.I.MapIndex == host.Map, 10f));
+        }
+
+        [Fact]
+        public void InTheMatchChatLinesTypedOneAfterAnotherAllReachTheOtherSide()
+        {
+            var (host, client) = Pair();
+            host.StartMatch();
+            Assert.True(Game.RunUntil(() => OnlineMatch.I != null && OnlineMatch.I.Ready
+                && GameDirector.I.CurrentPhase == GameDirector.Phase.Combat, 10f));
+            foreach (var line in new[] { "first line", "second line" })
+            {
+                // Enter opens the chat box, the line is typed, Enter sends it
+                for (int enter = 0; enter < 2; enter++)
+                {
+                    Keyboard.current.enterKey.Set(true);
+                    Game.Run(0.2f);
+                    Keyboard.current.enterKey.Set(false);
+                    Game.Run(0.1f);
+                    if (enter == 0) Keyboard.current.Type(line);
+                }
+                Assert.True(Game.RunUntil(() => OnlineChat.History.Count(l => l.text == line && l.from == host.Local.name) == 2, 3f), line);
+            }
         }
 
         [Fact]

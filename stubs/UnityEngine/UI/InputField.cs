@@ -15,7 +15,7 @@ namespace UnityEngine.UI
 
         static InputField s_Focused;
         string m_Text = "", m_Original = "";
-        int m_Caret, m_CharacterLimit;
+        int m_Caret, m_CharacterLimit, m_ActivatedFrame = -1;
         bool m_Focused;
         ContentType m_ContentType;
         Text m_TextComponent;
@@ -57,6 +57,7 @@ namespace UnityEngine.UI
             if (s_Focused != null && s_Focused != this) s_Focused.DeactivateInputField();
             s_Focused = this;
             m_Focused = true;
+            m_ActivatedFrame = Time.frameCount;
             m_Original = m_Text;
             m_Caret = m_Text.Length;
             var es = EventSystem.current;
@@ -113,9 +114,10 @@ namespace UnityEngine.UI
             if (m_Placeholder != null) m_Placeholder.enabled = m_Text.Length == 0;
         }
 
+        // as Unity's activation takes effect on the next frame, the Enter or Escape that activated the field doesn't end its edit
         void Update()
         {
-            if (!m_Focused) return;
+            if (!m_Focused || m_ActivatedFrame == Time.frameCount) return;
             var k = Keyboard.current;
             if (k.escapeKey.wasPressedThisFrame)
             {
