@@ -56,6 +56,30 @@ namespace Graphite.Tests
         }
 
         [Fact]
+        public void APlayerWalkingUpTheRuinsRubbleRampStandsOnItsTop()
+        {
+            Game.BootToMenu();
+            var d = Game.Start(GameDirector.GameMode.Waves, 3);
+            d.Player.Invulnerable = true;
+            // the ramp's mesh rises along its -x to the slab: from a step before its foot, walk that way past its top edge
+            var ramp = GameObject.Find("RubbleRamp").transform;
+            var b = ramp.GetComponent<MeshFilter>().sharedMesh.bounds;
+            var up = ramp.TransformDirection(Vector3.left);
+            float yaw = Mathf.Atan2(up.x, up.z) * Mathf.Rad2Deg;
+            d.Motor.Teleport(ramp.TransformPoint(new Vector3(b.max.x + 0.6f, 0.05f, b.center.z)), yaw);
+            d.PCam.SetYawPitch(yaw, 0f);
+            GInput.Virtual = new GInput.VirtualInput { active = true, move = new Vector2(0f, 1f) };
+            Game.RunUntil(() => ramp.InverseTransformPoint(d.Player.transform.position).x < b.min.x - 0.3f, 5f);
+            GInput.Virtual = new GInput.VirtualInput { active = true };
+            Game.Run(0.5f);
+            GInput.Virtual = default;
+
+            var at = ramp.InverseTransformPoint(d.Player.transform.position);
+            Assert.True(d.Motor.Grounded && at.x < b.min.x && Mathf.Abs(at.y - b.max.y) < 0.1f,
+                $"at {at} by the ramp, its top {b.max.y} at x {b.min.x}");
+        }
+
+        [Fact]
         public void MapLifeMovesOverFrames()
         {
             EngineLoop.Reset();

@@ -23,8 +23,9 @@ namespace UnityEngine.AI
 
         internal NavGrid(List<Collider> sources)
         {
-            // the tops: the face of each box whose normal is nearest up, when it is within the slope
-            var tops = new List<(Vector3 c, Vector3 n, Vector3 u, Vector3 v)>();
+            // the tops: the face of each box whose normal is nearest up and each face of a hull, when within the slope
+            // (a hull's over its bounds, keeping the cells on its surface)
+            var tops = new List<(Vector3 c, Vector3 n, Vector3 u, Vector3 v, Collider src)>();
             float minSlope = Mathf.Cos(MaxSlope * Mathf.Deg2Rad);
             float x0 = float.MaxValue, z0 = float.MaxValue, x1 = float.MinValue, z1 = float.MinValue;
             foreach (var s in sources)
@@ -33,15 +34,19 @@ namespace UnityEngine.AI
                 int up = 0;
                 for (int i = 1; i < 3; i++) if (Mathf.Abs(Axis(s, i).y) > Mathf.Abs(Axis(s, up).y)) up = i;
                 var n = Axis(s, up) * Mathf.Sign(Axis(s, up).y);
-                if (n.y < minSlope) continue;
-                int i1 = (up + 1) % 3, i2 = (up + 2) % 3;
-                tops.Add((s.m_C + n * s.m_E[up], n, Axis(s, i1) * s.m_E[i1], Axis(s, i2) * s.m_E[i2]));
+                int i1 = (up + 1) % 3, i2 = (up + 2) % 3, had = tops.Count;
+                if (n.y >= minSlope) tops.Add((s.m_C + n * s.m_E[up], n, Axis(s, i1) * s.m_E[i1], Axis(s, i2) * s.m_E[i2], s));
+                foreach (var (h, d) in s.m_Hull)
+                    if (h.y >= minSlope)
+                        tops.Add((new Vector3(s.m_C.x, (d - h.x * s.m_C.x - h.z * s.m_C.z) / h.y, s.m_C.z), h,
+                            Vector3.right * (s.m_Max.x - s.m_C.x), Vector3.forward * (s.m_Max.z - s.m_C.z), s));
+                if (tops.Count == had) continue;
                 x0 = Mathf.Min(x0, s.m_Min.x); z0 = Mathf.Min(z0, s.m_Min.z);
                 x1 = Mathf.Max(x1, s.m_Max.x); z1 = Mathf.Max(z1, s.m_Max.z);
             }
             if (tops.Count == 0) { x0 = z0 = x1 = z1 = 0f; }
             float area = 0f;
-            foreach (var (_, _, u, v) in tops) area += 4f * Mathf.Abs(u.x * v.z - u.z * v.x);
+            foreach (var (_, _, u, v, _) in tops) area += 4f * Mathf.Abs(u.x * v.z - u.z * v.x);
             m_Size = area / (0.25f * 0.25f) > MaxCells ? 0.5f : 0.25f;
             m_X0 = x0 - m_Size;
             m_Z0 = z0 - m_Size;
@@ -51,7 +56,7 @@ namespace UnityEngine.AI
             // every cell centre inside a top, in its column, lowest first
             var keys = new List<long>();
             var cells = new List<(int col, float a, float b, float c)>();
-            foreach (var (c, n, u, v) in tops)
+            foreach (var (c, n, u, v, src) in tops)
             {
                 float a = -n.x / n.y, b = -n.z / n.y, k = c.y - a * c.x - b * c.z;
                 float det = u.x * v.z - u.z * v.x;
@@ -67,6 +72,7 @@ namespace UnityEngine.AI
                         if (s < -1f || s > 1f || t < -1f || t > 1f) continue;
                         // the height in millimetres above -1000 m sorts a column's cells
                         float y = a * (px + c.x) + b * (pz + c.z) + k;
+                        if (src.m_Hull.Length > 0 && src.Distance(new Vector3(px + c.x, y, pz + c.z), out _, out _) > 1e-3f) continue;
                         keys.Add(((long)(iz * m_W + ix) << 32) | (uint)Mathf.Clamp((y + 1000f) * 1000f, 0f, 4e9f));
                         cells.Add((iz * m_W + ix, a, b, k));
                     }

@@ -6,7 +6,20 @@ namespace UnityEngine
         Vector3 Axis(int i) => i == 0 ? m_U0 : i == 1 ? m_U1 : m_U2;
 
         // Signed distance from p to the solid (negative inside), the nearest surface point and the outward normal there.
+        // A hull's is its box's or its farthest plane's, whichever is farther: exact inside and off its faces, a little
+        // short off the edges its planes make.
         internal float Distance(Vector3 p, out Vector3 q, out Vector3 n)
+        {
+            float f = Solid(p, out q, out n);
+            foreach (var (h, d) in m_Hull)
+            {
+                float s = Vector3.Dot(h, p) - d;
+                if (s > f) { f = s; n = h; q = p - h * s; }
+            }
+            return f;
+        }
+
+        float Solid(Vector3 p, out Vector3 q, out Vector3 n)
         {
             if (m_Kind != Box)
             {
@@ -46,7 +59,7 @@ namespace UnityEngine
             Vector3 at;
             if (m_Kind == Ball) at = OnSegment(a, b, m_P0);
             else if (m_Kind == Pill) at = SegmentPoint(a, b, m_P0, m_P1);
-            else at = AlongAxis(a, b, out var found) ? found : a + (b - a) * Lowest(a, b);
+            else at = m_Hull.Length == 0 && AlongAxis(a, b, out var found) ? found : a + (b - a) * Lowest(a, b);
             return Distance(at, out q, out n);
         }
 
@@ -73,11 +86,13 @@ namespace UnityEngine
         // How deep a capsule a-b of radius r sinks into the solid (<= 0: apart) and the way out.
         internal float Contact(Vector3 a, Vector3 b, float r, out Vector3 n) => r - SegmentDistance(a, b, out _, out n);
 
-        // How upward the surface at q faces: for a box the most upward face through q (an edge stands on its top).
+        // How upward the surface at q faces: for a box (or hull) the most upward face through q (an edge stands on its top).
         internal float Upness(Vector3 q, Vector3 n)
         {
             if (m_Kind != Box) return n.y;
             float up = n.y;
+            foreach (var (h, hd) in m_Hull)
+                if (Mathf.Abs(Vector3.Dot(h, q) - hd) < 1e-3f) up = Mathf.Max(up, h.y);
             var d = q - m_C;
             for (int i = 0; i < 3; i++)
             {
@@ -143,9 +158,22 @@ namespace UnityEngine
                 if (t1 > tin) { tin = t1; face = i; }
                 tout = Mathf.Min(tout, t2);
             }
+            // a hull's planes: the ray enters where it crosses one it heads into, leaves where it crosses one it heads out of
+            var hn = Vector3.zero;
+            foreach (var (h, hd) in m_Hull)
+            {
+                float po = Vector3.Dot(h, o) - hd, dd = Vector3.Dot(h, d);
+                if (Mathf.Abs(dd) < 1e-9f)
+                {
+                    if (po > 0f) { t = 0f; return false; }
+                    continue;
+                }
+                if (dd > 0f) tout = Mathf.Min(tout, -po / dd);
+                else if (-po / dd > tin) { tin = -po / dd; face = 3; hn = h; }
+            }
             t = tin;
             if (face < 0 || tin > tout || tin < 0f || tin > max) return false;
-            n = Axis(face) * (Vector3.Dot(d, Axis(face)) > 0f ? -1f : 1f);
+            n = face == 3 ? hn : Axis(face) * (Vector3.Dot(d, Axis(face)) > 0f ? -1f : 1f);
             return true;
         }
 
