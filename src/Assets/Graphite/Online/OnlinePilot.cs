@@ -264,6 +264,7 @@ namespace Graphite.Testing
             match.HitConfirmed += (kill, head) => { _hits++; if (kill) _kills++; Log("host hit confirmed kill=" + kill + " head=" + head); };
             var director = GameDirector.I;
             yield return WaitFor(() => !match.LocalDead && director.Player != null, 10f, "host spawned");
+            if (director.Player == null) { Finish(); yield break; }
             Log("host at " + director.Player.transform.position);
             yield return Wait(1.5f);
             yield return Shot("h02_host_spawned");
@@ -398,6 +399,7 @@ namespace Graphite.Testing
             match.HitConfirmed += (kill, head) => { _hits++; if (kill) _kills++; Log("client hit confirmed kill=" + kill + " head=" + head); };
             var director = GameDirector.I;
             yield return WaitFor(() => !match.LocalDead && match.Avatars.Values.Any(a => a != null && a.Visible), 15f, "client spawned and sees the host");
+            if (director.Player == null) { Finish(); yield break; }
             float t0 = Time.realtimeSinceStartup;
             float nextLog = t0;
             float nextShot = t0 + 3f;
