@@ -133,7 +133,7 @@ namespace Graphite.Game
                 var lane = new GameObject("Board " + dist[i]).transform;
                 lane.SetParent(transform, false);
                 lane.position = new Vector3(-10f + i * 5f + 0.2f, 1.5f, dist[i]);
-                lane.rotation = Quaternion.Euler(0, 180f, 0);   // faces the player at z=0
+                lane.rotation = Quaternion.identity;   // faces the player at z=0
                 var bg = GameObject.CreatePrimitive(PrimitiveType.Quad);
                 Destroy(bg.GetComponent<Collider>());
                 bg.transform.SetParent(lane, false);
