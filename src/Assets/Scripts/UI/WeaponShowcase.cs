@@ -65,8 +65,10 @@ namespace Graphite.UI
             var lightGo = new GameObject("ShowcaseLight");
             lightGo.transform.SetParent(transform, false);
             lightGo.transform.localPosition = new Vector3(-0.6f, 0.7f, -0.5f);
+            lightGo.transform.localRotation = Quaternion.LookRotation(-lightGo.transform.localPosition);
             var light = lightGo.AddComponent<Light>();
             light.type = LightType.Spot;
+            light.spotAngle = 70f;
             light.range = 3.5f;
             light.intensity = 1.6f;
             light.shadows = LightShadows.None;
