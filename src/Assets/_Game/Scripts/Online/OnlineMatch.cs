@@ -603,6 +603,13 @@ namespace Graphite.Online
         {
             if (_over || !_sim.TryGetValue(attackerId, out var a) || !a.alive) return;
             float now = Net.ServerTime;
+            // the stab must start roughly where the attacker now claims to be
+            if (_buffers.TryGetValue(attackerId, out var ab) && ab.Count > 0)
+            {
+                var now0 = ab.Latest;
+                var real = now0.pos + Vector3.up * now0.eye;
+                if ((origin - real).sqrMagnitude > 3f * 3f) origin = real;
+            }
             reach = Mathf.Clamp(reach, 0.5f, 2.6f);
             damage = Mathf.Clamp(damage, 0f, 150f);
             dir = dir.sqrMagnitude > 0.5f ? dir.normalized : Vector3.forward;
