@@ -98,6 +98,7 @@ namespace Graphite.Online
             {
                 DropBody(true);
                 BuildBody(false);
+                _body.gameObject.SetActive(Visible);
             }
         }
 
@@ -346,7 +347,7 @@ namespace Graphite.Online
             _dead = false;
             _reload = -1f;
             // Always build a fresh body; a body still shown is dropped first.
-            if (_body != null && !_sketching) DropBody(true);
+            if (_body != null) DropBody(true);
             transform.SetPositionAndRotation(pos, Quaternion.Euler(0f, yaw, 0f));
             Visible = false;
             BuildBody(true);
