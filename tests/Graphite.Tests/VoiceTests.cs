@@ -87,6 +87,23 @@ namespace Graphite.Tests
         }
 
         [Fact]
+        public void JoiningAgainRightAfterLeavingStaysInTheNewChannelAndOpenMicTransmits()
+        {
+            string me = SignIn("vox");
+            var v = VoiceChat.I;
+            v.JoinSession("graphite_first");
+            Assert.True(Game.RunUntil(() => v.State == VoiceChat.VState.Connected && !v.IsSpeaking(me), 5f), v.Problem);
+            // left with the mic muted by push to talk; the next game is in open mic, joined while the leave is under way
+            VoiceSettings.Mode = VoiceMode.OpenMic;
+            v.LeaveSession();
+            v.JoinSession("graphite_second");
+            Assert.True(Game.RunUntil(() => v.State == VoiceChat.VState.Connected, 5f), v.Problem);
+            Game.Run(0.5f);
+            Assert.True(VivoxService.Instance.ActiveChannels.ContainsKey("graphite_second"));
+            Assert.True(v.IsSpeaking(me));
+        }
+
+        [Fact]
         public void MutingAPlayerFromTheRoomMutesThatParticipant()
         {
             // bob's Vivox, as his own process has it: signed in, in the room's channel, mic open

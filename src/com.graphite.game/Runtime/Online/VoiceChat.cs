@@ -83,7 +83,7 @@ namespace Graphite.Online
         async Task Connect()
         {
             // Only ONE of these runs at a time; wait for the previous one first.
-            if (_busy != null && !_busy.IsCompleted) await _busy;
+            while (_busy != null && !_busy.IsCompleted) await _busy;
             if (!_wantChannel || string.IsNullOrEmpty(Channel) || _joinedChannel == Channel) return;
             Task run = ConnectInner();
             _busy = run;
@@ -138,6 +138,7 @@ namespace Graphite.Online
                 Debug.Log("[Graphite] voice: in channel " + want);
                 _appliedIn = _appliedOut = int.MinValue;   // force a level push on join
                 _micOpen = true;                           // push-to-talk check re-arms itself
+                vivox.UnmuteInputDevice();
             }
             catch (Exception e)
             {
@@ -175,7 +176,7 @@ namespace Graphite.Online
 
         async Task Disconnect()
         {
-            if (_busy != null && !_busy.IsCompleted)
+            while (_busy != null && !_busy.IsCompleted)
             {
                 // Leaving while a connect is mid-handshake: wait it out first.
                 try { await _busy; } catch (Exception) { }
@@ -183,6 +184,8 @@ namespace Graphite.Online
             State = VState.Off;
             Transmitting = false;
             if (!_initialised) return;
+            var done = new TaskCompletionSource<bool>();
+            _busy = done.Task;
             try
             {
                 var vivox = VivoxService.Instance;
@@ -198,6 +201,7 @@ namespace Graphite.Online
                 // We are leaving anyway - log and go on.
                 Debug.LogWarning("[Graphite] voice leave: " + e.Message);
             }
+            finally { done.TrySetResult(true); }
         }
 
         // ---- per frame: keep the mic in step with the key, drive positional audio ----
