@@ -225,9 +225,9 @@ namespace Graphite.AI
         // Skin from a ring toward a point above its centre, capped by a fan when `lid` is set.
         private static void Crown(Kit k, Vector3[] ring, Vector3 centre, float height, float topScale, bool lid, int nu = 32)
         {
-            var s = new kq { ring = ring, centre = centre, topScale = topScale, height = height };
-            k.Grid(nu, 2, s.byp, s.byq);
-            if (lid) k.Fan(centre + Vector3.up * height, nu, s.byr, Vector3.up);
+            var s = new CrownSkin { ring = ring, centre = centre, topScale = topScale, height = height };
+            k.Grid(nu, 2, s.Surface, s.Inner);
+            if (lid) k.Fan(centre + Vector3.up * height, nu, s.LidRim, Vector3.up);
         }
 
         // A fluffy ball: a slightly irregular sphere.

@@ -26,15 +26,15 @@ namespace Graphite.Game
             foreach (var m in Resources.FindObjectsOfTypeAll<Material>())
                 if (m != null && m.name.StartsWith("Level_") && !mats.ContainsKey(m.name)) mats[m.name] = m;
             // Missing surfaces fall back to ones that were found.
-            paper = su("Paper"); light = su("Light"); concrete = su("Concrete"); mid = su("Mid");
-            dark = su("Dark"); ground = su("Ground"); wood = su("Wood"); metal = su("Metal");
-            foliage = su("Foliage"); ink = su("Ink");
+            paper = Surface("Paper"); light = Surface("Light"); concrete = Surface("Concrete"); mid = Surface("Mid");
+            dark = Surface("Dark"); ground = Surface("Ground"); wood = Surface("Wood"); metal = Surface("Metal");
+            foliage = Surface("Foliage"); ink = Surface("Ink");
             var def = paper ?? light ?? concrete ?? mid;
             paper    ??= def; light   ??= def; concrete ??= def; mid ??= def;
             dark     ??= mid; ground  ??= concrete; wood ??= mid; metal ??= mid;
             foliage  ??= mid; ink     ??= dark;
 
-            Material su(string n) => mats.TryGetValue("Level_" + n, out var m) ? m : null;
+            Material Surface(string n) => mats.TryGetValue("Level_" + n, out var m) ? m : null;
             if (_cube == null)
             {
                 foreach (var (t, a) in new (PrimitiveType, System.Action<Mesh>)[]

@@ -103,7 +103,7 @@ namespace Graphite.Game
             var dest = new System.Collections.Generic.List<Renderer>();
             var dFrom = new System.Collections.Generic.List<float>();
             var dTo = new System.Collections.Generic.List<float>();
-            void grp(Transform bone, float a, float b)
+            void AddBone(Transform bone, float a, float b)
             {
                 if (bone == null) return;
                 foreach (Transform t in bone)
@@ -113,19 +113,19 @@ namespace Graphite.Game
                 }
             }
             // Head first, feet last.
-            grp(V.head, Rub0, 1.24f);
-            grp(V.chest, 1.18f, 1.58f);
-            grp(V.upperArmL, 1.3f, 1.58f);
-            grp(V.upperArmR, 1.3f, 1.58f);
-            grp(V.foreArmL, 1.44f, 1.72f);
-            grp(V.foreArmR, 1.44f, 1.72f);
-            grp(V.hips, 1.58f, 1.84f);
-            grp(V.thighL, 1.72f, 1.98f);
-            grp(V.thighR, 1.72f, 1.98f);
-            grp(V.shinL, 1.9f, 2.14f);
-            grp(V.shinR, 1.9f, 2.14f);
-            grp(V.footL, 2.04f, Rub1);
-            grp(V.footR, 2.04f, Rub1);
+            AddBone(V.head, Rub0, 1.24f);
+            AddBone(V.chest, 1.18f, 1.58f);
+            AddBone(V.upperArmL, 1.3f, 1.58f);
+            AddBone(V.upperArmR, 1.3f, 1.58f);
+            AddBone(V.foreArmL, 1.44f, 1.72f);
+            AddBone(V.foreArmR, 1.44f, 1.72f);
+            AddBone(V.hips, 1.58f, 1.84f);
+            AddBone(V.thighL, 1.72f, 1.98f);
+            AddBone(V.thighR, 1.72f, 1.98f);
+            AddBone(V.shinL, 1.9f, 2.14f);
+            AddBone(V.shinR, 1.9f, 2.14f);
+            AddBone(V.footL, 2.04f, Rub1);
+            AddBone(V.footR, 2.04f, Rub1);
             _parts = dest.ToArray(); _from = dFrom.ToArray(); _to = dTo.ToArray();
             _rifleParts = s.rifle != null ? s.rifle.GetComponentsInChildren<Renderer>(true)
                                           : new Renderer[0];

@@ -133,7 +133,7 @@ namespace Graphite.Testing
                 var marksman = EnemyAI.Spawn(EnemyType.Grunt, new Vector3(-24f, 0.1f, -14f), 90f, 1, null);
                 _log.AppendLine("marksman spawned at " + (marksman != null ? marksman.transform.position.ToString() : "null"));
                 EnemyAI.ForceRole = null;
-                EnemyAI.MarksmanAiming += op;
+                EnemyAI.MarksmanAiming += OnMarksmanAiming;
                 float until = Time.realtimeSinceStartup + 6f;
                 for (int k = 0; Time.realtimeSinceStartup < until && k < 6; k++)
                 {
@@ -746,7 +746,7 @@ namespace Graphite.Testing
         }
 
         // Logs each marksman aiming event
-        void op(EnemyAI who, float secs)
+        void OnMarksmanAiming(EnemyAI who, float secs)
         {
             _log.AppendLine($"aiming event t={Time.time:F2} from {who.transform.position} role {who.Role}");
         }

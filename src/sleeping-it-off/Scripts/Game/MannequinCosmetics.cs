@@ -80,8 +80,8 @@ namespace Graphite.AI
                     foreach (Vector3 p in ring) rx = Mathf.Max(rx, Mathf.Abs(p.x - c.x));
                     Crown(k, ring, c, 0.088f, 0.86f, false, 32);
                     Vector3 top = c + Vector3.up * 0.088f;
-                    var crownTop = new kt { ring = ring, c = c, top = top, rx = rx };
-                    k.Grid(32, 5, crownTop.byw, crownTop.byx);
+                    var crownTop = new CowboyCrownTop { ring = ring, c = c, top = top, rx = rx };
+                    k.Grid(32, 5, crownTop.Surface, crownTop.Inner);
                     Brim(k, h, 22f, 0.006f, f, -180f, 180f,
                         az => 0.088f,
                         (az, v) => 0.05f * v * v * Sq(Mathf.Sin(az * Mathf.Deg2Rad)) -
@@ -152,9 +152,9 @@ namespace Graphite.AI
                     Vector3 up = f * Vector3.up;
                     Vector3 disc = OnHead(h, up, 0.004f) + f * new Vector3(-0.022f, 0f, -0.01f);
                     float L = Vector3.Dot(ring[0] - c, f * Vector3.right);
-                    var soft = new ku { disc = disc, f = f, up = up, ring = ring, c = c };
-                    k.Grid(32, 6, soft.byz, soft.bza);
-                    k.Grid(32, 4, soft.bzb, soft.bzc);
+                    var soft = new BeretTop { disc = disc, f = f, up = up, ring = ring, c = c };
+                    k.Grid(32, 6, soft.Disc, soft.DiscInner);
+                    k.Grid(32, 4, soft.Side, soft.SideInner);
                     var sl = new List<Vector3>();
                     for (int i = 0; i < 32; i++)
                     {
@@ -253,8 +253,8 @@ namespace Graphite.AI
                     Quaternion f = Tilt(-6f, 0f, 0f);
                     Vector3 c;
                     Vector3[] ring = BandRing(h, 26f, 0.006f, f, 32, out c);
-                    var dome = new kw { ring = ring, c = c };
-                    k.Grid(32, 9, dome.bzd, dome.bze);
+                    var dome = new BowlerDome { ring = ring, c = c };
+                    k.Grid(32, 9, dome.Surface, dome.Inner);
                     Brim(k, h, 26f, 0.006f, f, -180f, 180f,
                         az => 0.034f,
                         (az, v) => 0.02f * v * v * Sq(Mathf.Sin(az * Mathf.Deg2Rad)),
