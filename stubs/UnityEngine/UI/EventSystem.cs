@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.EventSystems: UIBehaviour, the EventSystem's selection, event data and the handler
-// interfaces. Selecting an object sends OnDeselect/OnSelect, and OnPointerExit/OnPointerEnter with them (PLAN.md:
-// headless, selection stands in for the pointer's hover).
+// interfaces. Selecting an object sends OnDeselect/OnSelect, and OnPointerExit/OnPointerEnter with them (headless,
+// selection stands in for the pointer's hover).
 using System;
 using System.Collections.Generic;
 
