@@ -132,7 +132,7 @@ namespace Graphite.Online
             public byte id;
             public bool alive;
             public float health = 100f, respawnAt = -1, lastDamage = -10f, protectUntil;
-            public int kills, deaths;
+            public int kills, deaths, grenades;
         }
         readonly Dictionary<byte, Sim> _sim = new Dictionary<byte, Sim>();
 
@@ -479,6 +479,7 @@ namespace Graphite.Online
             int idx = PickSpawn(s.id);
             var sp = _spawns[idx];
             s.alive = true; s.health = 100f; s.respawnAt = -1;
+            s.grenades = WeaponHolder.StartGrenades;   // the life's stock, as the player's own RefillAll
             s.protectUntil = now + 1.5f;
             var buf = Buffer(s.id);
             buf.Clear();
@@ -646,7 +647,8 @@ namespace Graphite.Online
 
         void HostExplosion(byte thrower, Vector3 pos)
         {
-            if (_over) return;
+            if (_over || !_sim.TryGetValue(thrower, out var t) || t.grenades <= 0) return;
+            t.grenades--;   // each blast spends one of the grenades the thrower's life began with
             var center = pos + Vector3.up * 0.15f;
             float medTime = Net.ServerTime;
             var w = Net.AllMsg(Msg.Boom);
